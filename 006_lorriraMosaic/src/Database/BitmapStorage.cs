@@ -1,0 +1,132 @@
+using SkiaSharp;
+using lorrira.Mosaic.Defines;
+using lorrira.Utils.Graphics;
+using lorrira.Utils.IO;
+
+namespace lorrira.Mosaic.Database
+{
+	/// <summary>
+	/// Holds a tile's encoded image; after ReadData only the stream offset is kept and bytes are
+	/// fetched on demand through Reader.
+	/// </summary>
+	public class BitmapStorage : ReadWritable
+	{
+		private SkiaSharp.SKBitmap bitmap;
+
+		private int bitmapSize;
+
+		private long bitmapPosition;
+
+		private byte[] encodedBitmap;
+
+		private SkiaSharp.SKEncodedImageFormat bitmapFormat = SkiaSharp.SKEncodedImageFormat.Jpeg;
+
+		private bool disposeHandled;
+
+		private SkiaSharp.SKSizeI size;
+
+		public SkiaSharp.SKSizeI Size
+		{
+			get
+			{
+				return size;
+			}
+			set
+			{
+				size = value;
+			}
+		}
+
+		public SkiaSharp.SKBitmap GetBitmap()
+		{
+			if (bitmap == null)
+			{
+				// Reading seeks the shared stream, so callers must not interleave this with other
+				// reads on the same reader.
+				Reader.BaseStream.Seek(bitmapPosition, SeekOrigin.Begin);
+				return BitmapExtension.FromByteArray(Reader.ReadBytes(bitmapSize));
+			}
+			return bitmap;
+		}
+
+		public byte[] GetEncodedBitmap()
+		{
+			Reader.BaseStream.Seek(bitmapPosition, SeekOrigin.Begin);
+			return Reader.ReadBytes(bitmapSize);
+		}
+
+		public void SetEncoded(SkiaSharp.SKSizeI bitmapSize, byte[] encoded)
+		{
+			this.size = bitmapSize;
+			this.encodedBitmap = encoded;
+		}
+
+		public override long ReadData(BinaryReader reader)
+		{
+			size = new SkiaSharp.SKSizeI(reader.ReadInt32(), reader.ReadInt32());
+			bitmapSize = reader.ReadInt32();
+			bitmapPosition = reader.BaseStream.Position;
+			// The image bytes are skipped rather than loaded, leaving the reader at the next
+			// record.
+			reader.BaseStream.Seek(bitmapSize, SeekOrigin.Current);
+			return 12 + bitmapSize;
+		}
+
+		public void SetBitmap(SkiaSharp.SKBitmap newBitmap, SkiaSharp.SKEncodedImageFormat newBitmapFormat)
+		{
+			bitmap = newBitmap;
+			bitmapFormat = newBitmapFormat;
+		}
+
+		public override long WriteData(BinaryWriter writer)
+		{
+			// A decoded bitmap takes priority over preset encoded bytes; with neither set, writing
+			// throws.
+			if (bitmap != null)
+			{
+				writer.Write(bitmap.Width);
+				writer.Write(bitmap.Height);
+				using (MemoryStream mem = new MemoryStream())
+				{
+					if (bitmapFormat == SKEncodedImageFormat.Jpeg)
+					{
+						// JPEG goes through SaveJpg with the project quality setting; other
+						// formats are saved at quality 100.
+						bitmap.SaveJpg(mem, MosaicDefines.JpgQuality);
+					}
+					else
+					{
+						bitmap.Save(mem, bitmapFormat, 100);
+					}
+					bitmapSize = (int)mem.Length;
+					writer.Write(bitmapSize);
+					mem.WriteTo(writer.BaseStream);
+					return 12 + bitmapSize;
+				}
+			}
+			if (encodedBitmap != null)
+			{
+				writer.Write(size.Width);
+				writer.Write(size.Height);
+				bitmapSize = encodedBitmap.Length;
+				writer.Write(bitmapSize);
+				writer.Write(encodedBitmap);
+				// Encoded bytes are released after one write, so a second write without a bitmap
+				// throws.
+				encodedBitmap = null;
+				return 12 + bitmapSize;
+			}
+			throw new ArgumentException("SKBitmap of BitmapStorage not set.");
+		}
+
+		protected override void Dispose(bool callDispose)
+		{
+			if (!disposeHandled)
+			{
+				bitmap?.Dispose();
+				base.Dispose(callDispose);
+				disposeHandled = true;
+			}
+		}
+	}
+}

@@ -1,0 +1,21 @@
+using lorrira.Mosaic.Preprocessor;
+using lorrira.Utils.Logging;
+using lorrira.Utils.Progress;
+using SkiaSharp;
+
+namespace lorrira.Mosaic.Postprocessor;
+
+/// <summary>
+/// Describes methods to get processor information.
+/// </summary>
+public interface IMosaicPostprocessor : IMessageReporting
+{
+    /// <summary>
+    /// Takes the information from the preprocessor and actually renders the final mosaic.
+    /// </summary>
+    /// <param name="renderData">A PostprocessorData instance containing all info the preprocessor has specified to render the image.</param>
+    /// <param name="isDemo">If true, grayscales and adds a demo label to the image.</param>
+    /// <param name="progressManager">An instance of a class supporting IProgressManager to handle progress reporting.</param>
+    /// <returns>The final bitmap.</returns>
+    SKBitmap Render(PostprocessorData renderData, bool isDemo, IProgressManager progressManager);
+}
