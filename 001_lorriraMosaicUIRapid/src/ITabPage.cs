@@ -32,6 +32,21 @@ namespace lorrira.Mosaic.UI.Rapid
     }
 
     /// <summary>
+    /// Role of the page that collects the calculation's input; TabManager uses it as an ITabPage.
+    /// </summary>
+    public interface ITabPageCreate : ITabPage
+    {
+    }
+
+    /// <summary>
+    /// Role of the first page shown at start; the create page may fill it too, and TabManager then
+    /// registers that page only once.
+    /// </summary>
+    public interface ITabPageWelcome : ITabPage
+    {
+    }
+
+    /// <summary>
     /// Interface for the tab page to show progress
     /// </summary>
     public interface ITabPageProgress : ITabPage, INamedObject

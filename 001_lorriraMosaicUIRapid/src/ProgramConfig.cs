@@ -10,7 +10,6 @@ using lorrira.Utils.Graphics;
 using lorrira.Utils.IO;
 using lorrira.Utils.Localization;
 using lorrira.Utils.Logging;
-using lorrira.Utils.Text;
 using SkiaSharp;
 using Path = System.IO.Path;
 
@@ -569,6 +568,7 @@ public class ProgramConfig
         /// final image will be colored in this color
         /// </summary>
         [XmlIgnore]
+        [JsonIgnore]
         public SKColor BackgroundColor
         {
             get => backgroundColor;
@@ -576,8 +576,9 @@ public class ProgramConfig
         }
 
         /// <summary>
-        /// XmlSerializer cannot write SKColor, so this wrapper shares the backing field with
-        /// BackgroundColor, and the XML element keeps the name "BackgroundColor".
+        /// XmlSerializer cannot write SKColor and System.Text.Json reads it back as transparent
+        /// black, so this wrapper shares the backing field with BackgroundColor and carries it in
+        /// both formats; the XML element keeps the name "BackgroundColor".
         /// </summary>
         [XmlElement("BackgroundColor")] public XmlColor BackgroundColorXml
         {
@@ -589,6 +590,7 @@ public class ProgramConfig
         /// Color of the frame in hex notation
         /// </summary>
         [XmlIgnore]
+        [JsonIgnore]
         public SKColor FrameColor
         {
             get => frameColor;
@@ -596,7 +598,7 @@ public class ProgramConfig
         }
 
         /// <summary>
-        /// XML surrogate for FrameColor that shares the same backing field.
+        /// XML and JSON surrogate for FrameColor that shares the same backing field.
         /// </summary>
         [XmlElement("FrameColor")] public XmlColor FrameColorXml
         {

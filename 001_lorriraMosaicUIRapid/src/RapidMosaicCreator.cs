@@ -48,13 +48,11 @@ namespace lorrira.Mosaic.UI.Rapid
             try
             {
                 // The progress total holds one step for the database plus two per tile size or
-                // noise value, one for preprocessing and one for rendering. Collage counts
-                // ParquetMosaic tile sizes, while DoCalculationCollage iterates over the
-                // CollageMosaic tile sizes.
+                // noise value, one for preprocessing and one for rendering.
                 int steps = 1;
                 if (programConfig.CollageMosaic.DoCreate)
                 {                    
-                    steps += (programConfig.ParquetMosaic.TileSizes.Items.Count * 2);                    
+                    steps += (programConfig.CollageMosaic.TileSizes.Items.Count * 2);                    
                 }
                 else
                 {
@@ -280,7 +278,7 @@ namespace lorrira.Mosaic.UI.Rapid
             string[] missedFormatFiles = illegalFiles.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 
             readErrors = [
-                .. missedFormatFiles.Select(f => new SkippedPicture(f, PictureSkipReason.WrongFormat)),
+                .. missedFormatFiles.Select(f => new SkippedPicture(f, PictureSkipReason.UnsupportedFormat)),
                 .. (from e in database.AddErrors
                     select new SkippedPicture(e.Path, e.Reason, MosaicInfo.StripBasePath(e.Path, searchPaths)))
                 ];
@@ -803,15 +801,14 @@ namespace lorrira.Mosaic.UI.Rapid
 
                     // Each blend step works on its own clone, so every rendering starts from the
                     // unblended mosaic.
-                    SKBitmap t = rendered.Clone();
+                    SKBitmap t = rendered.Copy();
 
                     SKBitmap i = input.Resize(renderData.OutputSize);
                     // When cut-off tiles are not rendered, the input is made transparent wherever
-                    // t shows the background color, so the overlay only tints the tiles. The
-                    // Collage settings are read here even though this is the Chaos branch.
-                    if (preprocessorType == PreprocessorTypes.Chaos && !programConfig.CollageMosaic.RenderCutOffTiles)
+                    // t shows the background color, so the overlay only tints the tiles.
+                    if (preprocessorType == PreprocessorTypes.Chaos && !programConfig.ChaosMosaic.RenderCutOffTiles)
                     {
-                        i = t.SetColorToTransparency(i, programConfig.CollageMosaic.BackgroundColor);
+                        i = t.SetColorToTransparency(i, programConfig.ChaosMosaic.BackgroundColor);
                     }
 
                     // Maps the blend percent to a negative alpha step for the overlaid original.

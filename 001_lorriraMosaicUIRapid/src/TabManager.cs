@@ -49,6 +49,13 @@ namespace lorrira.Mosaic.UI.Rapid
         {
             LoadProgramConfig();
 
+            // The pages were resolved before the config was loaded; each gets it now, so a page
+            // used before its first switch (the viewer opening a project) sees the settings.
+            foreach (ITabPage page in tabButtons.Keys)
+            {
+                page.ProgramConfig = programConfig;
+            }
+
             var commandLineArgs = Environment.GetCommandLineArgs();
             // A ".rap" file passed as the last command-line argument opens directly in the viewer;
             // otherwise the welcome page is shown, or the create page when no welcome page
