@@ -5,12 +5,13 @@ using lorrira.Utils.Localization;
 namespace lorrira;
 
 /// <summary>
-/// The settings file in the app data folder. It holds the language chosen last, so the system
-/// language is taken only while no such file exists.
+/// The settings file in the app data folder (beside the program's settings.json, which holds no
+/// language). It holds the language chosen last, so the system language is taken only while no
+/// such file exists.
 /// </summary>
 public static class PortableSettingsProvider
 {
-    public const string FileName = "settings.json";
+    public const string FileName = "language.json";
     private static string? fileName;
 
     private sealed class Settings
