@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using lorrira.Mosaic.UI.AvaloniaApp.ViewModels;
 
 namespace lorrira.Mosaic.UI.AvaloniaApp.Views;
 
@@ -8,6 +9,20 @@ public partial class ErrorReportWindow: Window
     public ErrorReportWindow()
     {
         InitializeComponent();
+    }
+
+    /// <summary>
+    /// The view model gets this window as host for clipboard, file picker and report view, and
+    /// closes it through CloseRequested.
+    /// </summary>
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (DataContext is ErrorReportDialogViewModel vm)
+        {
+            vm.Host = this;
+            vm.CloseRequested += (_, _) => Close();
+        }
     }
 
     /// <summary>
