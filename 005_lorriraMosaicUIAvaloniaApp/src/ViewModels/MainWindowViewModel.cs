@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using lorrira.Mosaic.Defines;
 using lorrira.Mosaic.Licensing;
+using lorrira.Mosaic.UI.AvaloniaApp.Projects;
 using lorrira.Mosaic.UI.AvaloniaApp.TabManagement;
 using lorrira.Mosaic.UI.AvaloniaApp.Updates;
 using lorrira.Mosaic.UI.Rapid;
@@ -54,6 +55,18 @@ public class MainWindowViewModel : ViewModelBase
 
     public System.Windows.Input.ICommand OpenHelpCommand =>
         new RelayCommand(() => DesktopApi.OpenLink("help", TabManager.ProgramConfig));
+
+    /// Footer links: privacy policy and imprint.
+    public System.Windows.Input.ICommand OpenPrivacyCommand =>
+        new RelayCommand(() => DesktopApi.OpenLink("privacy", TabManager.ProgramConfig));
+    public System.Windows.Input.ICommand OpenImprintCommand =>
+        new RelayCommand(() => DesktopApi.OpenLink("imprint", TabManager.ProgramConfig));
+
+    /// The folder the projects are saved to; the trailing separator makes
+    /// ShowInFolder open the folder itself rather than its parent.
+    public string ProjectFolder => ProjectFiles.Folder;
+    public System.Windows.Input.ICommand OpenFolderCommand =>
+        new RelayCommand(() => FileManager.ShowInFolder(ProjectFiles.EnsureFolder() + Path.DirectorySeparatorChar));
 
     /// Opens a project file from the menu: pick the file, unlock and switch
     /// to the Viewer step, and open the file there if the switch succeeded.
@@ -241,7 +254,7 @@ public class MainWindowViewModel : ViewModelBase
         {
             // Coming from the viewer means upload, otherwise calculation.
             bool uploading = activePage == Viewer;
-            Progress.Mode = uploading ? ProgressMode.Upload : ProgressMode.Work;
+            Progress.Mode = uploading ? ProgressMode.Upload : ProgressMode.Calculation;
             Progress.Subtitle = uploading ? UploadSubtitle() : CalculationSubtitle();
             if (!uploading)
                 CreateStep.IsDone = true; // creation finished - step 1 done

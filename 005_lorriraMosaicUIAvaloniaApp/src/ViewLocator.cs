@@ -1,0 +1,28 @@
+using System;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using lorrira.Mosaic.UI.AvaloniaApp.ViewModels;
+
+namespace lorrira.Mosaic.UI.AvaloniaApp;
+
+/// <summary>
+/// Zeigt ein ViewModel als Inhalt über die gleichnamige View:
+/// <c>ViewModels.CreateViewModel</c> → <c>Views.CreateView</c>.
+/// </summary>
+public class ViewLocator : IDataTemplate
+{
+  public Control? Build(object? param)
+  {
+    if (param is null)
+      return null;
+
+    var name = param.GetType().FullName!.Replace("ViewModel", "View", StringComparison.Ordinal);
+    var type = Type.GetType(name);
+    if (type != null)
+      return (Control)Activator.CreateInstance(type)!;
+
+    return new TextBlock { Text = "Not Found: " + name };
+  }
+
+  public bool Match(object? data) => data is ViewModelBase;
+}
