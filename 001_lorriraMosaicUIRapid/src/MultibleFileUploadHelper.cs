@@ -40,14 +40,13 @@ namespace lorrira.Mosaic.UI.Rapid
 
                 using (HttpClient client = new HttpClient())
                 {
-                    for (int i = 0; i < files.Count; i++)
+                    foreach (string file in files)
                     {
-                        progressManager.Display(LocalizationService.Instance.GetString(this, "msgUploadingFile", i + 1, files.Count));
-                        Logger.Log(LogType.Information, ObjectName, "Uploading \"{0}\"...", files[i]);
+                        Logger.Log(LogType.Information, ObjectName, "Uploading \"{0}\"...", file);
 
                         using (MultipartFormDataContent content = new MultipartFormDataContent())
                         {
-                            content.Add(new FileProgressContent(files[i], progressManager), "file", Path.GetFileName(files[i]));
+                            content.Add(new FileProgressContent(file, progressManager), "file", Path.GetFileName(file));
                             using (HttpResponseMessage response = client.PostAsync(url, content).GetAwaiter().GetResult())
                             {
                                 response.EnsureSuccessStatusCode();
