@@ -57,9 +57,9 @@ namespace lorrira.Mosaic.UI.AvaloniaApp.Views
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+            name.Bind(TextBlock.TextProperty, new Binding("Name"));
             // The name is cut to two lines with an ellipsis, so the tooltip carries the full text.
-            name.Bind(ToolTip.TipProperty, new Binding("DisplayName"));
+            name.Bind(ToolTip.TipProperty, new Binding("Name"));
 
             var warningIcon = new StrokeIcon
             {
@@ -71,11 +71,11 @@ namespace lorrira.Mosaic.UI.AvaloniaApp.Views
             // change to IconAlertTriangle does not reach existing tiles; a missing key leaves the
             // icon without data.
             warningIcon[StrokeIcon.DataProperty] = FindStaticResource("IconAlertTriangle");
-            warningIcon.Bind(Visual.IsVisibleProperty, new Binding("HasWarning"));
-            warningIcon.Bind(ToolTip.TipProperty, new Binding("WarningText"));
+            warningIcon.Bind(Visual.IsVisibleProperty, new Binding("HasSkippedPictures"));
+            warningIcon.Bind(ToolTip.TipProperty, new Binding("NoticeText"));
             // Screen readers get the warning explanation as the icon's name, since the icon itself
             // has no text.
-            warningIcon.Bind(AutomationProperties.NameProperty, new Binding("WarningText"));
+            warningIcon.Bind(AutomationProperties.NameProperty, new Binding("NoticeText"));
 
             var checkIcon = new StrokeIcon();
             checkIcon[StrokeIcon.DataProperty] = FindStaticResource("IconCheck");

@@ -12,6 +12,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using lorrira.Mosaic.UI.AvaloniaApp.Controls;
 using lorrira.Mosaic.UI.AvaloniaApp.ViewModels;
+using lorrira.Utils.DependencyInjection;
 
 namespace lorrira.Mosaic.UI.AvaloniaApp.Views;
 
@@ -30,6 +31,45 @@ public partial class ViewerView : UserControl
 	internal ScrollViewer PanelScroller;
 	internal ItemsControl SkippedList;
 
+	/// <summary>
+	/// Space around the picture and the empty state; the viewport handed to the view model for Fit
+	/// and Fill is the scroll area less this margin on each side.
+	/// </summary>
+	private const double ImageMargin = 24;
+
+	public ViewerView()
+	{
+		InitializeComponent();
+
+		ViewerViewModel? viewModel = null;
+		try
+		{
+			viewModel = DependencyResolver.Instance.Resolve<ViewerViewModel>();
+			DataContext = viewModel;
+		}
+		catch
+		{
+		}
+
+		// The host window is only reachable once the view is in the visual tree.
+		AttachedToVisualTree += (_, _) =>
+		{
+			if (viewModel != null)
+			{
+				viewModel.HostWindow = TopLevel.GetTopLevel(this) as Window;
+			}
+		};
+
+		PreviewScrollViewer.SizeChanged += (_, e) =>
+		{
+			if (viewModel != null)
+			{
+				viewModel.ViewportSize = new Size(Math.Max(0, e.NewSize.Width - 2 * ImageMargin),
+					Math.Max(0, e.NewSize.Height - 2 * ImageMargin));
+			}
+		};
+	}
+
 	private static object? Resource(string key) => Application.Current?.FindResource(key);
 
 	/// <summary>
@@ -40,6 +80,31 @@ public partial class ViewerView : UserControl
 		var icon = new StrokeIcon();
 		icon.SetValue(StrokeIcon.DataProperty, Resource(key));
 		return icon;
+	}
+
+	private static Panel? CreateVariantsPanel() => TwoColumnItemsPanel.Build();
+
+	private static Panel? CreateSkippedPanel() => StackedItemsPanel.Build();
+
+	private static Control BuildVariantItem(VariantItem item, INameScope scope) => BuildSourceTile();
+
+	/// <summary>
+	/// One skipped picture: its name, with the full path as tooltip, and the reason below.
+	/// </summary>
+	private static Control BuildSkippedPictureItem(SkippedPictureItem item, INameScope scope)
+	{
+		var row = new StackPanel { Margin = new Thickness(0, 0, 0, 6) };
+
+		var name = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+		name.Bind(TextBlock.TextProperty, new Binding("Name"));
+		name.Bind(ToolTip.TipProperty, new Binding("Path"));
+		row.Children.Add(name);
+
+		var reason = new TextBlock { Classes = { "caption" }, TextWrapping = TextWrapping.Wrap };
+		reason.Bind(TextBlock.TextProperty, new Binding("Reason"));
+		row.Children.Add(reason);
+
+		return row;
 	}
 
 	private void InitializeComponent()
@@ -144,8 +209,8 @@ public partial class ViewerView : UserControl
 
 		var zoomOutButton = new Button { Classes = { "icon" } };
 		zoomOutButton.Bind(Button.CommandProperty, new Binding("ZoomOutCommand"));
-		zoomOutButton.Bind(ToolTip.TipProperty, new Binding("Strings.ZoomOut"));
-		zoomOutButton.Bind(AutomationProperties.NameProperty, new Binding("Strings.ZoomOut"));
+		zoomOutButton.Bind(ToolTip.TipProperty, new Binding("Strings[ZoomOut]"));
+		zoomOutButton.Bind(AutomationProperties.NameProperty, new Binding("Strings[ZoomOut]"));
 		zoomOutButton.Content = CreateIcon("IconMinus");
 		zoomRow.Children.Add(zoomOutButton);
 
@@ -155,28 +220,28 @@ public partial class ViewerView : UserControl
 
 		var zoomInButton = new Button { Classes = { "icon" } };
 		zoomInButton.Bind(Button.CommandProperty, new Binding("ZoomInCommand"));
-		zoomInButton.Bind(ToolTip.TipProperty, new Binding("Strings.ZoomIn"));
-		zoomInButton.Bind(AutomationProperties.NameProperty, new Binding("Strings.ZoomIn"));
+		zoomInButton.Bind(ToolTip.TipProperty, new Binding("Strings[ZoomIn]"));
+		zoomInButton.Bind(AutomationProperties.NameProperty, new Binding("Strings[ZoomIn]"));
 		zoomInButton.Content = CreateIcon("IconPlus");
 		zoomRow.Children.Add(zoomInButton);
 
 		zoomRow.Children.Add(new Border { Classes = { "divider-vertical" }, VerticalAlignment = VerticalAlignment.Center });
 
 		var fitButton = new Button { Classes = { "pill-text" } };
-		fitButton.Bind(ContentControl.ContentProperty, new Binding("Strings.Fit"));
+		fitButton.Bind(ContentControl.ContentProperty, new Binding("Strings[Fit]"));
 		fitButton.Bind(Button.CommandProperty, new Binding("FitCommand"));
-		fitButton.Bind(ToolTip.TipProperty, new Binding("Strings.FitToWindow"));
+		fitButton.Bind(ToolTip.TipProperty, new Binding("Strings[FitToWindow]"));
 		zoomRow.Children.Add(fitButton);
 
 		var actualSizeButton = new Button { Classes = { "pill-text" }, Content = "100 %" };
 		actualSizeButton.Bind(Button.CommandProperty, new Binding("ActualSizeCommand"));
-		actualSizeButton.Bind(ToolTip.TipProperty, new Binding("Strings.ActualSize"));
+		actualSizeButton.Bind(ToolTip.TipProperty, new Binding("Strings[ActualSize]"));
 		zoomRow.Children.Add(actualSizeButton);
 
 		var fillButton = new Button { Classes = { "pill-text" } };
-		fillButton.Bind(ContentControl.ContentProperty, new Binding("Strings.Fill"));
+		fillButton.Bind(ContentControl.ContentProperty, new Binding("Strings[Fill]"));
 		fillButton.Bind(Button.CommandProperty, new Binding("FillCommand"));
-		fillButton.Bind(ToolTip.TipProperty, new Binding("Strings.FillWindow"));
+		fillButton.Bind(ToolTip.TipProperty, new Binding("Strings[FillWindow]"));
 		zoomRow.Children.Add(fillButton);
 
 		// Empty state
@@ -202,7 +267,7 @@ public partial class ViewerView : UserControl
 			TextAlignment = TextAlignment.Center,
 			TextWrapping = TextWrapping.Wrap
 		};
-		emptyHint.Bind(TextBlock.TextProperty, new Binding("Strings.NoImageHint"));
+		emptyHint.Bind(TextBlock.TextProperty, new Binding("Strings[NoImageHint]"));
 		emptyState.Children.Add(emptyHint);
 
 		var openFolderButton = new Button
@@ -212,14 +277,14 @@ public partial class ViewerView : UserControl
 			Margin = new Thickness(0, 6, 0, 0)
 		};
 		openFolderButton.Bind(Button.CommandProperty, new Binding("OpenFolderCommand"));
-		openFolderButton.Bind(ToolTip.TipProperty, new Binding("Strings.ChooseFolder"));
+		openFolderButton.Bind(ToolTip.TipProperty, new Binding("Strings[ChooseFolder]"));
 		emptyState.Children.Add(openFolderButton);
 
 		var openFolderRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
 		openFolderButton.Content = openFolderRow;
 		openFolderRow.Children.Add(CreateIcon("IconFolder"));
 		var openFolderText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-		openFolderText.Bind(TextBlock.TextProperty, new Binding("Folder.DisplayName"));
+		openFolderText.Bind(TextBlock.TextProperty, new Binding("Strings[OpenProject]"));
 		openFolderRow.Children.Add(openFolderText);
 
 		// Loading overlay
@@ -277,7 +342,7 @@ public partial class ViewerView : UserControl
 		var generateTexts = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
 		generateRow.Children.Add(generateTexts);
 		var generateTitle = new TextBlock { Classes = { "button-title" } };
-		generateTitle.Bind(TextBlock.TextProperty, new Binding("Strings.Generate"));
+		generateTitle.Bind(TextBlock.TextProperty, new Binding("Strings[Generate]"));
 		generateTexts.Children.Add(generateTitle);
 		var generateDetail = new TextBlock { Classes = { "button-detail" } };
 		generateDetail.Bind(TextBlock.TextProperty, new Binding("GenerateDetail"));
@@ -299,7 +364,7 @@ public partial class ViewerView : UserControl
 
 		var saveText = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
 		Grid.SetColumn(saveText, 1);
-		saveText.Bind(TextBlock.TextProperty, new Binding("Strings.Save"));
+		saveText.Bind(TextBlock.TextProperty, new Binding("Strings[Save]"));
 		saveGrid.Children.Add(saveText);
 
 		var priceTag = new Border { Classes = { "price-tag" } };
@@ -325,7 +390,7 @@ public partial class ViewerView : UserControl
 			FontSize = 12,
 			HorizontalAlignment = HorizontalAlignment.Center
 		};
-		purchaseButton.Bind(ContentControl.ContentProperty, new Binding("Strings.Purchase"));
+		purchaseButton.Bind(ContentControl.ContentProperty, new Binding("Strings[Purchase]"));
 		purchaseButton.Bind(Button.CommandProperty, new Binding("PurchaseCommand"));
 		purchaseArea.Children.Add(purchaseButton);
 
@@ -340,10 +405,10 @@ public partial class ViewerView : UserControl
 		var variantsHeader = new StackPanel { Spacing = 4 };
 		panelContent.Children.Add(variantsHeader);
 		var variantsTitle = new TextBlock { Classes = { "title" } };
-		variantsTitle.Bind(TextBlock.TextProperty, new Binding("Strings.Variants"));
+		variantsTitle.Bind(TextBlock.TextProperty, new Binding("Strings[Variants]"));
 		variantsHeader.Children.Add(variantsTitle);
 		var variantsHint = new TextBlock { Classes = { "hint" } };
-		variantsHint.Bind(TextBlock.TextProperty, new Binding("Strings.VariantsHint"));
+		variantsHint.Bind(TextBlock.TextProperty, new Binding("Strings[VariantsHint]"));
 		variantsHeader.Children.Add(variantsHint);
 
 		var variantsList = new ListBox { Classes = { "variants" }, SelectionMode = SelectionMode.Single };
@@ -397,7 +462,7 @@ public partial class ViewerView : UserControl
 		copySkippedButton.Content = copySkippedRow;
 		copySkippedRow.Children.Add(CreateIcon("IconCopy"));
 		var copySkippedText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-		copySkippedText.Bind(TextBlock.TextProperty, new Binding("Strings.CopyList"));
+		copySkippedText.Bind(TextBlock.TextProperty, new Binding("Strings[CopyList]"));
 		copySkippedRow.Children.Add(copySkippedText);
 
 		// Settings
@@ -408,7 +473,7 @@ public partial class ViewerView : UserControl
 		settings.Children.Add(new Border { Classes = { "divider" } });
 
 		var settingsHeading = new TextBlock { Classes = { "section-heading" } };
-		settingsHeading.Bind(TextBlock.TextProperty, new Binding("Strings.Settings"));
+		settingsHeading.Bind(TextBlock.TextProperty, new Binding("Strings[Settings]"));
 		settings.Children.Add(settingsHeading);
 
 		var tileSizeGroup = new StackPanel { Spacing = 4 };
@@ -448,7 +513,7 @@ public partial class ViewerView : UserControl
 		var reuseHeader = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 8 };
 		reuseGroup.Children.Add(reuseHeader);
 		var reuseLabel = new TextBlock { TextWrapping = TextWrapping.Wrap };
-		reuseLabel.Bind(TextBlock.TextProperty, new Binding("Strings.Reuse"));
+		reuseLabel.Bind(TextBlock.TextProperty, new Binding("Strings[Reuse]"));
 		reuseHeader.Children.Add(reuseLabel);
 		var reuseValue = new TextBlock { Classes = { "slider-value" } };
 		Grid.SetColumn(reuseValue, 1);
@@ -460,11 +525,11 @@ public partial class ViewerView : UserControl
 		reuseSlider.Bind(RangeBase.MaximumProperty, new Binding("ReuseMaximum"));
 		reuseSlider.Bind(RangeBase.ValueProperty, new Binding("Reuse"));
 		reuseSlider.Bind(InputElement.IsEnabledProperty, new Binding("CanChangeReuse"));
-		reuseSlider.Bind(AutomationProperties.NameProperty, new Binding("Strings.Reuse"));
+		reuseSlider.Bind(AutomationProperties.NameProperty, new Binding("Strings[Reuse]"));
 		reuseGroup.Children.Add(reuseSlider);
 
 		var reuseHint = new TextBlock { Classes = { "caption" }, TextWrapping = TextWrapping.Wrap };
-		reuseHint.Bind(TextBlock.TextProperty, new Binding("Strings.ReuseHint"));
+		reuseHint.Bind(TextBlock.TextProperty, new Binding("Strings[ReuseHint]"));
 		reuseGroup.Children.Add(reuseHint);
 
 		NameScope.SetNameScope(this, nameScope);
