@@ -21,7 +21,7 @@ namespace lorrira.Utils.Graphics
 
         public enum HorizontalCropAlignment { Left, Center, Right }
 
-        public enum SideType { Shortest, Longest }
+        public enum SideType { Shortest, Longest, ShorterSide = Shortest, FitMax = Longest }
 
         public enum VerticalCropAlignment { Bottom, Center, Top }
 
@@ -45,7 +45,7 @@ namespace lorrira.Utils.Graphics
         /// <summary>
         /// Keeps the old aspect ratio and changes only the pixel count.
         /// </summary>
-        public static SKSizeI GetSize(SKSizeI oldSize, int newResolution) => GetSize(new PictureFormat(oldSize.Width, oldSize.Height), newResolution);
+        public static SKSizeI GetSize(this SKSizeI oldSize, int newResolution) => GetSize(new PictureFormat(oldSize.Width, oldSize.Height), newResolution);
 
         /// <summary>
         /// Both sides truncate toward zero, so the result can be one pixel smaller than the exact
@@ -116,7 +116,7 @@ namespace lorrira.Utils.Graphics
             return MySkiaExtensions.ToSKRect(left, top, width, height);
         }
 
-        public static SKBitmap Resize(SKBitmap inputBitmap, int resolution)
+        public static SKBitmap Resize(this SKBitmap inputBitmap, int resolution)
         {
             SKSizeI scaledSize = GetSize(new SKSizeI(inputBitmap.Width, inputBitmap.Height), resolution);
             return Resize(inputBitmap, scaledSize);
@@ -129,7 +129,7 @@ namespace lorrira.Utils.Graphics
         /// <param name="newSize"></param>
         /// <param name="keepAspectRatio"></param>
         /// <returns>Result from resizing</returns>
-        public static SKBitmap Resize(SKBitmap inputBitmap, SKSizeI newSize, bool keepAspectRatio)
+        public static SKBitmap Resize(this SKBitmap inputBitmap, SKSizeI newSize, bool keepAspectRatio)
         {
             if (!keepAspectRatio) return Resize(inputBitmap, newSize);
 
@@ -146,7 +146,7 @@ namespace lorrira.Utils.Graphics
         /// <param name="inputBitmap"></param>
         /// <param name="newSize"></param>
         /// <returns>Result from resizing</returns>
-        public static SKBitmap Resize(SKBitmap inputBitmap, SKSizeI newSize) => Resize(inputBitmap, newSize, MySkiaExtensions.ToSKRect(0, 0, newSize.Width, newSize.Height));
+        public static SKBitmap Resize(this SKBitmap inputBitmap, SKSizeI newSize) => Resize(inputBitmap, newSize, MySkiaExtensions.ToSKRect(0, 0, newSize.Width, newSize.Height));
 
 
         /// <summary>
@@ -154,7 +154,7 @@ namespace lorrira.Utils.Graphics
         /// Example: 4000x3000 with Shortest and 1500 gives 2000x1500. Upscaling happens when the
         /// side is already smaller.
         /// </summary>
-        public static SKBitmap Resize(SKBitmap inputBitmap, int maxSideLength, SideType sideType)
+        public static SKBitmap Resize(this SKBitmap inputBitmap, int maxSideLength, SideType sideType)
         {
             int minSide = Math.Min(inputBitmap.Width, inputBitmap.Height);
             int maxSide = Math.Max(inputBitmap.Width, inputBitmap.Height);
@@ -252,7 +252,7 @@ namespace lorrira.Utils.Graphics
         /// <summary>
         /// Applies bitmap rotation/mirroring based on the EXIF EncodedOrigin value.
         /// </summary>
-        public static SKBitmap ApplyExifOrientation(SKBitmap src, SKEncodedOrigin origin)
+        public static SKBitmap ApplyExifOrientation(this SKBitmap src, SKEncodedOrigin origin)
         {
             int w = src.Width;
             int h = src.Height;
@@ -349,14 +349,14 @@ namespace lorrira.Utils.Graphics
         /// </summary>
         /// <param name="bitmap"></param>
         /// <param name="fileName"></param>
-        public static void SaveJpg(SKBitmap bitmap, string fileName, int quality = 90) => Save(bitmap, fileName, quality);
+        public static void SaveJpg(this SKBitmap bitmap, string fileName, int quality = 90) => Save(bitmap, fileName, quality);
 
         /// <summary>
         /// Saves the given bitmap to the specified file. Decides about jpeg, png or bmp by file extension.
         /// </summary>
         /// <param name="bitmap"></param>
         /// <param name="fileName"></param>
-        public static void Save(SKBitmap bitmap, string fileName, int quality = 90)
+        public static void Save(this SKBitmap bitmap, string fileName, int quality = 90)
         {
             // The backup is taken before anything else, so it runs even when the format check
             // below then throws.
@@ -381,16 +381,18 @@ namespace lorrira.Utils.Graphics
             data.SaveTo(file);
         }
 
+        public static void SaveJpg(this SKBitmap bitmap, Stream stream, int quality = 90) => Save(bitmap, stream, SKEncodedImageFormat.Jpeg, quality);
+
         /// <summary>
-        /// Saves the given bitmap to the specified stream as jpeg using a given quality.
+        /// Saves the given bitmap to the specified stream in the given format using a given quality.
         /// </summary>
         /// <param name="bitmap"></param>
         /// <param name="stream"></param>
         /// <param name="quality"></param>
-        public static void SaveJpg(SKBitmap bitmap, Stream stream, int quality = 90)
+        public static void Save(this SKBitmap bitmap, Stream stream, SKEncodedImageFormat format, int quality)
         {
             using (SKImage image = SKImage.FromBitmap(bitmap))
-            using (SKData data = image.Encode(SKEncodedImageFormat.Jpeg, quality))
+            using (SKData data = image.Encode(format, quality))
             {
                 // The stream is neither rewound nor closed; the caller keeps ownership.
                 data.SaveTo(stream);
@@ -407,7 +409,7 @@ namespace lorrira.Utils.Graphics
         /// <param name="inputBitmap"></param>
         /// <param name="cropArea"></param>
         /// <returns></returns>
-        public static SKBitmap Crop(SKBitmap inputBitmap, SKRectI cropArea)
+        public static SKBitmap Crop(this SKBitmap inputBitmap, SKRectI cropArea)
         {
             try
             {
@@ -437,15 +439,15 @@ namespace lorrira.Utils.Graphics
         /// <param name="inputBitmap"></param>
         /// <param name="pictureFormat"></param>
         /// <returns></returns>
-        public static SKBitmap Crop(SKBitmap inputBitmap, PictureFormat pictureFormat, HorizontalCropAlignment horizontalAlignment, VerticalCropAlignment verticalAlignment) => Crop(inputBitmap, GetCropBoundingBox(pictureFormat, new SKSizeI(inputBitmap.Width, inputBitmap.Height), horizontalAlignment, verticalAlignment));
+        public static SKBitmap Crop(this SKBitmap inputBitmap, PictureFormat pictureFormat, HorizontalCropAlignment horizontalAlignment, VerticalCropAlignment verticalAlignment) => Crop(inputBitmap, GetCropBoundingBox(pictureFormat, new SKSizeI(inputBitmap.Width, inputBitmap.Height), horizontalAlignment, verticalAlignment));
 
-        public static SKBitmap Crop(SKBitmap inputBitmap, PictureFormat pictureFormat) => Crop(inputBitmap, pictureFormat, HorizontalCropAlignment.Center, VerticalCropAlignment.Center);
+        public static SKBitmap Crop(this SKBitmap inputBitmap, PictureFormat pictureFormat) => Crop(inputBitmap, pictureFormat, HorizontalCropAlignment.Center, VerticalCropAlignment.Center);
 
-        public static SKBitmap Crop(SKBitmap inputBitmap, PictureFormat pictureFormat, double centerX, double centerY) => Crop(inputBitmap, GetCropBoundingBox(pictureFormat, new SKSizeI(inputBitmap.Width, inputBitmap.Height), centerX, centerY));
+        public static SKBitmap Crop(this SKBitmap inputBitmap, PictureFormat pictureFormat, double centerX, double centerY) => Crop(inputBitmap, GetCropBoundingBox(pictureFormat, new SKSizeI(inputBitmap.Width, inputBitmap.Height), centerX, centerY));
 
         #endregion Crop
 
-        public static SKBitmap GetBitmapRect_SlowButWorking(SKBitmap inputBitmap, SKRectI rect)
+        public static SKBitmap GetBitmapRect_SlowButWorking(this SKBitmap inputBitmap, SKRectI rect)
         {
             try
             {
@@ -484,7 +486,7 @@ namespace lorrira.Utils.Graphics
         /// <summary>
         /// Creates a new bitmap from a part of the given bitmap, taking into account the possible negative offsets.
         /// </summary>
-        public static SKBitmap GetBitmapRect(SKBitmap inputBitmap, SKRectI rect)
+        public static SKBitmap GetBitmapRect(this SKBitmap inputBitmap, SKRectI rect)
         {
             if (inputBitmap == null) throw new ArgumentNullException(nameof(inputBitmap));
 
@@ -511,7 +513,7 @@ namespace lorrira.Utils.Graphics
         /// <param name="backgroundBitmap">The base bitmap to draw onto.</param>
         /// <param name="overlayBitmap">The bitmap to draw on top.</param>
         /// <param name="position">Top-left position to draw the overlay at.</param>
-        public static void DrawOverlayBitmap(SKBitmap backgroundBitmap, SKBitmap overlayBitmap, SKPointI position)
+        public static void DrawOverlayBitmap(this SKBitmap backgroundBitmap, SKBitmap overlayBitmap, SKPointI position)
         {
             try
             {
@@ -537,7 +539,7 @@ namespace lorrira.Utils.Graphics
         /// <param name="inputBitmap"></param>
         /// <param name="colorEffect"></param>
         /// <returns></returns>
-        public static SKBitmap ApplyColorEffect(SKBitmap inputBitmap, ColorEffects colorEffect)
+        public static SKBitmap ApplyColorEffect(this SKBitmap inputBitmap, ColorEffects colorEffect)
         {
             // With None, the same instance is returned, so the result is not always a new bitmap
             // the caller can dispose on its own.
@@ -587,7 +589,7 @@ namespace lorrira.Utils.Graphics
                     }
                     else
                     {
-                        SKColor color = ApplyColorEffect(new(srcRow[2], srcRow[1], srcRow[0], 255), colorEffect);
+                        SKColor color = ApplyColorEffect(new SKColor(srcRow[2], srcRow[1], srcRow[0], 255), colorEffect);
                         dstRow[0] = color.Blue;
                         dstRow[1] = color.Green;
                         dstRow[2] = color.Red;
@@ -607,7 +609,7 @@ namespace lorrira.Utils.Graphics
             byte grayColor = (byte)(color.Green * 0.59 + color.Blue * 0.11 + color.Red * 0.3);
             switch (colorEffect)
             {
-                case ColorEffects.Monochrome:
+                case ColorEffects.BlackWhite:
                     return new(grayColor, grayColor, grayColor, color.Alpha);
 
                 case ColorEffects.Sepia:
@@ -626,7 +628,7 @@ namespace lorrira.Utils.Graphics
         /// <param name="inputBitmap"></param>
         /// <param name="theta"></param>
         /// <returns></returns>
-        public static SKBitmap Rotate(SKBitmap inputBitmap, float theta)
+        public static SKBitmap Rotate(this SKBitmap inputBitmap, float theta)
         {
             try
             {
@@ -670,7 +672,7 @@ namespace lorrira.Utils.Graphics
         /// </summary>
         /// <param name="inputBitmap"></param>
         /// <returns></returns>
-        public static SKBitmap MirrorHorizontal(SKBitmap inputBitmap)
+        public static SKBitmap MirrorHorizontal(this SKBitmap inputBitmap)
         {
             try
             {
@@ -698,7 +700,7 @@ namespace lorrira.Utils.Graphics
         /// <param name="inputBitmap"></param>
         /// <param name="increment"></param>
         /// <returns></returns>
-        public static unsafe SKBitmap IncrementAlphaChannel(SKBitmap inputBitmap, short increment)
+        public static unsafe SKBitmap IncrementAlphaChannel(this SKBitmap inputBitmap, short increment)
         {
             SKImageInfo info = new SKImageInfo(inputBitmap.Width, inputBitmap.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
             SKBitmap temp = new SKBitmap(info);
@@ -752,7 +754,7 @@ namespace lorrira.Utils.Graphics
         /// </summary>
         /// <param name="inputBitmap"></param>
         /// <returns></returns>
-        public static unsafe bool HasAlphaPixel(SKBitmap inputBitmap)
+        public static unsafe bool HasAlphaPixel(this SKBitmap inputBitmap)
         {
             // When the input is already Bgra8888 Premul, the same instance is returned, not a
             // copy.
@@ -781,7 +783,7 @@ namespace lorrira.Utils.Graphics
         /// Returns the input unchanged when it already matches. Otherwise a new bitmap is returned,
         /// so callers can only dispose the result when it is a different object.
         /// </summary>
-        public static SKBitmap ConvertToBgra8888Premul(SKBitmap input)
+        public static SKBitmap ConvertToBgra8888Premul(this SKBitmap input)
         {
             if (input.ColorType == SKColorType.Bgra8888 && input.AlphaType == SKAlphaType.Premul)
                 return input;
@@ -809,7 +811,7 @@ namespace lorrira.Utils.Graphics
         /// Averages only fully opaque pixels, where premultiplied bytes equal plain colour. Black
         /// is returned when there are none, for example on an empty or fully transparent image.
         /// </summary>
-        public static unsafe SKColor GetAverageColor(SKBitmap inputBitmap)
+        public static unsafe SKColor GetAverageColor(this SKBitmap inputBitmap)
         {
             SKBitmap b32 = ConvertToBgra8888Premul(inputBitmap);
 
@@ -877,12 +879,12 @@ namespace lorrira.Utils.Graphics
         /// <summary>
         /// Compares two images and returns the difference 
         /// </summary>
-        public static double Compare(SKBitmap inputBitmap, SKBitmap compareBitmap) => Compare(inputBitmap, compareBitmap, double.MaxValue);
+        public static double Compare(this SKBitmap inputBitmap, SKBitmap compareBitmap) => Compare(inputBitmap, compareBitmap, double.MaxValue);
 
         /// <summary>
         /// Compares two images and returns the difference
         /// </summary>
-        public static unsafe double Compare(SKBitmap inputBitmap, SKBitmap compareBitmap, double maxAllowedDiff)
+        public static unsafe double Compare(this SKBitmap inputBitmap, SKBitmap compareBitmap, double maxAllowedDiff)
         {
             if (inputBitmap.Width != compareBitmap.Width || inputBitmap.Height != compareBitmap.Height)
                 throw new ArgumentException($"Bitmap sizes do not match: {inputBitmap.Width}x{inputBitmap.Height} vs {compareBitmap.Width}x{compareBitmap.Height}");
@@ -927,7 +929,7 @@ namespace lorrira.Utils.Graphics
         /// <summary>
         /// Returns the alpha mask of a bitmap.
         /// </summary>
-        public static unsafe SKBitmap Mask(SKBitmap inputBitmap, int incAlpha)
+        public static unsafe SKBitmap Mask(this SKBitmap inputBitmap, int incAlpha)
         {
             SKBitmap maskBitmap = new SKBitmap(inputBitmap.Info);
 
@@ -975,7 +977,7 @@ namespace lorrira.Utils.Graphics
         /// Shadow is the mask of the input, drawn offset behind it. The canvas grows by width on
         /// each axis.
         /// </summary>
-        public static SKBitmap DrawDropShadow(SKBitmap inputBitmap, int width, int incAlpha)
+        public static SKBitmap DrawDropShadow(this SKBitmap inputBitmap, int width, int incAlpha)
         {
             SKBitmap f8bmpShadow = Mask(inputBitmap, incAlpha);
             SKBitmap fbmpTemp = new SKBitmap(inputBitmap.Width, inputBitmap.Height, false);
@@ -996,7 +998,7 @@ namespace lorrira.Utils.Graphics
         /// Draws the stroke on the bitmap in place. The path is inset by half the stroke width, so
         /// the whole stroke stays inside the edges.
         /// </summary>
-        public static void DrawFrame(SKBitmap bitmap, int width, SKColor color)
+        public static void DrawFrame(this SKBitmap bitmap, int width, SKColor color)
         {
             using (SKCanvas canvas = new SKCanvas(bitmap))
             {
@@ -1050,9 +1052,14 @@ namespace lorrira.Utils.Graphics
         }
 
         /// <summary>
+        /// Returns an independent copy of the pixels.
+        /// </summary>
+        public static SKBitmap Clone(this SKBitmap bitmap) => bitmap.Copy();
+
+        /// <summary>
         /// The quality default is 100. It applies only to lossy formats.
         /// </summary>
-        public static byte[] ToByteArray(SKBitmap bitmap, SKEncodedImageFormat format, int quality = 100)
+        public static byte[] ToByteArray(this SKBitmap bitmap, SKEncodedImageFormat format, int quality = 100)
         {
             using (SKImage image = SKImage.FromBitmap(bitmap))
             using (SKData data = image.Encode(format, quality))
@@ -1063,7 +1070,7 @@ namespace lorrira.Utils.Graphics
         /// Copies the pixels into a new bitmap with the given colour and alpha type, converting as
         /// it reads.
         /// </summary>
-        public static SKBitmap ConvertPixelFormat(SKBitmap source, SKColorType colorType, SKAlphaType alphaType)
+        public static SKBitmap ConvertPixelFormat(this SKBitmap source, SKColorType colorType, SKAlphaType alphaType)
         {
             SKImageInfo info = new SKImageInfo(source.Width, source.Height, colorType, alphaType);
             SKBitmap result = new SKBitmap(info);
@@ -1080,7 +1087,7 @@ namespace lorrira.Utils.Graphics
         /// Draws in place, centred horizontally by SKTextAlign.Center and vertically around the ink
         /// height.
         /// </summary>
-        public static void DrawOverlayText(SKBitmap bitmap, string text, float textSize, SKColor color)
+        public static void DrawOverlayText(this SKBitmap bitmap, string text, float textSize, SKColor color)
         {
             using SKCanvas canvas = new SKCanvas(bitmap);
 
@@ -1112,7 +1119,7 @@ namespace lorrira.Utils.Graphics
         /// sourceColor get alpha 0. Both bitmaps must be Bgra8888, and the same layout is assumed
         /// for both.
         /// </summary>
-        public static unsafe SKBitmap SetColorToTransparency(SKBitmap sourceBitmap, SKBitmap baseBitmap, SKColor sourceColor)
+        public static unsafe SKBitmap SetColorToTransparency(this SKBitmap sourceBitmap, SKBitmap baseBitmap, SKColor sourceColor)
         {
             if (sourceBitmap.ColorType != SKColorType.Bgra8888 || baseBitmap.ColorType != SKColorType.Bgra8888)
                 throw new ArgumentException("Requires 32bpp BGRA format.");
