@@ -34,8 +34,8 @@ public static class DesktopApi
     /// <summary>False while unit tests run.</summary>
     public static bool IsEnabled { get; set; } = true;
 
-    /// <summary>Base url without a trailing slash, e.g. "https://dev.shop.example". Taken from the assembly metadata at build time - empty means the default host.</summary>
-    public static string Host { get; } = (BuildMetadata("ApiHost") ?? DefaultHost).TrimEnd('/');
+    /// <summary>Base url without a trailing slash, e.g. "https://dev.shop.example". Taken from the assembly metadata at build time - empty means the default host. Tests point it at a local peer.</summary>
+    public static string Host { get; internal set; } = (BuildMetadata("ApiHost") ?? DefaultHost).TrimEnd('/');
 
     /// <summary>The build stage ("dev", ...; empty and "prod" are both production).</summary>
     public static string Stage { get; } = BuildMetadata("Stage") ?? string.Empty;
