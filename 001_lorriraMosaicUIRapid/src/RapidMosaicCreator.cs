@@ -693,6 +693,7 @@ namespace lorrira.Mosaic.UI.Rapid
 
             config.ForceUseAllTiles = true;
             config.InputName = inputName;
+            config.InputMaskName = programConfig.TmpInputPathMask;
             config.IgnoreExifData = programConfig.IgnoreExifData;
             config.SmartCrop = programConfig.SmartCrop;
             config.IsDemo = false;

@@ -28,7 +28,7 @@ namespace lorrira.Mosaic.Preprocessor
         /// <summary>
         /// Used for evaluate the distances between selected pictures
         /// </summary>
-        Dictionary<int, List<SKPointI>> positions;
+        protected Dictionary<int, List<SKPointI>> positions;
 
         object positionsLock = new object();
 
@@ -454,7 +454,7 @@ namespace lorrira.Mosaic.Preprocessor
                                     // Compare current distance in progress iteration with current iteration state
                                     if (dbItemUsed[currentDatabaseItem] <= preprocessorConfig.MaxTileUseCount)
                                     {
-                                        // On failure the reservation made during the search is not
+                                        // On failure the reservation made during the search is
                                         // handed back, and the position goes back into the queue
                                         // to be searched again.
                                         if (double.IsNaN(shortestDistance) || shortestDistance > preprocessorConfig.MinTileEqualDistance)
@@ -481,11 +481,6 @@ namespace lorrira.Mosaic.Preprocessor
                                                 positions[optimizationData.RenderInfo.DatabaseItem.GetHashCode()].Add(optimizationData.RenderInfo.Position);
                                             }
 
-                                            // A second increment on top of the reservation made
-                                            // during the search.
-                                            lock (dbItemUsedLock)
-                                                dbItemUsed[currentDatabaseItem]++;
-
                                             // Inserted at the front, so RenderInformation ends up
                                             // in reverse order of placement.
                                             postprocessorData.RenderInformation.Insert(0, optimizationData.RenderInfo);
@@ -494,10 +489,18 @@ namespace lorrira.Mosaic.Preprocessor
                                                 progressManager.Progress();
                                         }
                                         else
+                                        {
+                                            lock (dbItemUsedLock)
+                                                dbItemUsed[currentDatabaseItem]--;
                                             optimizationDataQueue.Enqueue(optimizationData); // take a less restricted tile later
+                                        }
                                     }
                                     else
+                                    {
+                                        lock (dbItemUsedLock)
+                                            dbItemUsed[currentDatabaseItem]--;
                                         optimizationDataQueue.Enqueue(optimizationData); // take an less restricted tile later
+                                    }
                                 }
                             }
                             else
@@ -684,7 +687,7 @@ namespace lorrira.Mosaic.Preprocessor
         /// Returns NaN when the picture has never been placed, which callers treat as passing the
         /// spacing rule.
         /// </summary>
-        private double GetShortestDistance(DatabaseItem dbItem, SKPointI point,
+        protected double GetShortestDistance(DatabaseItem dbItem, SKPointI point,
             Dictionary<int, List<SKPointI>> positions)
         {
             int hashCode = dbItem.GetHashCode();

@@ -8,6 +8,7 @@ using lorrira.Utils.Localization;
 using lorrira.Utils.Logging;
 using lorrira.Utils.Progress;
 using lorrira.Utils.Threading;
+using lorrira.Utils.UI;
 using SkiaSharp;
 
 namespace lorrira.Mosaic.Postprocessor.Complete
@@ -31,7 +32,7 @@ namespace lorrira.Mosaic.Postprocessor.Complete
             this.config = config;
         }
 
-        public event EventHandler<Utils.Logging.MessageReportingEventArgs> MessageReporting;
+        public event EventHandler<MessageReportingEventArgs> MessageReporting;
 
         public virtual string ObjectName
         {
@@ -52,6 +53,7 @@ namespace lorrira.Mosaic.Postprocessor.Complete
             try
             {
                 outputBitmap = new SKBitmap(outputSize.Width, outputSize.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
+                outputBitmap.Erase(SKColors.Transparent);
             }
             catch (Exception exception)
             {
@@ -91,7 +93,7 @@ namespace lorrira.Mosaic.Postprocessor.Complete
             return outputBitmap;
         }
 
-        protected virtual void OnMessageReporting(Utils.Logging.MessageReportingEventArgs e)
+        protected virtual void OnMessageReporting(MessageReportingEventArgs e)
         {
             var handler = MessageReporting;
             if (handler != null)
@@ -287,7 +289,7 @@ namespace lorrira.Mosaic.Postprocessor.Complete
                 {
                     // A blending failure is reported as a warning and the unblended mosaic is
                     // still returned.
-                    OnMessageReporting(new Utils.Logging.MessageReportingEventArgs(Utils.UI.IndependentMessageBoxIcon.Warning, LocalizationService.Instance.GetString(ObjectName, "errorBlending", e.Message)));
+                    OnMessageReporting(new MessageReportingEventArgs(IndependentMessageBoxIcon.Warning, LocalizationService.Instance.GetString(ObjectName, "errorBlending", e.Message)));
                     Logger.Log(e, LogType.LogicError, ObjectName, "Error blending original image.");
                 }
             }

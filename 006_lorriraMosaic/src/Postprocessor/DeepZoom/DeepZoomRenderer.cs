@@ -54,6 +54,7 @@ public class DeepZoomRenderer : PartRenderer
             for (int y = 0; y < countY; y += 2)
             {
                 SKBitmap bitmapMerger = new SKBitmap(partSize.Width * 4, partSize.Height * 4, false);
+                bitmapMerger.Erase(SKColors.Transparent);
                 SKRectI rectMerger = MySkiaExtensions.ToSKRect(new SKPointI(partSize.Width, partSize.Height), new SKSizeI(0, 0));
 
                 for (int i = 0; i < 4; i++)
@@ -69,12 +70,12 @@ public class DeepZoomRenderer : PartRenderer
                                 if (i == 1)
                                 {
                                     if (k == 1 || k == 2)
-                                        rectMerger = MySkiaExtensions.ToSKRect(rectMerger.Left, rectMerger.Top, rectMerger.Right, rectMerger.Bottom + part.Height);
+                                        rectMerger = new SKRectI(rectMerger.Left, rectMerger.Top, rectMerger.Right, rectMerger.Bottom + part.Height);
                                 }
                                 if (k == 1)
                                 {
                                     if (i == 1 || i == 2)
-                                        rectMerger = MySkiaExtensions.ToSKRect(rectMerger.Left, rectMerger.Top, rectMerger.Right + part.Width, rectMerger.Bottom);
+                                        rectMerger = new SKRectI(rectMerger.Left, rectMerger.Top, rectMerger.Right + part.Width, rectMerger.Bottom);
                                 }
                                 bitmapMerger.DrawOverlayBitmap(part, new SKPointI(partSize.Width * i, partSize.Height * k));
                             }
@@ -88,9 +89,9 @@ public class DeepZoomRenderer : PartRenderer
                 // A merged tile is never allowed below 1 pixel on either side, because the deepest
                 // Deep Zoom levels shrink the image down toward 1x1.
                 if (scaledRectMerger.Width == 0)
-                    scaledRectMerger = MySkiaExtensions.ToSKRect(scaledRectMerger.Left, scaledRectMerger.Top, scaledRectMerger.Left + 1, scaledRectMerger.Bottom);
+                    scaledRectMerger = new SKRectI(scaledRectMerger.Left, scaledRectMerger.Top, scaledRectMerger.Left + 1, scaledRectMerger.Bottom);
                 if (scaledRectMerger.Height == 0)
-                    scaledRectMerger = MySkiaExtensions.ToSKRect(scaledRectMerger.Left, scaledRectMerger.Top, scaledRectMerger.Right, scaledRectMerger.Top + 1);
+                    scaledRectMerger = new SKRectI(scaledRectMerger.Left, scaledRectMerger.Top, scaledRectMerger.Right, scaledRectMerger.Top + 1);
                 bitmapMerger = bitmapMerger.Crop(scaledRectMerger);
                 string filePath = System.IO.Path.Combine(dziFilesPath, string.Format(levelFilePathName, level - 1, indexX, indexY));
                 bitmapMerger.Save(filePath, 90);
@@ -152,9 +153,9 @@ public class DeepZoomRenderer : PartRenderer
         using (System.IO.TextWriter writer = new System.IO.StreamWriter(System.IO.Path.Combine(config.Directory, "dzi.xml")))
         {
             writer.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
-            writer.WriteLine("<SKImage TileSize=\"" + config.PartSize.Width.ToString() + "\" Overlap=\"0\" Format=\"jpg\" ServerFormat=\"Default\" xmlns=\"http://schemas.microsoft.com/deepzoom/2009\">");
-            writer.WriteLine("    <SKSizeI Width=\"" + renderData.OutputSize.Width.ToString() + "\" Height=\"" + renderData.OutputSize.Height.ToString() + "\" />");
-            writer.WriteLine("</SKImage>");
+            writer.WriteLine("<Image TileSize=\"" + config.PartSize.Width.ToString() + "\" Overlap=\"0\" Format=\"jpg\" ServerFormat=\"Default\" xmlns=\"http://schemas.microsoft.com/deepzoom/2009\">");
+            writer.WriteLine("    <Size Width=\"" + renderData.OutputSize.Width.ToString() + "\" Height=\"" + renderData.OutputSize.Height.ToString() + "\" />");
+            writer.WriteLine("</Image>");
         }
         using (System.IO.TextWriter writer = new System.IO.StreamWriter(System.IO.Path.Combine(config.Directory, "page.html")))
         {

@@ -69,6 +69,7 @@ public class PartRenderer : CompleteRenderer
 
                 SKRectI partRect = MySkiaExtensions.ToSKRect(new SKPointI(x, y), new SKSizeI(partWidth, partHeight));
                 SKBitmap partBitmap = new SKBitmap(partRect.Width, partRect.Height, false);
+                partBitmap.Erase(SKColors.Transparent);
                 partBitmap = RenderRect(progressManager, renderData, partRect, true, partBitmap);
                 string filePath = System.IO.Path.Combine(config.Directory, string.Format(config.FileNameMask, countX, countY, System.IO.Path.GetExtension(config.OutputName)));
                 if (Licensing.LicenseVerify.IsStandardVersion & isDemo)

@@ -43,6 +43,7 @@ public class ZoomifyRenderer : PartRenderer
             for (int y = 0; y < countY; y += 2)
             {
                 SKBitmap bitmapMerger = new SKBitmap(partSize.Width * 4, partSize.Height * 4, false);
+                bitmapMerger.Erase(SKColors.Transparent);
                 // The crop rectangle starts at the block's top-left inside the 4x4 canvas and has
                 // zero size. It grows only by the real sizes of the block's own tiles, so smaller
                 // edge tiles produce smaller merged tiles.
@@ -61,12 +62,12 @@ public class ZoomifyRenderer : PartRenderer
                                 if (i == 1)
                                 {
                                     if (k == 1 || k == 2)
-                                        rectMerger = MySkiaExtensions.ToSKRect(rectMerger.Left, rectMerger.Top, rectMerger.Right, rectMerger.Bottom + part.Height);
+                                        rectMerger = new SKRectI(rectMerger.Left, rectMerger.Top, rectMerger.Right, rectMerger.Bottom + part.Height);
                                 }
                                 if (k == 1)
                                 {
                                     if (i == 1 || i == 2)
-                                        rectMerger = MySkiaExtensions.ToSKRect(rectMerger.Left, rectMerger.Top, rectMerger.Right + part.Width, rectMerger.Bottom);
+                                        rectMerger = new SKRectI(rectMerger.Left, rectMerger.Top, rectMerger.Right + part.Width, rectMerger.Bottom);
                                 }
                                 bitmapMerger.DrawOverlayBitmap(part, new SKPointI(partSize.Width * i, partSize.Height * k));
                             }

@@ -51,6 +51,7 @@ public class ChaosPreprocessor : MosaicPreprocessor
         // Coverage mask, created without opaque pixels; a black rectangle is painted wherever a
         // tile lands, so any alpha pixel left means an uncovered spot.
         SKBitmap newBitmap = new SKBitmap(bitmap.Width, bitmap.Height, false);
+        newBitmap.Erase(SKColors.Transparent);
         List<OptimizationData> optimizationDatas = new List<OptimizationData>();
 
         renderData.OutputSize = BitmapExtension.GetSize(bitmap.GetSize(), config.MosaicResolution);

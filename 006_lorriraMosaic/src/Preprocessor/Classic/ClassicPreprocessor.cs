@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using SkiaSharp;
 using lorrira.Mosaic.Database;
-using lorrira.Utils.Configuration;
 using lorrira.Utils.Graphics;
 using lorrira.Utils.Localization;
-using lorrira.Utils.Math;
 using lorrira.Utils.Progress;
 using lorrira.Utils.Threading;
 
@@ -93,7 +91,7 @@ public class ClassicPreprocessor : MosaicPreprocessor
         progressManager?.InitStart(LocalizationService.Instance.GetString(this.ObjectName, "iteratingTiles"),
             tileCount.X * tileCount.Y);
         var optimizationDataList = new List<OptimizationData>();
-        var rand = new Random();
+        var rand = new System.Random();
         for (var x = 0; x < tileCount.X; x++)
         {
             for (var y = 0; y < tileCount.Y; y++)

@@ -1,6 +1,5 @@
 using lorrira.Mosaic.Database;
 using lorrira.Mosaic.Licensing;
-using lorrira.Mosaic.Preprocessor.Postprocessing;
 using lorrira.Utils.Graphics;
 using lorrira.Utils.Localization;
 using lorrira.Utils.Progress;
@@ -36,7 +35,7 @@ namespace lorrira.Mosaic.Preprocessor.Classic {
             int tileResolution = renderData.OutputSize.Height * renderData.OutputSize.Width / config.TileCount;
 
             List<OptimizationData> temp = new List<OptimizationData>();
-            Random rand = new Random();
+            System.Random rand = new System.Random();
 
             Pattern pattern = config.Pattern;
             // This must run before Width, Height, Dx, Dy or ShortestSide are read. The setter
