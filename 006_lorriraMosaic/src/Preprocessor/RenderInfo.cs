@@ -13,7 +13,7 @@ public class RenderInfo
     private double cropCenterX = 0.5;
     private double cropCenterY = 0.5;
     private bool cropTile;
-    private MosaicDatabase database;
+    private MosaicDatabase database = null!;
     private int databaseIndex = -1;
     private int databaseItemIndex = -1;
     private SKPointI position;
@@ -93,9 +93,7 @@ public class RenderInfo
 
     public void LoadDatabaseBitmap()
     {
-        // All pictures of a database are read from one shared stream.
-        lock (database)
-            SKBitmap = DatabaseItem.BitmapStorage.GetBitmap();
+        SKBitmap = DatabaseItem.BitmapStorage.GetBitmap();
     }
 
     public void UnloadDatabaseBitmap()

@@ -44,7 +44,7 @@ public class ChaosPreprocessor : MosaicPreprocessor
 
         // The input is shrunk so its width scales with the mosaic-to-minimum-tile ratio; for
         // example a ratio of 4 gives a working width of 2000 (500 * 4).
-        SKBitmap bitmap = renderData.InputName.Open(config.IgnoreExifData);
+        SKBitmap bitmap = BitmapExtension.Open(renderData.InputName, config.IgnoreExifData);
         double scaling = (double)config.MosaicResolution / (double)config.MinTileResolution;
         int x = (int)(500.0 * scaling);
         bitmap = bitmap.Resize(x);
