@@ -1012,6 +1012,10 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 				config.CropInputBitmap = ProgramConfig.CropInputBitmap;
 				config.PrintSize = ProgramConfig.PrintSize;
 				config.CollageMosaic.Landscape = ProgramConfig.CollageMosaic.Landscape;
+				config.ChaosMosaic.TileAngleVariation = ProgramConfig.ChaosMosaic.TileAngleVariation;
+				config.ChaosMosaic.SetBackgroundColor = ProgramConfig.ChaosMosaic.SetBackgroundColor;
+				config.CollageMosaic.TileAngleVariation = ProgramConfig.CollageMosaic.TileAngleVariation;
+				config.CollageMosaic.SetBackgroundColor = ProgramConfig.CollageMosaic.SetBackgroundColor;
 				// Whether the collage is created is not edited on this page, which is why
 				// CollageMosaic has no DoCreate switch here.
 				config.CollageMosaic.DoCreate = ProgramConfig.CollageMosaic.DoCreate;

@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using lorrira.Mosaic.UI.AvaloniaApp.ViewModels;
 using lorrira.Utils.DependencyInjection;
@@ -14,6 +15,7 @@ public partial class ConfigView : UserControl
     public ConfigView()
     {
         InitializeComponent();
+        LanguageBox.ItemTemplate = new FuncDataTemplate<LanguageItem>((_, _) => BuildTextItem());
 
         ConfigViewModel? viewModel = null;
         try
