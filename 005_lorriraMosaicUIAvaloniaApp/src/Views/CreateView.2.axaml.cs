@@ -6,7 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using lorrira.Mosaic.UI.AvaloniaApp.ViewModels;
 using lorrira.Mosaic.UI.Rapid;
-using static lorrira.Lib.Strings;
 
 namespace lorrira.Mosaic.UI.AvaloniaApp.Views;
 
@@ -15,7 +14,7 @@ public partial class CreateView : UserControl
     // Entry of a picker list: a regular item with a caption, a group header or a divider.
     public static FuncDataTemplate<object> ComboItemTemplate { get; } = new FuncDataTemplate<object>((_, _) =>
     {
-        // A plain Panel stacks all three children in the same cell, so the IsItem, IsHeader and
+        // A plain Panel stacks all three children in the same cell, so the IsEntry, IsHeader and
         // IsSeparator bindings decide which one shows; more than one true overlaps them.
         var panel = new Panel();
 
@@ -26,26 +25,26 @@ public partial class CreateView : UserControl
             ColumnDefinitions = new ColumnDefinitions("*,Auto"),
             ColumnSpacing = 12
         };
-        // Bindings use string paths resolved at runtime, so an item lacking IsItem, Name or
-        // Caption fails only in binding output, not at compile time.
-        itemGrid.Bind(Visual.IsVisibleProperty, new Binding("IsItem"));
+        // Bindings use string paths resolved at runtime, so an item lacking IsEntry, Label or
+        // MaterialsText fails only in binding output, not at compile time.
+        itemGrid.Bind(Visual.IsVisibleProperty, new Binding("IsEntry"));
 
         var nameText = new TextBlock();
-        nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("Label"));
         itemGrid.Children.Add(nameText);
 
         var captionText = new TextBlock();
         Grid.SetColumn(captionText, 1);
         captionText.Classes.Add("caption");
         captionText.VerticalAlignment = VerticalAlignment.Center;
-        captionText.Bind(TextBlock.TextProperty, new Binding("Caption"));
+        captionText.Bind(TextBlock.TextProperty, new Binding("MaterialsText"));
         itemGrid.Children.Add(captionText);
 
         panel.Children.Add(itemGrid);
 
         var headerText = new TextBlock();
         headerText.Classes.Add("combo-header");
-        headerText.Bind(TextBlock.TextProperty, new Binding("Name"));
+        headerText.Bind(TextBlock.TextProperty, new Binding("Label"));
         headerText.Bind(Visual.IsVisibleProperty, new Binding("IsHeader"));
         panel.Children.Add(headerText);
 
