@@ -280,7 +280,7 @@ namespace lorrira.Mosaic.UI.Rapid
             string[] missedFormatFiles = illegalFiles.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 
             readErrors = [
-                .. missedFormatFiles.Select(f => new SkippedPicture(f, PictureSkipReason.WrongFormat)),
+                .. missedFormatFiles.Select(f => new SkippedPicture(f, PictureSkipReason.UnsupportedFormat)),
                 .. (from e in database.AddErrors
                     select new SkippedPicture(e.Path, e.Reason, MosaicInfo.StripBasePath(e.Path, searchPaths)))
                 ];

@@ -41,18 +41,20 @@ namespace lorrira.Mosaic.Database
 		{
 			if (bitmap == null)
 			{
-				// Reading seeks the shared stream, so callers must not interleave this with other
-				// reads on the same reader.
-				Reader.BaseStream.Seek(bitmapPosition, SeekOrigin.Begin);
-				return BitmapExtension.FromByteArray(Reader.ReadBytes(bitmapSize));
+				return BitmapExtension.FromByteArray(GetEncodedBitmap());
 			}
 			return bitmap;
 		}
 
 		public byte[] GetEncodedBitmap()
 		{
-			Reader.BaseStream.Seek(bitmapPosition, SeekOrigin.Begin);
-			return Reader.ReadBytes(bitmapSize);
+			// Reading seeks the stream all items of a database share, so the seek and the read
+			// hold its lock and reads of several threads do not interleave.
+			lock (Reader.BaseStream)
+			{
+				Reader.BaseStream.Seek(bitmapPosition, SeekOrigin.Begin);
+				return Reader.ReadBytes(bitmapSize);
+			}
 		}
 
 		public void SetEncoded(SkiaSharp.SKSizeI bitmapSize, byte[] encoded)

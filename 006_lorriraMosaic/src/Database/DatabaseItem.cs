@@ -161,8 +161,12 @@ namespace lorrira.Mosaic.Database
 			{
 				deleted = value;
 				// The seek is required because the flag is the first byte of the stored record.
-				Writer.BaseStream.Seek(FilePosition, SeekOrigin.Begin);
-				WriteData(Writer, true);
+				// The lock keeps lazy bitmap reads on the shared stream from moving in between.
+				lock (Writer.BaseStream)
+				{
+					Writer.BaseStream.Seek(FilePosition, SeekOrigin.Begin);
+					WriteData(Writer, true);
+				}
 			}
 		}
 

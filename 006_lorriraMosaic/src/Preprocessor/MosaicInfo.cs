@@ -99,7 +99,7 @@ public class MosaicInfo
                 continue;
             SKSizeI size = item.BitmapStorage.Size;
             bool ratioAccepted = tileRatios.Length == 0 || size.Width <= 0 || size.Height <= 0 || AcceptedByNearest(tileRatios, (double)size.Width / size.Height, ratioCheck);
-            pictures.Add(new SkippedPicture(path, ratioAccepted ? PictureSkipReason.Unused : PictureSkipReason.WrongRatio, StripBasePath(path, basePaths)));
+            pictures.Add(new SkippedPicture(path, ratioAccepted ? PictureSkipReason.NotPlaced : PictureSkipReason.AspectRatio, StripBasePath(path, basePaths)));
         }
         skippedPictures = pictures.OrderBy(s => s.Reason).ThenBy(s => s.Path, StringComparer.CurrentCultureIgnoreCase).ToList();
     }

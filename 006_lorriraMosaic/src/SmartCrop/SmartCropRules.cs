@@ -45,7 +45,7 @@ public static class SmartCropRules
 
     /// <summary>
     /// Factor pulling the saliency centroid towards the picture center, so
-    /// that <see cref="FocusSource.Attention"/> focus regions stay moderate.
+    /// that <see cref="FocusSource.Saliency"/> focus regions stay moderate.
     /// </summary>
     public const double SaliencyDamping = 0.5;
 
@@ -155,7 +155,7 @@ public static class SmartCropRules
             return null;
         float cx = (float)(.5 + ((centroidX / weightSum + .5) / width - .5) * SaliencyDamping);
         float cy = (float)(.5 + ((centroidY / weightSum + .5) / height - .5) * SaliencyDamping);
-        return new FocusRegion(cx, cy, cx, cy, FocusSource.Attention);
+        return new FocusRegion(cx, cy, cx, cy, FocusSource.Saliency);
     }
 
     /// <summary>
