@@ -242,7 +242,7 @@ namespace lorrira.Mosaic.Database
 		/// </summary>
 		public void Load(IProgressManager? progressManager = null)
 		{
-			progressManager?.InitStart(LocalizationService.Instance.GetString(ObjectName, "loading", fileName), -1);
+			progressManager?.InitStart(LocalizationService.Instance.GetString(ObjectName, "loadingDatabase", fileName), -1);
 			DisposeItems();
 			HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 			lock (stream)
