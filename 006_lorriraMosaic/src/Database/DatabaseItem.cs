@@ -96,7 +96,7 @@ namespace lorrira.Mosaic.Database
 		/// Copies a tile with new encoded bytes and focus; the preview is deep-copied so each item
 		/// owns its bitmap.
 		/// </summary>
-		internal DatabaseItem(DatabaseItem source, byte[] encodedBitmap, FocusRegion focus)
+		internal DatabaseItem(DatabaseItem source, byte[] encodedBitmap, FocusRegion? focus)
 		{
 			averageColors = new AverageColors(source.averageColors);
 			bitmapStorage.SetEncoded(source.bitmapStorage.Size, encodedBitmap);

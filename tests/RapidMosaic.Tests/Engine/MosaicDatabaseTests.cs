@@ -32,7 +32,7 @@ public class MosaicDatabaseTests : IDisposable
     [Fact]
     public void BuildsDatabaseFromFolderAndReadsItBackWithSkippedFiles()
     {
-        byte[] jpeg = Encode(64, 64, SKColors.Orange, SKEncodedImageFormat.Jpeg, true);
+        byte[] jpeg = Encode(96, 96, SKColors.Orange, SKEncodedImageFormat.Jpeg, true);
         File.WriteAllBytes(Path.Combine(Pictures, "truncated.jpg"), jpeg[..(jpeg.Length / 2)]);
         File.WriteAllText(Path.Combine(Pictures, "notes.jpg"), "not a picture");
         File.WriteAllText(Path.Combine(Pictures, "scan.tif"), "tiff");
@@ -61,7 +61,7 @@ public class MosaicDatabaseTests : IDisposable
             AssertItem(database, "blue.jpg", 40, 40, SKColors.Blue);
 
             // Lazy reads of many threads share the file's stream.
-            Parallel.For(0, 60, i =>
+            Parallel.For(0, 3000, i =>
             {
                 DatabaseItem item = database.Items[i % 3];
                 using SKBitmap bitmap = item.BitmapStorage.GetBitmap();
@@ -149,7 +149,7 @@ public class MosaicDatabaseTests : IDisposable
     }
 
     /// <summary>
-    /// A picture of one colour, or of a gradient from that colour to black.
+    /// A picture of one colour, or of colour noise over a gradient from that colour to black.
     /// </summary>
     private static byte[] Encode(int width, int height, SKColor color, SKEncodedImageFormat format, bool gradient = false)
     {
@@ -160,6 +160,12 @@ public class MosaicDatabaseTests : IDisposable
             if (gradient)
                 paint.Shader = SKShader.CreateLinearGradient(new SKPoint(0, 0), new SKPoint(width, height), [color, SKColors.Black], SKShaderTileMode.Clamp);
             canvas.DrawRect(0, 0, width, height, paint);
+        }
+        if (gradient)
+        {
+            Random random = new Random(1);
+            for (int i = 0; i < width * height / 4; i++)
+                bitmap.SetPixel(random.Next(width), random.Next(height), new SKColor((uint)random.Next() | 0xFF000000));
         }
         using SKData data = bitmap.Encode(format, 90);
         return data.ToArray();
