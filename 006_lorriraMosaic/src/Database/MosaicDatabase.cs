@@ -213,7 +213,13 @@ namespace lorrira.Mosaic.Database
 							using (DatabaseItem item = new DatabaseItem(bitmap, file, resolution, ignoreExifData, colorEffect))
 							{
 								item.Metadata.FormatVersion = formatVersion;
-								Append(item);
+								// Disposing reads the writer's BaseStream, which flushes the shared
+								// stream, so it must not run while another thread appends.
+								lock (stream)
+								{
+									Append(item);
+									item.Dispose();
+								}
 								added = true;
 							}
 						}
