@@ -144,6 +144,8 @@ public class ValueChipsInput : UserControl
 		input.TextChanged += (_, _) => OnInputTextChanged();
 		input.LostFocus += (_, _) => Commit();
 		LocalizationService.Instance.ActiveLanguageChanged += (_, _) => Rebuild();
+		// Chips built before the control joined a window found no IconX resource; built again there.
+		AttachedToVisualTree += (_, _) => Rebuild();
 
 		Rebuild();
 	}
