@@ -96,7 +96,7 @@ namespace lorrira.Mosaic.Database
 		/// Copies a tile with new encoded bytes and focus; the preview is deep-copied so each item
 		/// owns its bitmap.
 		/// </summary>
-		internal DatabaseItem(DatabaseItem source, byte[] encodedBitmap, FocusRegion focus)
+		internal DatabaseItem(DatabaseItem source, byte[] encodedBitmap, FocusRegion? focus)
 		{
 			averageColors = new AverageColors(source.averageColors);
 			bitmapStorage.SetEncoded(source.bitmapStorage.Size, encodedBitmap);
@@ -161,8 +161,12 @@ namespace lorrira.Mosaic.Database
 			{
 				deleted = value;
 				// The seek is required because the flag is the first byte of the stored record.
-				Writer.BaseStream.Seek(FilePosition, SeekOrigin.Begin);
-				WriteData(Writer, true);
+				// The lock keeps lazy bitmap reads on the shared stream from moving in between.
+				lock (Writer.BaseStream)
+				{
+					Writer.BaseStream.Seek(FilePosition, SeekOrigin.Begin);
+					WriteData(Writer, true);
+				}
 			}
 		}
 

@@ -44,13 +44,14 @@ public class ChaosPreprocessor : MosaicPreprocessor
 
         // The input is shrunk so its width scales with the mosaic-to-minimum-tile ratio; for
         // example a ratio of 4 gives a working width of 2000 (500 * 4).
-        SKBitmap bitmap = renderData.InputName.Open(config.IgnoreExifData);
+        SKBitmap bitmap = BitmapExtension.Open(renderData.InputName, config.IgnoreExifData);
         double scaling = (double)config.MosaicResolution / (double)config.MinTileResolution;
         int x = (int)(500.0 * scaling);
         bitmap = bitmap.Resize(x);
         // Coverage mask, created without opaque pixels; a black rectangle is painted wherever a
         // tile lands, so any alpha pixel left means an uncovered spot.
         SKBitmap newBitmap = new SKBitmap(bitmap.Width, bitmap.Height, false);
+        newBitmap.Erase(SKColors.Transparent);
         List<OptimizationData> optimizationDatas = new List<OptimizationData>();
 
         renderData.OutputSize = BitmapExtension.GetSize(bitmap.GetSize(), config.MosaicResolution);
