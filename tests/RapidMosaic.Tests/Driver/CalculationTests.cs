@@ -44,7 +44,7 @@ public class CalculationTests : IDisposable
 	}
 
 	[Fact]
-	public void StartCalculation_WritesProjectWithEveryTypeSizeAndBlend_AndReusesTheDatabase()
+	public void StartCalculation_WritesProjectWithEveryTypeSizeAndBlend_ThenACollageReusingTheDatabase()
 	{
 		string photos = Path.Combine(root, "photos");
 		Directory.CreateDirectory(photos);
@@ -70,27 +70,32 @@ public class CalculationTests : IDisposable
 		config.PrintSize = new PrintSize(new SKSize(8, 6), PrintSize.Unit.Centimeter, "Test", 25f);
 		config.ClassicMosaic.DoCreate = true;
 		config.ClassicMosaic.TileSizes = new DoubleArray(1, 2);
-		config.ParquetMosaic.DoCreate = true;
-		config.ParquetMosaic.TileSizes = new DoubleArray(2);
+		config.ParquetMosaic.DoCreate = false;
 		config.DetailMosaic.DoCreate = false;
-		config.ChaosMosaic.DoCreate = false;
+		config.ChaosMosaic.DoCreate = true;
+		config.ChaosMosaic.TileSizes = new MinMaxDArray(new MinMaxD(1.5, 2.5));
 		config.CollageMosaic.DoCreate = false;
 		config.BlendValues = new DoubleArray(0, 50, 100);
 
 		RapidMosaicData data = Calculate(tabManager, config.OutputPath);
 
-		Assert.Equal(new[] { PreprocessorTypes.Classic, PreprocessorTypes.Parquet }, data.MosaicTypes.Select(t => t.PreprocessorType));
+		Assert.Equal(new[] { PreprocessorTypes.Classic, PreprocessorTypes.Chaos }, data.MosaicTypes.Select(t => t.PreprocessorType));
 		Assert.Equal(2, data.MosaicTypes[0].Solutions.Count);
 		Assert.Single(data.MosaicTypes[1].Solutions);
+		// The motif is cropped to the print's 4:3; the mosaic has the print's pixels (79 x 59 at
+		// 25 ppi), less what whole tiles leave over.
+		SKSize printPixels = config.PrintSize.GetSize(PrintSize.Unit.Inch);
+		printPixels = new SKSize(printPixels.Width * config.PrintSize.Ppi, printPixels.Height * config.PrintSize.Ppi);
 		foreach (MosaicSolution solution in data.MosaicTypes.SelectMany(t => t.Solutions))
 		{
 			Assert.Equal(new[] { 0d, 50d, 100d }, solution.Renderings.Select(r => r.BlendValue));
+			using SKBitmap first = SKBitmap.Decode(solution.Renderings[0].BitmapData);
+			Assert.InRange(first.Width, printPixels.Width * 0.85, printPixels.Width + 1);
+			Assert.InRange(first.Height, printPixels.Height * 0.85, printPixels.Height + 1);
 			foreach (MosaicRendering rendering in solution.Renderings)
 			{
 				using SKBitmap bitmap = SKBitmap.Decode(rendering.BitmapData);
-				// The motif is cropped to the print's 4:3, and the mosaic has the print's pixels.
-				Assert.Equal(config.PrintSize.AspectRatio, (double)bitmap.Width / bitmap.Height, 1);
-				Assert.InRange(bitmap.Width * bitmap.Height, config.PrintSize.GetResolution() * 0.9, config.PrintSize.GetResolution() * 1.1);
+				Assert.Equal(first.Info.Size, bitmap.Info.Size);
 			}
 		}
 		Assert.Contains(data.ReadErrors, e => e.Path == broken);
@@ -100,10 +105,16 @@ public class CalculationTests : IDisposable
 		long length = new FileInfo(database).Length;
 		DateTime written = File.GetLastWriteTimeUtc(database);
 
-		config.OutputPath = Path.Combine(root, "second.rap");
-		RapidMosaicData second = Calculate(tabManager, config.OutputPath);
+		// A collage of the same folders: one blank-canvas rendering per collage tile size.
+		config.OutputPath = Path.Combine(root, "collage.rap");
+		config.CollageMosaic.DoCreate = true;
+		config.CollageMosaic.TileSizes = new MinMaxDArray(new MinMaxD(2, 3), new MinMaxD(3, 4));
+		RapidMosaicData collage = Calculate(tabManager, config.OutputPath);
 
-		Assert.Equal(2, second.MosaicTypes.Count);
+		MosaicType collageType = Assert.Single(collage.MosaicTypes);
+		Assert.Equal(PreprocessorTypes.Collage, collageType.PreprocessorType);
+		Assert.Equal(2, collageType.Solutions.Count);
+		Assert.All(collageType.Solutions, s => Assert.Equal(0d, Assert.Single(s.Renderings).BlendValue));
 		Assert.Equal(database, Assert.Single(Directory.GetFiles(Path.Combine(MosaicDefines.CacheFolder, "databases"))));
 		Assert.Equal(length, new FileInfo(database).Length);
 		Assert.Equal(written, File.GetLastWriteTimeUtc(database));

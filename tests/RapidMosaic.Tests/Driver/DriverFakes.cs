@@ -73,7 +73,7 @@ internal sealed class FakePage : ITabPageCreate, ITabPageWelcome, ITabPageView, 
 
 internal sealed class FakeButton : ITabButton
 {
-	public event EventHandler? TabButtonClick;
+	public event EventHandler? TabButtonClick { add { } remove { } }
 	public string ButtonText { get; set; } = string.Empty;
 	public bool IsActive { get; set; }
 	public bool IsEnabled { get; set; }
@@ -83,4 +83,19 @@ internal sealed class FakeContainer : ITabContainer
 {
 	public ITabPage? Shown { get; private set; }
 	public void ShowTab(ITabPage page) => Shown = page;
+}
+
+/// <summary>Progress manager that counts the units announced and done.</summary>
+internal sealed class CountingProgress : IProgressManager
+{
+	private long done;
+	public long Announced { get; private set; }
+	public long Done => Interlocked.Read(ref done);
+	public bool IsTerminated => false;
+	public void InitStart(string message, long count) => Announced = count;
+	public void Progress() => Interlocked.Increment(ref done);
+	public void Progress(string message) => Progress();
+	public void Display(string message) { }
+	public void DisplayLine(string message) { }
+	public void End() { }
 }
