@@ -20,15 +20,29 @@ public abstract class ReadWritable : IDisposable
 	/// <summary>Reader the record was read with; later reads seek on it.</summary>
 	public BinaryReader? Reader { get; set; }
 
+	private BinaryWriter? writer;
+
+	private Stream? writeStream;
+
 	/// <summary>Writer over the record's file, used to patch the record in place.</summary>
-	public BinaryWriter? Writer { get; set; }
+	public BinaryWriter? Writer
+	{
+		get => writer;
+		set
+		{
+			writer = value;
+			// BinaryWriter.BaseStream flushes the stream, so it is taken once here, where the
+			// writer is handed over, and not on every check of another thread.
+			writeStream = value?.BaseStream;
+		}
+	}
 
 	/// <summary>Stream position where the record starts.</summary>
 	public long FilePosition { get; set; }
 
 	internal Stream? ReadStream => Reader?.BaseStream;
 
-	internal Stream? WriteStream => Writer?.BaseStream;
+	internal Stream? WriteStream => writeStream;
 
 	/// <summary>Reads the record at the reader's position; returns the number of bytes read.</summary>
 	public long Read(BinaryReader reader)

@@ -213,13 +213,7 @@ namespace lorrira.Mosaic.Database
 							using (DatabaseItem item = new DatabaseItem(bitmap, file, resolution, ignoreExifData, colorEffect))
 							{
 								item.Metadata.FormatVersion = formatVersion;
-								// Disposing reads the writer's BaseStream, which flushes the shared
-								// stream, so it must not run while another thread appends.
-								lock (stream)
-								{
-									Append(item);
-									item.Dispose();
-								}
+								Append(item);
 								added = true;
 							}
 						}

@@ -104,10 +104,10 @@ public class PreprocessorTests : IDisposable
         using MosaicDatabase database = EnginePictures.Database(folder, SKColors.Red, SKColors.Lime, SKColors.Blue, SKColors.Yellow, SKColors.Gray);
         var (preprocessor, config) = Create(type, input, database);
         bool random = config is RandomPreprocessorConfig;
-        // Like the driver: the limit follows the number of positions; the random layouts get a
-        // new one on every call, so they get room to spare.
+        // Like the driver: the limit follows the number of positions (twice what five photos
+        // need); the random layouts get a new layout on every call, so they get more room.
         int positions = preprocessor.GetRealTileCount(config, null, null);
-        config.MaxTileUseCount = random ? positions : (positions + 4) / 5;
+        config.MaxTileUseCount = random ? positions : (positions + 4) / 5 * 2;
 
         PostprocessorData data = preprocessor.Process(config, null, null);
 
