@@ -20,15 +20,29 @@ public abstract class ReadWritable : IDisposable
 	/// <summary>Reader the record was read with; later reads seek on it.</summary>
 	public BinaryReader? Reader { get; set; }
 
-	/// <summary>Writer over the record's file, used to patch the record in place.</summary>
-	public BinaryWriter? Writer { get; set; }
+	private BinaryWriter? writer;
+
+	/// <summary>
+	/// Writer over the record's file, used to patch the record in place. Its stream is taken when
+	/// the writer is set, because BinaryWriter.BaseStream flushes, which must not happen while
+	/// another thread writes through the same writer.
+	/// </summary>
+	public BinaryWriter? Writer
+	{
+		get => writer;
+		set
+		{
+			writer = value;
+			WriteStream = value?.BaseStream;
+		}
+	}
 
 	/// <summary>Stream position where the record starts.</summary>
 	public long FilePosition { get; set; }
 
 	internal Stream? ReadStream => Reader?.BaseStream;
 
-	internal Stream? WriteStream => Writer?.BaseStream;
+	internal Stream? WriteStream { get; private set; }
 
 	/// <summary>Reads the record at the reader's position; returns the number of bytes read.</summary>
 	public long Read(BinaryReader reader)
