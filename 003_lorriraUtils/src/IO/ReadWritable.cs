@@ -22,18 +22,18 @@ public abstract class ReadWritable : IDisposable
 
 	private BinaryWriter? writer;
 
-	private Stream? writeStream;
-
-	/// <summary>Writer over the record's file, used to patch the record in place.</summary>
+	/// <summary>
+	/// Writer over the record's file, used to patch the record in place. Its stream is taken when
+	/// the writer is set, because BinaryWriter.BaseStream flushes, which must not happen while
+	/// another thread writes through the same writer.
+	/// </summary>
 	public BinaryWriter? Writer
 	{
 		get => writer;
 		set
 		{
 			writer = value;
-			// BinaryWriter.BaseStream flushes the stream, so it is taken once here, where the
-			// writer is handed over, and not on every check of another thread.
-			writeStream = value?.BaseStream;
+			WriteStream = value?.BaseStream;
 		}
 	}
 
@@ -42,7 +42,7 @@ public abstract class ReadWritable : IDisposable
 
 	internal Stream? ReadStream => Reader?.BaseStream;
 
-	internal Stream? WriteStream => writeStream;
+	internal Stream? WriteStream { get; private set; }
 
 	/// <summary>Reads the record at the reader's position; returns the number of bytes read.</summary>
 	public long Read(BinaryReader reader)
