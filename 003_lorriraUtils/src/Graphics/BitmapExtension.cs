@@ -1052,11 +1052,6 @@ namespace lorrira.Utils.Graphics
         }
 
         /// <summary>
-        /// Returns an independent copy of the pixels.
-        /// </summary>
-        public static SKBitmap Clone(this SKBitmap bitmap) => bitmap.Copy();
-
-        /// <summary>
         /// The quality default is 100. It applies only to lossy formats.
         /// </summary>
         public static byte[] ToByteArray(this SKBitmap bitmap, SKEncodedImageFormat format, int quality = 100)
