@@ -20,8 +20,8 @@ using lorrira.Mosaic.UI.Rapid;
 using lorrira.Utils;
 using lorrira.Utils.DependencyInjection;
 using lorrira.Utils.Localization;
-using lorrira.Utils.Text;
 using lorrira.Utils.UI;
+using LicenseManager = lorrira.Mosaic.Licensing.LicenseManager;
 
 namespace lorrira.Mosaic.UI.AvaloniaApp.ViewModels;
 
