@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using SkiaSharp;
@@ -41,11 +42,11 @@ public class ViewerViewModel : TabPage, ITabPageView
   private enum ZoomMode { Manual, Fit, Fill }
 
   private readonly LocalizationProvider typeLoc = new LocalizationProvider("Rapid.Pages.Setup");
-  private RapidMosaicData data;
-  private string projectPath;
-  private VariantItem selectedVariant;
+  private RapidMosaicData? data;
+  private string? projectPath;
+  private VariantItem? selectedVariant;
   private int tileSize, reuse;
-  private Bitmap previewImage;
+  private Bitmap? previewImage;
   private PixelSize imageSize;
   private double zoom = 1;
   private ZoomMode zoomMode = ZoomMode.Fit;
@@ -55,7 +56,7 @@ public class ViewerViewModel : TabPage, ITabPageView
   private string statusText = string.Empty;
   private bool isSkippedExpanded;
   private IReadOnlyList<SkippedPictureItem> skippedPictures = Array.Empty<SkippedPictureItem>();
-  private PurchaseOfferData offer;
+  private PurchaseOfferData? offer;
 
   public ViewerViewModel()
   {
@@ -67,20 +68,20 @@ public class ViewerViewModel : TabPage, ITabPageView
   public LocalizationProvider Strings { get; } = new LocalizationProvider("Rapid.Pages.Viewer");
 
   /// <summary>Shows the purchase dialog; true when the result may be saved afterwards.</summary>
-  public Func<PurchaseDialogViewModel, Task<bool>> PurchaseDialogProvider { get; set; }
+  public Func<PurchaseDialogViewModel, Task<bool>>? PurchaseDialogProvider { get; set; }
 
   /// <summary>Raised when print orders need another country, chosen on the settings page.</summary>
-  public event EventHandler ChangeCountryRequested;
+  public event EventHandler? ChangeCountryRequested;
 
   /// <summary>Host window, set by the view, parent of the pickers.</summary>
-  public Window HostWindow { get; set; }
+  public Window? HostWindow { get; set; }
 
   private CultureInfo Culture => UiCulture.Current;
 
   #region Project
 
   /// <summary>Lets the user pick a project file; null when cancelled.</summary>
-  public async Task<string> PickProjectFileAsync()
+  public async Task<string?> PickProjectFileAsync()
   {
     var host = HostWindow;
     if (host == null)
@@ -93,7 +94,7 @@ public class ViewerViewModel : TabPage, ITabPageView
       SuggestedStartLocation = await TryGetFolderAsync(storage, ProjectFiles.StartFolder(ProgramConfig)),
       FileTypeFilter = new[] { new FilePickerFileType(Strings["dlgProjectFileType"]) { Patterns = new[] { "*" + ProjectFiles.Extension } } }
     });
-    string path = files.Count > 0 ? files[0].TryGetLocalPath() : null;
+    string? path = files.Count > 0 ? files[0].TryGetLocalPath() : null;
     if (!string.IsNullOrEmpty(path))
       ProjectFiles.RememberFolder(ProgramConfig, path);
     return path;
@@ -112,7 +113,7 @@ public class ViewerViewModel : TabPage, ITabPageView
     projectPath = fileName;
     offer = null;
     foreach (var variant in Variants)
-      variant.Thumbnail = null;
+      variant.Thumbnail = null!;
     Variants.Clear();
     // Types whose calculation was cancelled before any rendering have nothing to show.
     foreach (var type in data.MosaicTypes.Where(t => t.Solutions.Any(s => s.Renderings.Count > 0)))
@@ -135,7 +136,7 @@ public class ViewerViewModel : TabPage, ITabPageView
   /// <summary>Empty-state button: pick a project and open it.</summary>
   public ICommand OpenFolderCommand => new RelayCommand(async () =>
   {
-    string path = await PickProjectFileAsync();
+    string? path = await PickProjectFileAsync();
     if (string.IsNullOrEmpty(path))
       return;
     try
@@ -186,7 +187,7 @@ public class ViewerViewModel : TabPage, ITabPageView
 
   public ObservableCollection<VariantItem> Variants { get; } = new ObservableCollection<VariantItem>();
 
-  public VariantItem SelectedVariant
+  public VariantItem? SelectedVariant
   {
     get => selectedVariant;
     set
@@ -214,8 +215,8 @@ public class ViewerViewModel : TabPage, ITabPageView
   }
 
   private List<MosaicSolution> Solutions => SelectedVariant?.Type.Solutions ?? new List<MosaicSolution>();
-  private MosaicSolution CurrentSolution => Solutions.ElementAtOrDefault(tileSize);
-  private MosaicRendering CurrentRendering => CurrentSolution?.Renderings.ElementAtOrDefault(reuse);
+  private MosaicSolution? CurrentSolution => Solutions.ElementAtOrDefault(tileSize);
+  private MosaicRendering? CurrentRendering => CurrentSolution?.Renderings.ElementAtOrDefault(reuse);
 
   /// <summary>Index of the shown solution of the variant.</summary>
   public double TileSize
@@ -261,7 +262,7 @@ public class ViewerViewModel : TabPage, ITabPageView
   public string ReuseText => CurrentRendering == null ? string.Empty : string.Format(Culture, Strings["ReuseValue"], CurrentRendering.BlendValue);
 
   /// <summary>The stored value, "2.5" or "2,5" as the culture writes it, with the tile-size unit.</summary>
-  private string ParamText(MosaicSolution solution)
+  private string ParamText(MosaicSolution? solution)
   {
     if (solution == null)
       return string.Empty;
@@ -342,7 +343,7 @@ public class ViewerViewModel : TabPage, ITabPageView
 
   #region Picture and zoom
 
-  public Bitmap PreviewImage
+  public Bitmap? PreviewImage
   {
     get => previewImage;
     private set
@@ -412,7 +413,7 @@ public class ViewerViewModel : TabPage, ITabPageView
   private async Task ShowRenderingAsync()
   {
     int request = ++previewRequest;
-    byte[] bytes = CurrentRendering?.BitmapData;
+    byte[]? bytes = CurrentRendering?.BitmapData;
     if (bytes == null)
     {
       imageSize = default;
@@ -495,7 +496,7 @@ public class ViewerViewModel : TabPage, ITabPageView
         ChangeCountryRequested?.Invoke(this, EventArgs.Empty);
       return;
     }
-    TabManager?.StartUploadFile(CurrentSolution, SelectedVariant.Type, data, reuse);
+    TabManager?.StartUploadFile(CurrentSolution, SelectedVariant!.Type, data, reuse);
   });
 
   /// <summary>True when this result is saved without the DEMO mark.</summary>
@@ -529,7 +530,7 @@ public class ViewerViewModel : TabPage, ITabPageView
   {
     if (SelectedVariant == null || PurchaseDialogProvider == null || !IsGenerated)
       return;
-    var dialog = new PurchaseDialogViewModel(offer, SelectedVariant.Type.ComputeResultId(), VariantName, PrintSizeText, ProgramConfig, HostWindow);
+    var dialog = new PurchaseDialogViewModel(offer!, SelectedVariant.Type.ComputeResultId(), VariantName, PrintSizeText, ProgramConfig, HostWindow!);
     if (await PurchaseDialogProvider(dialog))
     {
       OnPurchaseStateChanged();
@@ -543,7 +544,7 @@ public class ViewerViewModel : TabPage, ITabPageView
     if (CurrentRendering == null || host == null)
       return;
     IStorageProvider storage = host.StorageProvider;
-    IStorageFile file = await storage.SaveFilePickerAsync(new FilePickerSaveOptions
+    IStorageFile? file = await storage.SaveFilePickerAsync(new FilePickerSaveOptions
     {
       Title = Strings["dlgSaveTitle"],
       SuggestedFileName = Path.GetFileNameWithoutExtension(projectPath) + " " + VariantName + ".jpg",
@@ -551,7 +552,7 @@ public class ViewerViewModel : TabPage, ITabPageView
       SuggestedStartLocation = await TryGetFolderAsync(storage, Path.GetDirectoryName(projectPath)),
       FileTypeChoices = new[] { new FilePickerFileType(Strings["dlgJpegFileType"]) { Patterns = new[] { "*.jpg", "*.jpeg" } } }
     });
-    string path = file?.TryGetLocalPath();
+    string? path = file?.TryGetLocalPath();
     if (string.IsNullOrEmpty(path))
       return;
     SetBusy(true, Strings["StatusSaving"]);
@@ -590,7 +591,7 @@ public class ViewerViewModel : TabPage, ITabPageView
 
   #endregion
 
-  private static async Task<IStorageFolder> TryGetFolderAsync(IStorageProvider storage, string path)
+  private static async Task<IStorageFolder?> TryGetFolderAsync(IStorageProvider storage, string? path)
   {
     try
     {
