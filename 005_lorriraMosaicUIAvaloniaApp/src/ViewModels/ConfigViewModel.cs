@@ -12,6 +12,7 @@ using Avalonia.Threading;
 using SkiaSharp;
 using lorrira.Mosaic.Defines;
 using lorrira.Mosaic.Licensing;
+using LicenseManager = lorrira.Mosaic.Licensing.LicenseManager;
 using lorrira.Mosaic.UI.AvaloniaApp;
 using lorrira.Mosaic.UI.AvaloniaApp.Controls;
 using lorrira.Mosaic.UI.AvaloniaApp.TabManagement;
@@ -20,7 +21,6 @@ using lorrira.Mosaic.UI.Rapid;
 using lorrira.Utils;
 using lorrira.Utils.DependencyInjection;
 using lorrira.Utils.Localization;
-using lorrira.Utils.Text;
 using lorrira.Utils.UI;
 
 namespace lorrira.Mosaic.UI.AvaloniaApp.ViewModels;
