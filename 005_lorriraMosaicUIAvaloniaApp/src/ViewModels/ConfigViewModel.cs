@@ -12,6 +12,7 @@ using Avalonia.Threading;
 using SkiaSharp;
 using lorrira.Mosaic.Defines;
 using lorrira.Mosaic.Licensing;
+using LicenseManager = lorrira.Mosaic.Licensing.LicenseManager;
 using lorrira.Mosaic.UI.AvaloniaApp;
 using lorrira.Mosaic.UI.AvaloniaApp.Controls;
 using lorrira.Mosaic.UI.AvaloniaApp.TabManagement;
