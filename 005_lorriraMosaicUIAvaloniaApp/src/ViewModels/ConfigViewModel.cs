@@ -22,7 +22,6 @@ using lorrira.Utils;
 using lorrira.Utils.DependencyInjection;
 using lorrira.Utils.Localization;
 using lorrira.Utils.UI;
-using LicenseManager = lorrira.Mosaic.Licensing.LicenseManager;
 
 namespace lorrira.Mosaic.UI.AvaloniaApp.ViewModels;
 
