@@ -1,15 +1,18 @@
+using System.Reflection;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.LogicalTree;
 using lorrira.Mosaic.UI.AvaloniaApp;
+using lorrira.Utils.Localization;
 
 [assembly: AvaloniaTestApplication(typeof(RapidMosaic.Tests.App.HeadlessApp))]
 
 namespace RapidMosaic.Tests.App;
 
 /// <summary>
-/// The app's own App, set up as Program.BuildAvaloniaApp configures it, on the headless platform.
-/// UI tests run through <c>HeadlessUnitTestSession.GetOrStartForAssembly</c>, one session for the
-/// whole test assembly.
+/// The app's own App, set up as Program.BuildAvaloniaApp configures it, on the headless platform;
+/// one session for the whole test assembly.
 /// </summary>
 public static class HeadlessApp
 {
@@ -18,4 +21,24 @@ public static class HeadlessApp
 
     public static HeadlessUnitTestSession Session =>
         HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HeadlessApp).Assembly);
+
+    /// <summary>
+    /// Closes a test's window and detaches its controls from the view models, which live on in the
+    /// DependencyResolver, and from the app-wide language event: later tests switch the language
+    /// on their own threads, and that must not reach controls that belong to the UI thread.
+    /// </summary>
+    public static void Close(Window window)
+    {
+        window.Close();
+        foreach (var element in window.GetLogicalDescendants().OfType<StyledElement>().Prepend(window))
+            element.ClearValue(StyledElement.DataContextProperty);
+
+        var handlers = (Delegate?)typeof(LocalizationService)
+            .GetField(nameof(LocalizationService.ActiveLanguageChanged), BindingFlags.Instance | BindingFlags.NonPublic)!
+            .GetValue(LocalizationService.Instance);
+        foreach (var handler in handlers?.GetInvocationList() ?? [])
+            if (handler.Target is AvaloniaObject)
+                LocalizationService.Instance.ActiveLanguageChanged -=
+                    (EventHandler<LocalizationService.ActiveLanguageChangedEventArgs>)handler;
+    }
 }
