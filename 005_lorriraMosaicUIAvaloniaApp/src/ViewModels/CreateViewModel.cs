@@ -1376,7 +1376,7 @@ namespace lorrira.Mosaic.UI.AvaloniaApp.ViewModels
             {
                 // Cleared so RefreshOutputPath treats the output as unchosen and creates a new
                 // time stamped path.
-                this.autoOutputPath = null;
+                this.OutputPath = null;
                 this.RefreshOutputPath();
 
                 try
