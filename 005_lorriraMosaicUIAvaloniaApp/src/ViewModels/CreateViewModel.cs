@@ -1543,6 +1543,10 @@ namespace lorrira.Mosaic.UI.AvaloniaApp.ViewModels
             // With mirroring active, the visible turn direction is reversed, so the angle is
             // applied negated to keep left and right buttons matching what the user sees.
             this.RotateAngle += this.MirrorHorizontal ? -angle : angle;
+            // A quarter turn swaps the sides of the image, so the format turns along and the crop
+            // keeps its orientation on the image.
+            if(this.formatOrientation != FormatOrientation.Square)
+                this.FormatOrientation = this.formatOrientation == FormatOrientation.Portrait ? FormatOrientation.Landscape : FormatOrientation.Portrait;
             this.ResetCropOffset();
             this.motifFocus = null;
             this.RebuildWorkingBitmapAsync();
