@@ -119,12 +119,11 @@ public class CropOverlay : Control
 		if (DisplayScale <= 0 || crop.Width <= 0 || crop.Height <= 0)
 			return;
 
-		// Four bands around the crop, each within the picture.
-		Rect image = ImageRect;
-		context.FillRectangle(DimBrush, new Rect(image.Left, image.Top, image.Width, Math.Max(0, crop.Top - image.Top)));
-		context.FillRectangle(DimBrush, new Rect(image.Left, crop.Bottom, image.Width, Math.Max(0, image.Bottom - crop.Bottom)));
-		context.FillRectangle(DimBrush, new Rect(image.Left, crop.Top, Math.Max(0, crop.Left - image.Left), crop.Height));
-		context.FillRectangle(DimBrush, new Rect(crop.Right, crop.Top, Math.Max(0, image.Right - crop.Right), crop.Height));
+		// The picture with the crop cut out, in one fill, so no seams show between parts.
+		var outside = new GeometryGroup { FillRule = FillRule.EvenOdd };
+		outside.Children.Add(new RectangleGeometry(ImageRect));
+		outside.Children.Add(new RectangleGeometry(crop));
+		context.DrawGeometry(DimBrush, null, outside);
 
 		context.DrawRectangle(null, FramePen, crop);
 		foreach (Point corner in new[] { crop.TopLeft, crop.TopRight, crop.BottomLeft, crop.BottomRight })
