@@ -313,7 +313,7 @@ public class ViewerViewModel : TabPage, ITabPageView
 
   public bool HasSkippedPictures => SkippedPictures.Count > 0;
   public bool IsSkippedExpanded { get => isSkippedExpanded; set => SetProperty(ref isSkippedExpanded, value); }
-  public string SkippedTitle => string.Format(Culture, Strings["SkippedTitle"], SkippedPictures.Count);
+  public string SkippedTitle => string.Format(Culture, Strings[SkippedPictures.Count == 1 ? "SkippedTitle1" : "SkippedTitle"], SkippedPictures.Count);
   public string SkippedText => Strings["SkippedText"];
 
   /// <summary>Copies the list, one picture a line: path, tab, reason.</summary>
