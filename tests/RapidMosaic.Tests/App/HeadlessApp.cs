@@ -23,6 +23,13 @@ public static class HeadlessApp
         HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HeadlessApp).Assembly);
 
     /// <summary>
+    /// Runs an action on the session's UI thread, where the app itself switches the language:
+    /// windows of earlier tests may still listen to it.
+    /// </summary>
+    public static void OnUiThread(Action action) =>
+        Session.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
+
+    /// <summary>
     /// Closes a test's window and detaches its controls from the view models, which live on in the
     /// DependencyResolver, and from the app-wide language event: later tests switch the language
     /// on their own threads, and that must not reach controls that belong to the UI thread.

@@ -17,7 +17,7 @@ public class MainWindowTests
     {
         string dataFolder = Directory.CreateTempSubdirectory("rapid-app-").FullName;
         MosaicDefines.AppDataFolderOverride = dataFolder;
-        LocalizationService.Instance.ActiveLanguage = "en";
+        HeadlessApp.OnUiThread(() => LocalizationService.Instance.ActiveLanguage = "en");
         try
         {
             await HeadlessApp.Session.Dispatch(() =>

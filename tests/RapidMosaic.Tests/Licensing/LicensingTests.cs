@@ -1,3 +1,4 @@
+using RapidMosaic.Tests.App;
 using lorrira.Mosaic.Defines;
 using lorrira.Mosaic.Licensing;
 using lorrira.Utils.Localization;
@@ -16,12 +17,12 @@ public class LicensingTests : IDisposable
 	{
 		Directory.CreateDirectory(folder);
 		MosaicDefines.AppDataFolderOverride = folder;
-		LocalizationService.Instance.ActiveLanguage = "de";
+		HeadlessApp.OnUiThread(() => LocalizationService.Instance.ActiveLanguage = "de");
 	}
 
 	public void Dispose()
 	{
-		LocalizationService.Instance.ActiveLanguage = "en";
+		HeadlessApp.OnUiThread(() => LocalizationService.Instance.ActiveLanguage = "en");
 		MosaicDefines.AppDataFolderOverride = null;
 		Directory.Delete(folder, true);
 	}

@@ -1,3 +1,4 @@
+using RapidMosaic.Tests.App;
 using lorrira;
 using lorrira.Mosaic.Defines;
 using lorrira.Utils.Localization;
@@ -12,16 +13,16 @@ public class LocalizationServiceTests
 	[Fact]
 	public void ActiveLanguage_SwitchEnDeEn_ChangesTextAndRaisesEvent()
 	{
-		Service.ActiveLanguage = "en";
+		HeadlessApp.OnUiThread(() => Service.ActiveLanguage = "en");
 		var raised = new List<string>();
 		EventHandler<LocalizationService.ActiveLanguageChangedEventArgs> handler = (_, e) => raised.Add(e.NewLanguage);
 		Service.ActiveLanguageChanged += handler;
 		try
 		{
 			string english = Service.GetString("Licensing", "errorLicenseExpired");
-			Service.ActiveLanguage = "de";
+			HeadlessApp.OnUiThread(() => Service.ActiveLanguage = "de");
 			string german = Service.GetString("Licensing", "errorLicenseExpired");
-			Service.ActiveLanguage = "en";
+			HeadlessApp.OnUiThread(() => Service.ActiveLanguage = "en");
 
 			Assert.NotEqual("", german);
 			Assert.NotEqual(english, german);
@@ -37,7 +38,7 @@ public class LocalizationServiceTests
 	[Fact]
 	public void GetString_FallsBackToEnglish_FormatsOnlyWithArgs_NeverThrows()
 	{
-		Service.ActiveLanguage = "de";
+		HeadlessApp.OnUiThread(() => Service.ActiveLanguage = "de");
 		try
 		{
 			// German "OK" is the English word, so de.json leaves it to the English text.
@@ -57,7 +58,7 @@ public class LocalizationServiceTests
 		}
 		finally
 		{
-			Service.ActiveLanguage = "en";
+			HeadlessApp.OnUiThread(() => Service.ActiveLanguage = "en");
 		}
 	}
 
@@ -71,22 +72,25 @@ public class LocalizationServiceTests
 		MosaicDefines.AppDataFolderOverride = folder;
 		try
 		{
-			Service.ActiveLanguage = "en";
-			PortableSettingsProvider.SetAppDataFolder(MosaicDefines.AppDataFolder);
-			Assert.False(PortableSettingsProvider.FileNameExists);    // first start: the system language may be applied
+			HeadlessApp.OnUiThread(() =>
+			{
+				Service.ActiveLanguage = "en";
+				PortableSettingsProvider.SetAppDataFolder(MosaicDefines.AppDataFolder);
+				Assert.False(PortableSettingsProvider.FileNameExists);    // first start: the system language may be applied
 
-			Service.ActiveLanguage = "de";
-			Assert.True(PortableSettingsProvider.FileNameExists);
+				Service.ActiveLanguage = "de";
+				Assert.True(PortableSettingsProvider.FileNameExists);
 
-			// Another folder gets another choice; the first folder's file still holds German.
-			PortableSettingsProvider.SetAppDataFolder(other);
-			Service.ActiveLanguage = "en";
-			PortableSettingsProvider.SetAppDataFolder(MosaicDefines.AppDataFolder);
-			Assert.Equal("de", Service.ActiveLanguage);
+				// Another folder gets another choice; the first folder's file still holds German.
+				PortableSettingsProvider.SetAppDataFolder(other);
+				Service.ActiveLanguage = "en";
+				PortableSettingsProvider.SetAppDataFolder(MosaicDefines.AppDataFolder);
+				Assert.Equal("de", Service.ActiveLanguage);
+			});
 		}
 		finally
 		{
-			Service.ActiveLanguage = "en";
+			HeadlessApp.OnUiThread(() => Service.ActiveLanguage = "en");
 			MosaicDefines.AppDataFolderOverride = null;
 			Directory.Delete(folder, true);
 			Directory.Delete(other, true);

@@ -24,22 +24,16 @@ public class ConfigViewModelTests : IDisposable
 	public ConfigViewModelTests()
 	{
 		MosaicDefines.AppDataFolderOverride = folder;
-		LocalizationService.Instance.ActiveLanguage = "en";
+		HeadlessApp.OnUiThread(() => LocalizationService.Instance.ActiveLanguage = "en");
 		DesktopApi.IsEnabled = false;
 	}
 
 	public void Dispose()
 	{
-		OnUiThread(() => LocalizationService.Instance.ActiveLanguage = "en");
+		HeadlessApp.OnUiThread(() => LocalizationService.Instance.ActiveLanguage = "en");
 		MosaicDefines.AppDataFolderOverride = null;
 		Directory.Delete(folder, true);
 	}
-
-	/// <summary>
-	/// Language switches run where the app runs them: windows of other tests may still listen.
-	/// </summary>
-	private static void OnUiThread(Action action) =>
-		HeadlessApp.Session.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
 
 	private static ConfigViewModel OpenPage(ProgramConfig config)
 	{
@@ -92,7 +86,7 @@ public class ConfigViewModelTests : IDisposable
 		page.SmartCrop = false;
 		page.SelectedLanguage = page.Languages.Single(l => l.Id == "de");
 
-		OnUiThread(() => page.SaveCommand.Execute(null));
+		HeadlessApp.OnUiThread(() => page.SaveCommand.Execute(null));
 
 		Assert.False(page.IsDirty);
 		Assert.Equal("de", LocalizationService.Instance.ActiveLanguage);

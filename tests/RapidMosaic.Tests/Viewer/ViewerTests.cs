@@ -32,7 +32,7 @@ public class ViewerTests : IDisposable
   public ViewerTests()
   {
     MosaicDefines.AppDataFolderOverride = folder;
-    LocalizationService.Instance.ActiveLanguage = "en";
+    HeadlessApp.OnUiThread(() => LocalizationService.Instance.ActiveLanguage = "en");
     DesktopApi.IsEnabled = false;
   }
 
