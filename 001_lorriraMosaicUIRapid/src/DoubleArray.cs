@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Serialization;
 using System.Xml.Serialization;
@@ -6,31 +5,20 @@ using System.Xml.Serialization;
 namespace lorrira.Mosaic.UI.Rapid
 {
     /// <summary>
-    /// List of values of one setting (tile sizes in cm, noises, blend percentages). Two arrays
-    /// are equal when they hold the same values in the same order, so the settings page can tell
-    /// whether anything changed.
+    /// List of values of one setting (tile sizes in cm, noises, blend percentages).
     /// </summary>
     [ExcludeFromObfucation]
-    public class DoubleArray
+    public class DoubleArray : ValueArray<double>
     {
-        private List<double> items = new List<double>();
-
         /// <summary>
         /// The parameterless constructor is needed by XmlSerializer and System.Text.Json.
         /// </summary>
-        public DoubleArray()
+        public DoubleArray() : base([])
         {
         }
 
-        public DoubleArray(params double[] values)
+        public DoubleArray(params double[] values) : base(values)
         {
-            items = new List<double>(values);
-        }
-
-        public List<double> Items
-        {
-            get { return items; }
-            set { items = value ?? new List<double>(); }
         }
 
         /// <summary>
@@ -40,18 +28,7 @@ namespace lorrira.Mosaic.UI.Rapid
         [JsonIgnore]
         public double MaxValue
         {
-            get { return items.Count > 0 ? items.Max() : 0; }
-        }
-
-        public override bool Equals(object? obj)
-        {
-            return obj is DoubleArray other && items.SequenceEqual(other.items);
-        }
-
-        public override int GetHashCode()
-        {
-            // Constant like ProgramConfig's: Equals compares the mutable items.
-            return 0;
+            get { return Items.Count > 0 ? Items.Max() : 0; }
         }
     }
 }

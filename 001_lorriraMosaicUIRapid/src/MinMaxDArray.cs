@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Serialization;
 using System.Xml.Serialization;
@@ -6,30 +5,20 @@ using System.Xml.Serialization;
 namespace lorrira.Mosaic.UI.Rapid
 {
     /// <summary>
-    /// List of ranges of one setting (chaos and collage tile sizes in cm). Two arrays are equal
-    /// when they hold equal ranges in the same order.
+    /// List of ranges of one setting (chaos and collage tile sizes in cm).
     /// </summary>
     [ExcludeFromObfucation]
-    public class MinMaxDArray
+    public class MinMaxDArray : ValueArray<MinMaxD>
     {
-        private List<MinMaxD> items = new List<MinMaxD>();
-
         /// <summary>
         /// The parameterless constructor is needed by XmlSerializer and System.Text.Json.
         /// </summary>
-        public MinMaxDArray()
+        public MinMaxDArray() : base([])
         {
         }
 
-        public MinMaxDArray(params MinMaxD[] values)
+        public MinMaxDArray(params MinMaxD[] values) : base(values)
         {
-            items = new List<MinMaxD>(values);
-        }
-
-        public List<MinMaxD> Items
-        {
-            get { return items; }
-            set { items = value ?? new List<MinMaxD>(); }
         }
 
         /// <summary>
@@ -39,18 +28,7 @@ namespace lorrira.Mosaic.UI.Rapid
         [JsonIgnore]
         public double MaxValue
         {
-            get { return items.Count > 0 ? items.Max(i => i.Max) : 0; }
-        }
-
-        public override bool Equals(object? obj)
-        {
-            return obj is MinMaxDArray other && items.SequenceEqual(other.items);
-        }
-
-        public override int GetHashCode()
-        {
-            // Constant like ProgramConfig's: Equals compares the mutable items.
-            return 0;
+            get { return Items.Count > 0 ? Items.Max(i => i.Max) : 0; }
         }
     }
 }
