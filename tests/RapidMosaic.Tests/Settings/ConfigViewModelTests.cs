@@ -32,6 +32,7 @@ public class ConfigViewModelTests : IDisposable
 	{
 		HeadlessApp.OnUiThread(() => LocalizationService.Instance.ActiveLanguage = "en");
 		MosaicDefines.AppDataFolderOverride = null;
+		DesktopApi.IsEnabled = true;
 		Directory.Delete(folder, true);
 	}
 
