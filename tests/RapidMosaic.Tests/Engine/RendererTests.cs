@@ -84,6 +84,26 @@ public class RendererTests : IDisposable
     }
 
     [Fact]
+    public void Part_BlendsEachPartWithItsOwnPieceOfTheInput()
+    {
+        using MosaicDatabase database = EnginePictures.Database(folder, Colors);
+        PostprocessorData data = Layout(database, 80, 40);
+        // Input black on the left half, white on the right; blended at 100 % it covers the tiles.
+        data.InputName = EnginePictures.Save(Path.Combine(folder, "halves.png"), 80, 40, canvas =>
+        {
+            canvas.Clear(SKColors.Black);
+            using var white = new SKPaint { Color = SKColors.White };
+            canvas.DrawRect(40, 0, 40, 40, white);
+        });
+        var config = new PartRenderConfig { OutputName = Path.Combine(folder, "out.jpg"), PartSize = new SKSizeI(40, 40), BlendPercentOrigial = 100 };
+
+        new PartRenderer(config).Render(data, false, null);
+
+        using SKBitmap right = SKBitmap.Decode(Path.Combine(folder, "out", "1_0.jpg"));
+        EnginePictures.AssertColor(SKColors.White, right.GetPixel(20, 20));
+    }
+
+    [Fact]
     public void Zoomify_WritesThePyramidIntoTileGroups()
     {
         using MosaicDatabase database = EnginePictures.Database(folder, Colors);

@@ -277,13 +277,15 @@ namespace lorrira.Mosaic.Postprocessor.Complete
             {
                 try
                 {
-                    var drawableInputBitmap = renderData.GetInputBitmap(config.IgnoreExifData);
-                    drawableInputBitmap = drawableInputBitmap.Resize(outputSize);
                     // Maps the percentage to an alpha decrement, e.g. 30% gives -(255 - 76.5) =
                     // -178, so the original stays about 30% opaque.
                     var incAlphaValue = (short)(-(255 - 2.55 * config.BlendPercentOrigial));
-                    drawableInputBitmap = drawableInputBitmap.IncrementAlphaChannel((short)incAlphaValue);
-                    bitmap.DrawOverlayBitmap(drawableInputBitmap, new SKPointI(0, 0));
+                    // The input is scaled to the whole output and shifted by rect, so a part gets
+                    // its own piece of it.
+                    using (var inputBitmap = renderData.GetInputBitmap(config.IgnoreExifData))
+                    using (var resizedInputBitmap = inputBitmap.Resize(outputSize))
+                    using (var drawableInputBitmap = resizedInputBitmap.IncrementAlphaChannel((short)incAlphaValue))
+                        bitmap.DrawOverlayBitmap(drawableInputBitmap, new SKPointI(-rect.Left, -rect.Top));
                 }
                 catch (Exception e)
                 {
