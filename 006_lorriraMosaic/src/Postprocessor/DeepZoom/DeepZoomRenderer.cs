@@ -83,7 +83,8 @@ public class DeepZoomRenderer : PartRenderer
                     }
                 }
 
-                bitmapMerger = bitmapMerger.Resize(new SKSizeI(bitmapMerger.Width / 2, bitmapMerger.Height / 2));
+                SKBitmap halvedMerger = bitmapMerger.Resize(new SKSizeI(bitmapMerger.Width / 2, bitmapMerger.Height / 2));
+                bitmapMerger.Dispose();
                 SKRectI scaledRectMerger = BitmapExtension.ScalePoint(rectMerger.Location, 0.5).ToSKRect(
                     BitmapExtension.ScaleSize(rectMerger.Size, 0.5));
                 // A merged tile is never allowed below 1 pixel on either side, because the deepest
@@ -92,7 +93,9 @@ public class DeepZoomRenderer : PartRenderer
                     scaledRectMerger = new SKRectI(scaledRectMerger.Left, scaledRectMerger.Top, scaledRectMerger.Left + 1, scaledRectMerger.Bottom);
                 if (scaledRectMerger.Height == 0)
                     scaledRectMerger = new SKRectI(scaledRectMerger.Left, scaledRectMerger.Top, scaledRectMerger.Right, scaledRectMerger.Top + 1);
-                bitmapMerger = bitmapMerger.Crop(scaledRectMerger);
+                bitmapMerger = halvedMerger.Crop(scaledRectMerger);
+                if (bitmapMerger != halvedMerger)
+                    halvedMerger.Dispose();
                 string filePath = System.IO.Path.Combine(dziFilesPath, string.Format(levelFilePathName, level - 1, indexX, indexY));
                 bitmapMerger.Save(filePath, 90);
                 if (progressManager != null)

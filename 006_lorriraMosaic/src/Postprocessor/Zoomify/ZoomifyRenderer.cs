@@ -78,10 +78,13 @@ public class ZoomifyRenderer : PartRenderer
                 // Halving the 4x4 canvas keeps neighbouring pixels in the resample; for example, a
                 // 1024x1024 canvas becomes 512x512, and a full 2x2 block crops to 256x256 at
                 // offset 128,128.
-                bitmapMerger = bitmapMerger.Resize(new SKSizeI(bitmapMerger.Width / 2, bitmapMerger.Height / 2));
+                SKBitmap halvedMerger = bitmapMerger.Resize(new SKSizeI(bitmapMerger.Width / 2, bitmapMerger.Height / 2));
+                bitmapMerger.Dispose();
                 SKRectI scaledRectMerger = BitmapExtension.ScalePoint(rectMerger.Location, 0.5).ToSKRect(
                     BitmapExtension.ScaleSize(rectMerger.Size, 0.5));
-                bitmapMerger = bitmapMerger.Crop(scaledRectMerger);
+                bitmapMerger = halvedMerger.Crop(scaledRectMerger);
+                if (bitmapMerger != halvedMerger)
+                    halvedMerger.Dispose();
                 string filePath = System.IO.Path.Combine(config.Directory, string.Format("{0}-{1}-{2}.jpg", level - 1, indexX, indexY));
                 bitmapMerger.Save(filePath, 90);
                 if (progressManager != null)

@@ -80,7 +80,9 @@ public class ChaosPreprocessor : MosaicPreprocessor
                 (int)((double)optimizationData.RenderInfo.Position.Y / outputScaling),
                 (int)((double)optimizationData.RenderInfo.Size.Width / outputScaling),
                 (int)((double)optimizationData.RenderInfo.Size.Height / outputScaling));
-            bool hasAlphaPixel = newBitmap.GetBitmapRect(rect).HasAlphaPixel();
+            bool hasAlphaPixel;
+            using (SKBitmap coveredRect = newBitmap.GetBitmapRect(rect))
+                hasAlphaPixel = coveredRect.HasAlphaPixel();
             if (hasAlphaPixel || addOnCount < config.AddOnTileCount)
             {
                 // A tile that covers nothing new still counts as an add-on, so overlaps keep being
@@ -102,9 +104,11 @@ public class ChaosPreprocessor : MosaicPreprocessor
                 // The black rectangle is rotated by the tile angle and then resized back to the
                 // rectangle size, so the mask reflects the rotated footprint and not the
                 // axis-aligned box.
-                tempBitmap = tempBitmap.Rotate(optimizationData.RenderInfo.Angle);
-                tempBitmap = tempBitmap.Resize(rect.Size, true);
+                using (SKBitmap rectBitmap = tempBitmap)
+                using (SKBitmap rotatedBitmap = rectBitmap.Rotate(optimizationData.RenderInfo.Angle))
+                    tempBitmap = rotatedBitmap.Resize(rect.Size, true);
                 newBitmap.DrawOverlayBitmap(tempBitmap, rect.Location);
+                tempBitmap.Dispose();
                 // The preview is refreshed at most about every 200 ms so that drawing it does not
                 // slow down the placement loop.
                 if (previewManager != null && stopWatch.ElapsedMilliseconds > 200)
