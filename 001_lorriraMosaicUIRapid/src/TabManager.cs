@@ -58,19 +58,24 @@ namespace lorrira.Mosaic.UI.Rapid
 
             var commandLineArgs = Environment.GetCommandLineArgs();
             // A ".rap" file passed as the last command-line argument opens directly in the viewer;
-            // otherwise the welcome page is shown, or the create page when no welcome page
-            // resolved.
+            // otherwise, or when it does not open, the welcome page is shown, or the create page
+            // when no welcome page resolved.
+            var firstPage = (ITabPage)welcomePage ?? createPage;
             if (commandLineArgs.Length > 1 && commandLineArgs[^1].EndsWith(".rap", StringComparison.OrdinalIgnoreCase) &&
                 File.Exists(commandLineArgs[^1]))
             {
-                SwitchPage(viewPage);
-                viewPage.OpenFile(commandLineArgs[^1]);
+                try
+                {
+                    viewPage.OpenFile(commandLineArgs[^1]);
+                    firstPage = viewPage;
+                }
+                catch (Exception ex)
+                {
+                    Logger.Log(ex, LogType.Error, ObjectName, "Opening '{0}' failed.", commandLineArgs[^1]);
+                }
             }
-            else
-            {
-                var firstPage = (ITabPage)welcomePage ?? createPage;
-                SwitchPage(firstPage);
-            }
+
+            SwitchPage(firstPage);
 
             // Runs after the first page is shown so all buttons start enabled.
             EnDisableButtons(false);

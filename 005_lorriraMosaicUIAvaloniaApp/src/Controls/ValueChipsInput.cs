@@ -140,7 +140,8 @@ public class ValueChipsInput : UserControl
 				Children = { box, error, },
 			};
 
-		input.AddHandler(KeyDownEvent, OnInputKeyDown, RoutingStrategies.Bubble);
+		// Tunnelling, so the handler runs before the text box marks Backspace and Enter handled.
+		input.AddHandler(KeyDownEvent, OnInputKeyDown, RoutingStrategies.Tunnel);
 		input.TextChanged += (_, _) => OnInputTextChanged();
 		input.LostFocus += (_, _) => Commit();
 		LocalizationService.Instance.ActiveLanguageChanged += (_, _) => Rebuild();

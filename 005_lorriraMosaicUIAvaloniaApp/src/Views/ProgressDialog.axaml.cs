@@ -58,6 +58,11 @@ public partial class ProgressDialog : UserControl
 
 	private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
 	{
+		// The confirm, canceling and error states hide or disable the focused button; focus moves
+		// to the buttons of the new state so Escape still reaches the dialog.
+		if (e.PropertyName is nameof(ProgressViewModel.ShowCancelButton) or nameof(ProgressViewModel.CanCancel))
+			FocusDialog();
+
 		if (e.PropertyName != nameof(ProgressViewModel.LogText))
 			return;
 

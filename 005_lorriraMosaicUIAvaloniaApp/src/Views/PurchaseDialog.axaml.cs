@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using lorrira.Mosaic.UI.AvaloniaApp.ViewModels;
 
 namespace lorrira.Mosaic.UI.AvaloniaApp.Views;
 
@@ -15,6 +16,17 @@ public partial class PurchaseDialog : UserControl
 	public PurchaseDialog()
 	{
 		InitializeComponent();
+		// Waiting and errors disable or hide the focused button; focus moves to the buttons of the
+		// new state so Escape still closes the dialog.
+		DataContextChanged += (_, _) =>
+		{
+			if (DataContext is PurchaseDialogViewModel viewModel)
+				viewModel.PropertyChanged += (_, e) =>
+				{
+					if (e.PropertyName is nameof(PurchaseDialogViewModel.IsWaiting) or nameof(PurchaseDialogViewModel.HasError))
+						FocusDialog();
+				};
+		};
 	}
 
 	/// <summary>

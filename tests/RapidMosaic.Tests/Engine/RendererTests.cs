@@ -124,6 +124,26 @@ public class RendererTests : IDisposable
     }
 
     [Fact]
+    public void Zoomify_KeepsAOnePixelEdgeColumnAtEveryLevel()
+    {
+        using MosaicDatabase database = EnginePictures.Database(folder, Colors);
+        var config = new PartRenderConfig { OutputName = Path.Combine(folder, "zoom.jpg") };
+
+        PostprocessorData data = Layout(database, 513, 256);
+        // An input as large as the output, so the 1-pixel column has its own piece of it.
+        data.InputName = EnginePictures.Solid(Path.Combine(folder, "large.jpg"), 513, 256, SKColors.White);
+
+        new ZoomifyRenderer(config).Render(data, false, null);
+
+        // Level 2 has 3 x 1 tiles, the last 1 pixel wide; level 1 has 2 x 1, level 0 one.
+        string group = Path.Combine(folder, "zoom", "TileGroup0");
+        Assert.Equal(6, Directory.GetFiles(group).Length);
+        Assert.Equal(new SKSizeI(1, 128), SizeOf(Path.Combine(group, "1-1-0.jpg")));
+        XElement properties = XElement.Load(Path.Combine(folder, "zoom", "ImageProperties.xml"));
+        Assert.Equal("6", properties.Attribute("NUMTILES")!.Value);
+    }
+
+    [Fact]
     public void DeepZoom_WritesOneFolderPerLevelDownToOnePixel_AndTheDescriptor()
     {
         using MosaicDatabase database = EnginePictures.Database(folder, Colors);

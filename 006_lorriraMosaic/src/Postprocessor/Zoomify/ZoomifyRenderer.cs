@@ -82,6 +82,11 @@ public class ZoomifyRenderer : PartRenderer
                 bitmapMerger.Dispose();
                 SKRectI scaledRectMerger = BitmapExtension.ScalePoint(rectMerger.Location, 0.5).ToSKRect(
                     BitmapExtension.ScaleSize(rectMerger.Size, 0.5));
+                // A 1-pixel edge column or row halves to 0; the merged tile keeps at least 1 pixel.
+                if (scaledRectMerger.Width == 0)
+                    scaledRectMerger = new SKRectI(scaledRectMerger.Left, scaledRectMerger.Top, scaledRectMerger.Left + 1, scaledRectMerger.Bottom);
+                if (scaledRectMerger.Height == 0)
+                    scaledRectMerger = new SKRectI(scaledRectMerger.Left, scaledRectMerger.Top, scaledRectMerger.Right, scaledRectMerger.Top + 1);
                 bitmapMerger = halvedMerger.Crop(scaledRectMerger);
                 if (bitmapMerger != halvedMerger)
                     halvedMerger.Dispose();
