@@ -5,9 +5,6 @@
 // are written to the folder given with --out (a new temp folder when none is given).
 //
 //   dotnet run --project stubs/DesktopApiStub -- --urls http://127.0.0.1:5080 [--out DIR]
-//
-// Only for tests: POST /stub/purchases/{token}/paid with the file content as body marks that
-// purchase paid and hands out exactly that content.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text.Json;
@@ -131,7 +128,7 @@ api.MapPost("/purchases", (PurchaseRequest body, HttpRequest request) =>
 
 api.MapGet("/purchases/{token}", (string token) =>
     purchases.TryGetValue(token, out Purchase? purchase)
-        ? Results.Json(new { data = new { status = purchase.Status, file = purchase.File } })
+        ? Results.Json(new { data = new { status = purchase.Status } })
         : Results.NotFound(new { error = "unknown purchase" }));
 
 api.MapPost("/error-reports", async (HttpRequest request) =>
@@ -164,16 +161,6 @@ api.MapPost("/uploads", async (HttpRequest request) =>
     return stored.Count > 0 ? Results.Json(new { data = stored }) : Results.BadRequest(new { error = "no file" });
 });
 
-// Stand-in only, for tests: marks a purchase paid and hands out the body as its file.
-app.MapPost("/stub/purchases/{token}/paid", async (string token, HttpRequest request) =>
-{
-    if (!purchases.TryGetValue(token, out Purchase? purchase))
-        return Results.NotFound(new { error = "unknown purchase" });
-    purchase.File = await new StreamReader(request.Body).ReadToEndAsync();
-    purchase.Status = "PAID";
-    return Results.Json(new { data = new { status = purchase.Status } });
-});
-
 // The pages the program opens in the browser.
 app.MapGet("/app/checkout/{token}", (string token) =>
     purchases.TryGetValue(token, out Purchase? purchase)
@@ -196,6 +183,5 @@ class Purchase(string? product, string? resultId, string? language, string? coun
     public string? ResultId { get; } = resultId;
     public string? Language { get; } = language;
     public string? Country { get; } = country;
-    public string Status { get; set; } = "PENDING";
-    public string? File { get; set; }
+    public string Status { get; } = "PENDING";
 }

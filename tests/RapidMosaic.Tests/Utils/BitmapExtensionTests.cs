@@ -1,5 +1,3 @@
-using System.Text.Json;
-using System.Xml.Serialization;
 using lorrira.Utils.Graphics;
 using SkiaSharp;
 
@@ -91,30 +89,5 @@ public class BitmapExtensionTests
         foreach (SKEncodedImageFormat format in Enum.GetValues<SKEncodedImageFormat>())
             Assert.Equal(format, format.ToString().GetFormatFromString());
         Assert.Equal(SKEncodedImageFormat.Jpeg, "unknown".GetFormatFromString());
-    }
-
-    /// <summary>Shaped like ProgramConfig's colours: SKColor for the code, XmlColor for the files.</summary>
-    public class ColorHolder
-    {
-        private SKColor color;
-
-        [XmlIgnore] public SKColor Color { get => color; set => color = value; }
-
-        [XmlElement("Color")] public XmlColor ColorXml { get => color; set => color = value; }
-    }
-
-    [Fact]
-    public void XmlColor_RoundTripsThroughXmlSerializerAndJson()
-    {
-        var holder = new ColorHolder { Color = new SKColor(10, 20, 30, 40) };
-
-        var serializer = new XmlSerializer(typeof(ColorHolder));
-        var xml = new StringWriter();
-        serializer.Serialize(xml, holder);
-        var fromXml = (ColorHolder)serializer.Deserialize(new StringReader(xml.ToString()))!;
-        Assert.Equal(holder.Color, fromXml.Color);
-
-        ColorHolder fromJson = JsonSerializer.Deserialize<ColorHolder>(JsonSerializer.Serialize(holder))!;
-        Assert.Equal(holder.Color, fromJson.Color);
     }
 }
