@@ -144,6 +144,19 @@ public class RendererTests : IDisposable
     }
 
     [Fact]
+    public void ZoomifyAndDeepZoom_WriteJpgTilesForAPngOutputName()
+    {
+        using MosaicDatabase database = EnginePictures.Database(folder, Colors);
+
+        new ZoomifyRenderer(new PartRenderConfig { OutputName = Path.Combine(folder, "zoom.png") }).Render(Layout(database, 600, 300), false, null);
+        new DeepZoomRenderer(new DeepZoomRenderConfig { OutputName = Path.Combine(folder, "deep.png") }).Render(Layout(database, 512, 256), false, null);
+
+        Assert.Equal(new SKSizeI(150, 75), SizeOf(Path.Combine(folder, "zoom", "TileGroup0", "0-0-0.jpg")));
+        Assert.Equal(new SKSizeI(256, 256), SizeOf(Path.Combine(folder, "deep", "dzi_files", "9", "1_0.jpg")));
+        Assert.Equal(new SKSizeI(256, 128), SizeOf(Path.Combine(folder, "deep", "dzi_files", "8", "0_0.jpg")));
+    }
+
+    [Fact]
     public void DeepZoom_WritesOneFolderPerLevelDownToOnePixel_AndTheDescriptor()
     {
         using MosaicDatabase database = EnginePictures.Database(folder, Colors);

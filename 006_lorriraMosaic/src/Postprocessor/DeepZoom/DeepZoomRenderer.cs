@@ -98,13 +98,13 @@ public class DeepZoomRenderer : PartRenderer
                     halvedMerger.Dispose();
                 string filePath = System.IO.Path.Combine(dziFilesPath, string.Format(levelFilePathName, level - 1, indexX, indexY));
                 bitmapMerger.Save(filePath, 90);
+                bitmapMerger.Dispose();
                 if (progressManager != null)
                 {
                     progressManager.Progress();
                     if (progressManager.IsTerminated)
                         return;
                 }
-                bitmapMerger.Dispose();
                 indexY++;
             }
             indexX++;
@@ -146,9 +146,9 @@ public class DeepZoomRenderer : PartRenderer
         }
 
         InitDirectory();
-        // Base rendering writes x_y files into the output directory; they are moved into the top
-        // level folder before merging.
-        config.FileNameMask = "{0}_{1}{2}";
+        // Base rendering writes x_y.jpg files into the output directory, whatever the output
+        // extension; they are moved into the top level folder before merging.
+        config.FileNameMask = "{0}_{1}.jpg";
         base.Render(renderData, isDemo, progressManager);
         if (progressManager != null && progressManager.IsTerminated)
             return null;

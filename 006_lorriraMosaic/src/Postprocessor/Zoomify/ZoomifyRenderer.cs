@@ -92,15 +92,13 @@ public class ZoomifyRenderer : PartRenderer
                     halvedMerger.Dispose();
                 string filePath = System.IO.Path.Combine(config.Directory, string.Format("{0}-{1}-{2}.jpg", level - 1, indexX, indexY));
                 bitmapMerger.Save(filePath, 90);
+                bitmapMerger.Dispose();
                 if (progressManager != null)
                 {
                     progressManager.Progress();
-                    // On cancel it returns before Dispose, so the current merged bitmap is not
-                    // disposed here.
                     if (progressManager.IsTerminated)
                         return;
                 }
-                bitmapMerger.Dispose();
                 indexY++;
             }
             indexX++;
@@ -143,8 +141,8 @@ public class ZoomifyRenderer : PartRenderer
 
         InitDirectory();
         // Base rendering writes the full-resolution tiles straight into the deepest level, with
-        // names level-x-y.
-        config.FileNameMask = level.ToString() + "-{0}-{1}{2}";
+        // names level-x-y.jpg whatever the output extension.
+        config.FileNameMask = level.ToString() + "-{0}-{1}.jpg";
         base.Render(renderData, isDemo, progressManager);
         if (progressManager != null && progressManager.IsTerminated)
             return null;
