@@ -129,8 +129,12 @@ namespace lorrira.Mosaic.Postprocessor.Complete
                     // gives 2.0, so rect (100,50,200,100) crops (200,100,400,200); heights are
                     // assumed to share the ratio.
                     var inputScale = ((double)inputSize.Width) / outputSize.Width;
-                    bitmap = inputBitmap.Crop(MySkiaExtensions.ToSKRect((int)(rect.Left * inputScale), (int)(rect.Top * inputScale), (int)(rect.Width * inputScale), (int)(rect.Height * inputScale)));
-                    bitmap = bitmap.Resize(rect.Size);
+                    var croppedBitmap = inputBitmap.Crop(MySkiaExtensions.ToSKRect((int)(rect.Left * inputScale), (int)(rect.Top * inputScale), (int)(rect.Width * inputScale), (int)(rect.Height * inputScale)));
+                    // The bitmap passed in is replaced; its callers take the returned one instead.
+                    bitmap.Dispose();
+                    bitmap = croppedBitmap.Resize(rect.Size);
+                    if (croppedBitmap != inputBitmap)
+                        croppedBitmap.Dispose();
                 }
             }
 

@@ -75,6 +75,7 @@ public class PartRenderer : CompleteRenderer
                 if (Licensing.LicenseVerify.IsStandardVersion & isDemo)
                     Licensing.LicenseVerify.BrandResultPicture(partBitmap);
                 partBitmap.Save(filePath, 90);
+                partBitmap.Dispose();
 
                 countY++;
             }
