@@ -143,6 +143,19 @@ public class PreprocessorTests : IDisposable
     }
 
     [Fact]
+    public void Parquet_BoxPattern_PlacesEachPositionOnce()
+    {
+        using MosaicDatabase database = EnginePictures.Database(folder, SKColors.Red, SKColors.Lime, SKColors.Blue, SKColors.Yellow);
+        var config = Setup(new ParquetPreprocessorConfig { TileCount = 14, Pattern = ParquetPreprocessor.Patterns.P3L4_Box_3_4 }, QuadrantInput(), database);
+        config.MaxTileUseCount = 100;
+
+        PostprocessorData data = new ParquetPreprocessor(config).Process(config, null, null);
+
+        Assert.NotEmpty(data.RenderInformation);
+        Assert.Equal(data.RenderInformation.Count, data.RenderInformation.Select(r => (r.Position, r.Size)).Distinct().Count());
+    }
+
+    [Fact]
     public void Classic_HalfRedHalfBlueInput_EachHalfGetsPhotosOfItsColour()
     {
         string input = EnginePictures.Save(Path.Combine(folder, "input.jpg"), 80, 40, canvas =>

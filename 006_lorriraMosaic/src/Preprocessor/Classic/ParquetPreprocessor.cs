@@ -541,8 +541,6 @@ namespace lorrira.Mosaic.Preprocessor.Classic {
             get {
                BoxPattern result = new BoxPattern(GetPatternName(3, 4) + " [box (4:3)]");
                // At 4:3, four landscape rows (4 units) match three portrait heights (3·4/3 = 4).
-               // The same four landscape items are added again further down with identical
-               // positions.
                result.AddItem(new Pattern.PatternItem(Pattern.DefaultAspectRatio, 1, 0));
                result.AddItem(new Pattern.PatternItem(Pattern.DefaultAspectRatio, 1, 1));
                result.AddItem(new Pattern.PatternItem(Pattern.DefaultAspectRatio, 1, 2));
@@ -551,11 +549,6 @@ namespace lorrira.Mosaic.Preprocessor.Classic {
                result.AddItem(new Pattern.PatternItem(1 / Pattern.DefaultAspectRatio, 0, 0 * Pattern.DefaultAspectRatio));
                result.AddItem(new Pattern.PatternItem(1 / Pattern.DefaultAspectRatio, 0, 1 * Pattern.DefaultAspectRatio));
                result.AddItem(new Pattern.PatternItem(1 / Pattern.DefaultAspectRatio, 0, 2 * Pattern.DefaultAspectRatio));
-
-               result.AddItem(new Pattern.PatternItem(Pattern.DefaultAspectRatio, 1, 0));
-               result.AddItem(new Pattern.PatternItem(Pattern.DefaultAspectRatio, 1, 1));
-               result.AddItem(new Pattern.PatternItem(Pattern.DefaultAspectRatio, 1, 2));
-               result.AddItem(new Pattern.PatternItem(Pattern.DefaultAspectRatio, 1, 3));
                return result;
             }
          }
