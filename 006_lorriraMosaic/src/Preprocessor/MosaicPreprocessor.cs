@@ -30,6 +30,11 @@ namespace lorrira.Mosaic.Preprocessor
         /// </summary>
         protected Dictionary<int, List<SKPointI>> positions;
 
+        /// <summary>
+        /// Uses of every picture in the current run
+        /// </summary>
+        protected Dictionary<DatabaseItem, int> dbItemUsed;
+
         object positionsLock = new object();
 
         #endregion ----- Member Variables -----
@@ -103,10 +108,11 @@ namespace lorrira.Mosaic.Preprocessor
             IPreviewImageManager? previewManager)
         {
             PostprocessorData postprocessorData = GetNewPostprocessorData(preprocessorConfig);
-            // Placed positions are reset for each run; the spacing check in SolveOptimizationData
-            // reads this map, and all passes of one run share it so spacing also applies across
-            // retry rounds.
+            // Placed positions and use counts are reset for each run; the spacing check and the
+            // use limit in SolveOptimizationData read these maps, and all passes of one run share
+            // them so spacing and use limit also apply across retry rounds.
             positions = new Dictionary<int, List<SKPointI>>();
+            dbItemUsed = new Dictionary<DatabaseItem, int>();
 
             if (progressManager != null && progressManager.IsTerminated)
                 return postprocessorData;
@@ -133,8 +139,7 @@ namespace lorrira.Mosaic.Preprocessor
                 int maxTileUseCount = preprocessorConfig.MaxTileUseCount;
                 // Each tile may be picked only once in this first pass, so every picture gets a
                 // chance to be used before any is repeated; the configured limit is kept in
-                // maxTileUseCount and restored for the second pass only when positions are left
-                // over.
+                // maxTileUseCount and restored right after this pass.
                 preprocessorConfig.MaxTileUseCount = 1; // ensure that each tile is used at least ones
 
                 int dbCount = MosaicDatabase.GetDatabaseCount(preprocessorConfig.UsedDatabases);
@@ -152,6 +157,7 @@ namespace lorrira.Mosaic.Preprocessor
                     return postprocessorData;
 
                 postprocessorData = SolveOptimizationData(postprocessorData, preprocessorConfig, optimizationDataQueue, notFoundOptimizationDataQueue, progressManager);
+                preprocessorConfig.MaxTileUseCount = maxTileUseCount;
 
                 if (progressManager != null && progressManager.IsTerminated)
                     return postprocessorData;
@@ -160,7 +166,8 @@ namespace lorrira.Mosaic.Preprocessor
                 {
                     // Leftover positions become the new work queue, so the second pass retries
                     // only the positions the first pass could not fill, now with the original use
-                    // limit.
+                    // limit. Its uses are counted anew, so a picture may get one use more than the
+                    // limit, as CheckEnoughTiles allows for.
                     optimizationDataQueue.Clear();
 
                     while (notFoundOptimizationDataQueue.Count > 0)
@@ -170,7 +177,7 @@ namespace lorrira.Mosaic.Preprocessor
                     }
 
                     notFoundOptimizationDataQueue.Clear();
-                    preprocessorConfig.MaxTileUseCount = maxTileUseCount;
+                    dbItemUsed.Clear();
 
                     postprocessorData = SolveOptimizationData(postprocessorData, preprocessorConfig, optimizationDataQueue, notFoundOptimizationDataQueue, progressManager);
                 }
@@ -282,9 +289,7 @@ namespace lorrira.Mosaic.Preprocessor
             CacheList<SKBitmap> refCache = new CacheList<SKBitmap>();
 
             object dbItemUsedLock = new object();
-            // Per-run usage count for every picture; Add throws if the same DatabaseItem appears
-            // twice across the used databases.
-            Dictionary<DatabaseItem, int> dbItemUsed = new Dictionary<DatabaseItem, int>();
+            // Usage count for every picture; pictures not counted yet in this run start at zero.
             for (int dbIndex = 0; dbIndex < preprocessorConfig.UsedDatabases.Count; dbIndex++)
             {
                 MosaicDatabase database = preprocessorConfig.UsedDatabases[dbIndex];
@@ -295,7 +300,7 @@ namespace lorrira.Mosaic.Preprocessor
                 {
                     DatabaseItem dbItem = database.Items[dbItemIndex];
 #pragma warning disable CA1062 // Validate arguments of public methods
-                    dbItemUsed.Add(dbItem, 0);
+                    dbItemUsed.TryAdd(dbItem, 0);
 #pragma warning restore CA1062 // Validate arguments of public methods
                 }
             }

@@ -143,6 +143,23 @@ public class PreprocessorTests : IDisposable
     }
 
     [Fact]
+    public void Classic_SpacingLeavesPositionsOpen_RetryRoundsKeepTheUseLimit()
+    {
+        string input = EnginePictures.Solid(Path.Combine(folder, "input.jpg"), 80, 60, SKColors.Gray);
+        // The spacing exceeds the output, so the first pass places each photo once and only the
+        // last retry round, without spacing, fills more: two photos, limit three, six tiles.
+        using MosaicDatabase database = EnginePictures.Database(folder, SKColors.Gray, SKColors.Gray);
+        var config = Setup(new ClassicPreprocessorConfig { TileCount = 12, TileFormat = new lorrira.Utils.Graphics.PictureFormat(1, 1) }, input, database);
+        config.MaxTileUseCount = 3;
+        config.MinTileEqualDistance = 1000;
+
+        PostprocessorData data = new ClassicPreprocessor(config).Process(config, null, null);
+
+        Assert.Equal(6, data.RenderInformation.Count);
+        Assert.All(Uses(data).Values, count => Assert.Equal(3, count));
+    }
+
+    [Fact]
     public void Parquet_BoxPattern_PlacesEachPositionOnce()
     {
         using MosaicDatabase database = EnginePictures.Database(folder, SKColors.Red, SKColors.Lime, SKColors.Blue, SKColors.Yellow);

@@ -27,12 +27,11 @@ public class RandomPreprocessor : ChaosPreprocessor
         if (progressManager != null)
             progressManager.InitStart(LocalizationService.Instance.GetString("Preprocessor", "identifyTiles", optimizationDataQueue.Count, MosaicDatabase.GetDatabaseCount(preprocessorConfig.UsedDatabases)), optimizationDataQueue.Count);
 
-        // Uses of every picture in this pass, as MosaicPreprocessor counts them.
-        Dictionary<DatabaseItem, int> dbItemUsed = new Dictionary<DatabaseItem, int>();
+        // Uses of every picture in this run, as MosaicPreprocessor counts them.
         foreach (MosaicDatabase database in preprocessorConfig.UsedDatabases)
         {
             foreach (DatabaseItem dbItem in database.Items)
-                dbItemUsed.Add(dbItem, 0);
+                dbItemUsed.TryAdd(dbItem, 0);
         }
 
         optimizationDataQueue.DoneEnqueueing();
