@@ -110,10 +110,10 @@ public class ClassicPreprocessor : MosaicPreprocessor
                     (int)(optimizationData.RenderInfo.Size.Width / scaling),
                     (int)(optimizationData.RenderInfo.Size.Height / scaling));
                 optimizationData.referenceBitmap = inputBitmap.GetBitmapRect(bitmapRectForReference);
-                // An index from 0 up to Count-2 is drawn, so a new tile never lands last; the very
-                // first tile always stays at the end.
+                // An index from 0 up to Count is drawn, so a new tile may land anywhere, the end
+                // included.
                 if (optimizationDataList.Count > 0)
-                    optimizationDataList.Insert(rand.Next(0, optimizationDataList.Count - 1), optimizationData);
+                    optimizationDataList.Insert(rand.Next(0, optimizationDataList.Count + 1), optimizationData);
                 else
                     optimizationDataList.Add(optimizationData);
             }

@@ -73,7 +73,7 @@ public class DetailPreprocessor : MosaicPreprocessor
                 // it.
                 optimizationData.Noise = CalculateNoise(SplitOptimizationData(optimizationData, inputBitmap, scaling, refinementFactor, refinementFactor));
                 if (optimizationDataList.Count > 0)
-                    optimizationDataList.Insert(rand.Next(0, optimizationDataList.Count - 1), optimizationData);
+                    optimizationDataList.Insert(rand.Next(0, optimizationDataList.Count + 1), optimizationData);
                 else
                     optimizationDataList.Add(optimizationData);
             }

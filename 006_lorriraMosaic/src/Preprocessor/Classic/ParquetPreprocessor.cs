@@ -102,7 +102,7 @@ namespace lorrira.Mosaic.Preprocessor.Classic {
                         // the processing order no longer follows the sweep. The first item is
                         // added directly because the list is still empty.
                         if (temp.Count > 0)
-                           temp.Insert(rand.Next(0, temp.Count - 1), item);
+                           temp.Insert(rand.Next(0, temp.Count + 1), item);
                         else
                            temp.Add(item);
                      }
