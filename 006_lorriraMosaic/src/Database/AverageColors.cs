@@ -40,7 +40,8 @@ namespace lorrira.Mosaic.Database
 			// comparison.
 			if (resized.ColorType != SKColorType.Bgra8888 || resized.AlphaType != SKAlphaType.Premul)
 			{
-				bitmap = resized.ConvertPixelFormat(SKColorType.Bgra8888, SKAlphaType.Premul);
+				using (resized)
+					bitmap = resized.ConvertPixelFormat(SKColorType.Bgra8888, SKAlphaType.Premul);
 			}
 			else
 			{

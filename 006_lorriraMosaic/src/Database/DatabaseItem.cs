@@ -29,7 +29,8 @@ namespace lorrira.Mosaic.Database
 		public DatabaseItem(SkiaSharp.SKBitmap bitmap, string originalFileName, int resolution, bool ignoreExifData, ColorEffects colorEffect)
 		{
 			// Orientation failures are ignored so files without readable EXIF data still load
-			// unrotated.
+			// unrotated. A rotated copy belongs to this constructor; the given bitmap to the caller.
+			SkiaSharp.SKBitmap givenBitmap = bitmap;
 			if (!ignoreExifData)
 			{
 				try
@@ -47,6 +48,8 @@ namespace lorrira.Mosaic.Database
 			// image.
 			metadata.Focus = SmartCrop.FocusDetector.Detect(resized);
 			var cEffect = BitmapExtension.ApplyColorEffect(resized, colorEffect);
+			if (cEffect != resized)
+				resized.Dispose();
 			averageColors = new AverageColors(cEffect);
 			SkiaSharp.SKEncodedImageFormat imageFormat = BitmapExtension.GetImageFormat(originalFileName);
 			SkiaSharp.SKEncodedImageFormat myImageFormat = SkiaSharp.SKEncodedImageFormat.Jpeg;
@@ -66,6 +69,8 @@ namespace lorrira.Mosaic.Database
 			// Original size is taken after EXIF rotation, so width and height follow the displayed
 			// orientation.
 			metadata.OriginalSize = MySkiaExtensions.GetSize(bitmap);
+			if (bitmap != givenBitmap)
+				bitmap.Dispose();
 
 			metadata.OriginalImageFormat = BitmapExtension.GetImageFormat(originalFileName);
 		}

@@ -142,6 +142,7 @@ public class MosaicInfo
         databaseStatistic = new MosaicDatabaseStatistic(database);
         this.basePaths = basePaths?.ToList() ?? new List<string>();
         usedFileNames.Clear();
+        databaseFileNameUsedCount = new List<ShortDatabaseMeta>();
         var usedFileNamesCount = new Dictionary<string, ShortDatabaseMeta>();
         foreach (DatabaseItem item in database.Items)
         {

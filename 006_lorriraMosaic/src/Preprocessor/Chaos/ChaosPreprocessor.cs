@@ -47,7 +47,8 @@ public class ChaosPreprocessor : MosaicPreprocessor
         SKBitmap bitmap = BitmapExtension.Open(renderData.InputName, config.IgnoreExifData);
         double scaling = (double)config.MosaicResolution / (double)config.MinTileResolution;
         int x = (int)(500.0 * scaling);
-        bitmap = bitmap.Resize(x);
+        using (SKBitmap openedBitmap = bitmap)
+            bitmap = openedBitmap.Resize(x);
         // Coverage mask, created without opaque pixels; a black rectangle is painted wherever a
         // tile lands, so any alpha pixel left means an uncovered spot.
         SKBitmap newBitmap = new SKBitmap(bitmap.Width, bitmap.Height, false);

@@ -44,7 +44,8 @@ public class ClassicPreprocessor : MosaicPreprocessor
         var inputBitmap = BitmapExtension.Open(renderData.InputName, config.IgnoreExifData);
         // try to create a bitmap that fits best
         var scale = 200 * config.TileCount;
-        inputBitmap = inputBitmap.Resize(scale);
+        using (var openedBitmap = inputBitmap)
+            inputBitmap = openedBitmap.Resize(scale);
         renderData.OutputSize = BitmapExtension.GetSize(inputBitmap.GetSize(), config.MosaicResolution);
         var scaling = BitmapExtension.GetScaling(inputBitmap.GetSize(), config.MosaicResolution);
 
@@ -84,8 +85,11 @@ public class ClassicPreprocessor : MosaicPreprocessor
             renderData.OutputSize = new SKSizeI(croppedWidth, croppedHeight);
             renderData.CropRect = MySkiaExtensions.ToSKRect((int)(cropX * referenceScaling), (int)(cropY * referenceScaling),
                 (int)(croppedWidth * referenceScaling), (int)(croppedHeight * referenceScaling));
+            var uncroppedBitmap = inputBitmap;
             inputBitmap = inputBitmap.Crop(MySkiaExtensions.ToSKRect((int)(cropX * inputScaling), (int)(cropY * inputScaling),
                 (int)(croppedWidth * inputScaling), (int)(croppedHeight * inputScaling)));
+            if (inputBitmap != uncroppedBitmap)
+                uncroppedBitmap.Dispose();
         }
 
         progressManager?.InitStart(LocalizationService.Instance.GetString(this.ObjectName, "iteratingTiles"),

@@ -45,7 +45,8 @@ public class DetailPreprocessor : MosaicPreprocessor
         var inputBitmap = BitmapExtension.Open(renderData.InputName, config.IgnoreExifData);
         // try to create a bitmap that fits best
         var scale = 200 * (config.TileCount + config.TileCount * (int)System.Math.Pow(refinementFactor, refinementFactor * config.MaxRefiningSteps));
-        inputBitmap = inputBitmap.Resize(scale);
+        using (var openedBitmap = inputBitmap)
+            inputBitmap = openedBitmap.Resize(scale);
         renderData.OutputSize = BitmapExtension.GetSize(inputBitmap.GetSize(), config.MosaicResolution);
         var scaling = BitmapExtension.GetScaling(inputBitmap.GetSize(), config.MosaicResolution);
         
