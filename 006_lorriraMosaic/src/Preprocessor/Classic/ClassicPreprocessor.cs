@@ -44,7 +44,8 @@ public class ClassicPreprocessor : MosaicPreprocessor
         var inputBitmap = BitmapExtension.Open(renderData.InputName, config.IgnoreExifData);
         // try to create a bitmap that fits best
         var scale = 200 * config.TileCount;
-        inputBitmap = inputBitmap.Resize(scale);
+        using (var openedBitmap = inputBitmap)
+            inputBitmap = openedBitmap.Resize(scale);
         renderData.OutputSize = BitmapExtension.GetSize(inputBitmap.GetSize(), config.MosaicResolution);
         var scaling = BitmapExtension.GetScaling(inputBitmap.GetSize(), config.MosaicResolution);
 
@@ -84,8 +85,11 @@ public class ClassicPreprocessor : MosaicPreprocessor
             renderData.OutputSize = new SKSizeI(croppedWidth, croppedHeight);
             renderData.CropRect = MySkiaExtensions.ToSKRect((int)(cropX * referenceScaling), (int)(cropY * referenceScaling),
                 (int)(croppedWidth * referenceScaling), (int)(croppedHeight * referenceScaling));
+            var uncroppedBitmap = inputBitmap;
             inputBitmap = inputBitmap.Crop(MySkiaExtensions.ToSKRect((int)(cropX * inputScaling), (int)(cropY * inputScaling),
                 (int)(croppedWidth * inputScaling), (int)(croppedHeight * inputScaling)));
+            if (inputBitmap != uncroppedBitmap)
+                uncroppedBitmap.Dispose();
         }
 
         progressManager?.InitStart(LocalizationService.Instance.GetString(this.ObjectName, "iteratingTiles"),
@@ -110,10 +114,10 @@ public class ClassicPreprocessor : MosaicPreprocessor
                     (int)(optimizationData.RenderInfo.Size.Width / scaling),
                     (int)(optimizationData.RenderInfo.Size.Height / scaling));
                 optimizationData.referenceBitmap = inputBitmap.GetBitmapRect(bitmapRectForReference);
-                // An index from 0 up to Count-2 is drawn, so a new tile never lands last; the very
-                // first tile always stays at the end.
+                // An index from 0 up to Count is drawn, so a new tile may land anywhere, the end
+                // included.
                 if (optimizationDataList.Count > 0)
-                    optimizationDataList.Insert(rand.Next(0, optimizationDataList.Count - 1), optimizationData);
+                    optimizationDataList.Insert(rand.Next(0, optimizationDataList.Count + 1), optimizationData);
                 else
                     optimizationDataList.Add(optimizationData);
             }
