@@ -74,6 +74,7 @@ public class CalculationTests : IDisposable
 		config.DetailMosaic.DoCreate = false;
 		config.ChaosMosaic.DoCreate = true;
 		config.ChaosMosaic.TileSizes = new MinMaxDArray(new MinMaxD(1.5, 2.5));
+		config.ChaosMosaic.BackgroundColor = SKColors.Magenta;
 		config.CollageMosaic.DoCreate = false;
 		config.BlendValues = new DoubleArray(0, 50, 100);
 
@@ -98,6 +99,10 @@ public class CalculationTests : IDisposable
 				Assert.Equal(first.Info.Size, bitmap.Info.Size);
 			}
 		}
+		// Where the chaos tiles leave its background, the blended motif is cut out, so the chaos
+		// background colour stays even at full blend.
+		using (SKBitmap chaos = SKBitmap.Decode(data.MosaicTypes[1].Solutions[0].Renderings[2].BitmapData))
+			Assert.Contains(chaos.Pixels, p => p.Red > 200 && p.Green < 80 && p.Blue > 200);
 		Assert.Contains(data.ReadErrors, e => e.Path == broken);
 		Assert.Empty(messageBox.Shown);
 
