@@ -104,7 +104,12 @@ namespace lorrira.Mosaic.UI.Rapid
                             bitmap = mirror;
                         }
 
-                        bitmap.ApplyColorEffect(programConfig.ColorEffect).SaveJpg(programConfig.TmpInputPath, MosaicDefines.JpgQuality);
+                        SKBitmap colored = bitmap.ApplyColorEffect(programConfig.ColorEffect);
+                        colored.SaveJpg(programConfig.TmpInputPath, MosaicDefines.JpgQuality);
+                        if (colored != bitmap)
+                        {
+                            colored.Dispose();
+                        }
 
                         if (bitmap != inputBitmap)
                         {
@@ -113,10 +118,11 @@ namespace lorrira.Mosaic.UI.Rapid
                     }
 
                     // Cropping reads the temp file back and writes it to a fresh temp path. The
-                    // earlier temp file is not deleted here.
+                    // earlier temp file is deleted once it has been read.
                     if (programConfig.CropInputBitmap)
                     {
-                        using (SKBitmap croppedInput = BitmapExtension.Open(programConfig.TmpInputPath, programConfig.IgnoreExifData))
+                        string uncroppedPath = programConfig.TmpInputPath;
+                        using (SKBitmap croppedInput = BitmapExtension.Open(uncroppedPath, programConfig.IgnoreExifData))
                         {
                             programConfig.TmpInputPath = FileExtension.GetTempFile(".jpg");
                             double inputAspect = (double)croppedInput.GetSize().Width / croppedInput.GetSize().Height;
@@ -145,6 +151,7 @@ namespace lorrira.Mosaic.UI.Rapid
                                 }
                             }
                         }
+                        File.Delete(uncroppedPath);
                     }
                 }
                 else
@@ -161,7 +168,10 @@ namespace lorrira.Mosaic.UI.Rapid
                         wW = w;
                         hW = h;
                     }
-                    new SKBitmap(wW, hW).SaveJpg(programConfig.TmpInputPath, MosaicDefines.JpgQuality);
+                    using (SKBitmap canvas = new SKBitmap(wW, hW))
+                    {
+                        canvas.SaveJpg(programConfig.TmpInputPath, MosaicDefines.JpgQuality);
+                    }
                 }                
 
                 if(programConfig.InputPathMask != null && programConfig.TmpInputPathMask != null && File.Exists(programConfig.InputPathMask))
@@ -216,12 +226,6 @@ namespace lorrira.Mosaic.UI.Rapid
                         {
                             mosaicData.Save(programConfig.OutputPath);
                         }
-
-                        try
-                        {
-                            File.Delete(programConfig.TmpInputPath);
-                        }
-                        catch { }
                     }
                     else
                     {
@@ -237,6 +241,12 @@ namespace lorrira.Mosaic.UI.Rapid
             }
             finally
             {
+                try
+                {
+                    File.Delete(programConfig.TmpInputPath);
+                }
+                catch { }
+
                 progressManager?.End();
                 progressManagerMain?.End();
             }
