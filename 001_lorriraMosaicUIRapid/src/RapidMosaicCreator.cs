@@ -778,7 +778,7 @@ namespace lorrira.Mosaic.UI.Rapid
             }
 
             Logger.Log(LogType.Message, ObjectName, $"Start rendering...");
-            SKBitmap rendered = new CompleteRenderer(config).Render(renderData, false, progressManager);
+            using SKBitmap rendered = new CompleteRenderer(config).Render(renderData, false, progressManager);
 
             Logger.Log(LogType.Message, ObjectName, $"Rendering complete...");
             // Collage renders over a blank canvas, so it has nothing to blend with. It stores a
@@ -792,7 +792,7 @@ namespace lorrira.Mosaic.UI.Rapid
                 return;
             }
 
-            SKBitmap input = renderData.GetInputBitmap(programConfig.IgnoreExifData);
+            using SKBitmap input = renderData.GetInputBitmap(programConfig.IgnoreExifData);
 
             foreach (double blendValue in programConfig.BlendValues.Items)
             {
@@ -812,14 +812,17 @@ namespace lorrira.Mosaic.UI.Rapid
 
                     // Each blend step works on its own clone, so every rendering starts from the
                     // unblended mosaic.
-                    SKBitmap t = rendered.Copy();
+                    using SKBitmap t = rendered.Copy();
 
                     SKBitmap i = input.Resize(renderData.OutputSize);
                     // When cut-off tiles are not rendered, the input is made transparent wherever
                     // t shows the background color, so the overlay only tints the tiles.
                     if (preprocessorType == PreprocessorTypes.Chaos && !programConfig.ChaosMosaic.RenderCutOffTiles)
                     {
-                        i = t.SetColorToTransparency(i, programConfig.ChaosMosaic.BackgroundColor);
+                        using (SKBitmap resized = i)
+                        {
+                            i = t.SetColorToTransparency(resized, programConfig.ChaosMosaic.BackgroundColor);
+                        }
                     }
 
                     // Maps the blend percent to a negative alpha step for the overlaid original.
@@ -829,19 +832,28 @@ namespace lorrira.Mosaic.UI.Rapid
 
                     // The alpha step is applied to the resized input only, so the rendered mosaic
                     // in t stays opaque and the input is drawn over it at the chosen strength.
-                    i = i.IncrementAlphaChannel(incrementValue);
-                    // On Mono the bitmap is saved as PNG and decoded again before it is drawn as
-                    // an overlay.
+                    using (SKBitmap unblended = i)
+                    {
+                        i = unblended.IncrementAlphaChannel(incrementValue);
+                    }
+                    // On Mono the bitmap is saved as PNG and decoded again from the start of the
+                    // stream before it is drawn as an overlay.
                     if(MonoExtension.IsRunningOnMono)
                     {
+                        using (SKBitmap encoded = i)
                         using (MemoryStream stream = new MemoryStream())
                         {
-                            i.Save(stream, SKEncodedImageFormat.Png, 100);
-                            i = SKBitmap.Decode(SKData.Create(stream));
+                            encoded.Save(stream, SKEncodedImageFormat.Png, 100);
+                            stream.Position = 0;
+                            using (SKData pngData = SKData.Create(stream))
+                            {
+                                i = SKBitmap.Decode(pngData);
+                            }
                         }
                     }
 
                     t.DrawOverlayBitmap(i, new SKPointI(0, 0));
+                    i.Dispose();
 
                     rendering.SetBitmapData(t);
 
