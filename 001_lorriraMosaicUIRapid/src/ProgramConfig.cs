@@ -1181,10 +1181,9 @@ public class ProgramConfig
         // Unlike the JSON Load, this overload does not catch anything and applies no defaults, so
         // a missing or malformed project file throws to the caller. Members marked XmlIgnore keep
         // their constructor values.
-        var reader = new StreamReader(fileName);
+        using var reader = new StreamReader(fileName);
         var x = new XmlSerializer(typeof(ProgramConfig));
         var config = (ProgramConfig)x.Deserialize(reader);
-        reader.Close();
         return config;
     }
 
@@ -1196,10 +1195,9 @@ public class ProgramConfig
     {
         // Overwrites fileName if it already exists. Members marked XmlIgnore, such as the crop,
         // rotation, temp paths and settings version, are not written to the project.
-        TextWriter writer = new StreamWriter(fileName);
+        using TextWriter writer = new StreamWriter(fileName);
         var serializer = new XmlSerializer(typeof(ProgramConfig));
         serializer.Serialize(writer, this);
-        writer.Close();
     }
 
     #endregion

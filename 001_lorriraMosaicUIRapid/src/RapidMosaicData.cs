@@ -16,11 +16,10 @@ namespace lorrira.Mosaic.UI.Rapid
         /// </summary>
         public static RapidMosaicData Open(string fileName)
         {
-            // The reader is not closed if deserialization throws.
-            StreamReader reader = new StreamReader(fileName);
-            RapidMosaicData result = DeSerialize(reader);
-            reader.Close();
-            return result;
+            using (StreamReader reader = new StreamReader(fileName))
+            {
+                return DeSerialize(reader);
+            }
         }
 
         /// <summary>
@@ -28,10 +27,11 @@ namespace lorrira.Mosaic.UI.Rapid
         /// </summary>
         public void Save(string fileName)
         {
-            // Any existing file is overwritten. The writer stays open if serialization throws.
-            TextWriter writer = new StreamWriter(fileName);
-            Serialize(writer);
-            writer.Close();
+            // Any existing file is overwritten. The writer is closed even if serialization throws.
+            using (TextWriter writer = new StreamWriter(fileName))
+            {
+                Serialize(writer);
+            }
         }
 
         /// <summary>

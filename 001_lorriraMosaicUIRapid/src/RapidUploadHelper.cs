@@ -53,8 +53,9 @@ namespace lorrira.Mosaic.UI.Rapid
             // Decodes the stored JPEG and saves it again, so the uploaded file is a second lossy
             // encoding.
             using (MemoryStream ms = new MemoryStream(rendering.BitmapData))
+            using (SKData data = SKData.Create(ms))
             {
-                using (SKBitmap imageFull = SKBitmap.Decode(SKData.Create(ms)))
+                using (SKBitmap imageFull = SKBitmap.Decode(data))
                 {
                     imageFull.SaveJpg(preddetail, MosaicDefines.JpgQuality); // normal
 

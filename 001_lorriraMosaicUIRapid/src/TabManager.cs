@@ -400,15 +400,17 @@ namespace lorrira.Mosaic.UI.Rapid
             }
             else
             {
-                // When OpenFile throws, the flag blocks the switch to the viewer and the progress
-                // page stays shown.
+                // When OpenFile throws, the failure is logged, the flag blocks the switch to the
+                // viewer and the progress page shows the error.
                 bool showViewer = false;
                 try
                 {
                     viewPage.OpenFile(programConfig.OutputPath);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Logger.Log(ex, LogType.Error, ObjectName, "Opening '{0}' failed.", programConfig.OutputPath);
+                    progressPage.ShowError(ex);
                     showViewer = true;
                 }
 
