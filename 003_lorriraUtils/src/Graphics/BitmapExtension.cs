@@ -288,10 +288,10 @@ namespace lorrira.Utils.Graphics
                         matrix = matrix.PreConcat(SKMatrix.CreateScale(1, -1));
                         break;
                     case SKEncodedOrigin.LeftTop:       // Transpose
-                        // A 270° rotation sends x to the negative y side, so a shift by the old
-                        // width w (the new height) brings it back into view.
-                        matrix = SKMatrix.CreateTranslation(0, w);
-                        matrix = matrix.PreConcat(SKMatrix.CreateRotationDegrees(270));
+                        // Mirroring vertically first and then rotating by 90° swaps x and y, so
+                        // the image stays in view without a shift.
+                        matrix = SKMatrix.CreateRotationDegrees(90);
+                        matrix = matrix.PreConcat(SKMatrix.CreateScale(1, -1));
                         break;
                     case SKEncodedOrigin.RightTop:      // Rotate 90° CW
                         // A 90° rotation sends y to the negative x side, so a shift by the old
@@ -300,16 +300,18 @@ namespace lorrira.Utils.Graphics
                         matrix = matrix.PreConcat(SKMatrix.CreateRotationDegrees(90));
                         break;
                     case SKEncodedOrigin.RightBottom:   // Transverse
-                        matrix = SKMatrix.CreateTranslation(h, 0);
+                        // Mirroring and rotating sends both x and y negative, so the shift is by
+                        // the new width h and the new height w.
+                        matrix = SKMatrix.CreateTranslation(h, w);
                         matrix = matrix.PreConcat(SKMatrix.CreateRotationDegrees(90));
                         // The scale is applied first, mirroring horizontally before the rotation.
                         matrix = matrix.PreConcat(SKMatrix.CreateScale(-1, 1));
                         break;
                     case SKEncodedOrigin.LeftBottom:    // Rotate 270° CW
+                        // A 270° rotation sends x to the negative y side, so a shift by the old
+                        // width w (the new height) brings it back into view.
                         matrix = SKMatrix.CreateTranslation(0, w);
                         matrix = matrix.PreConcat(SKMatrix.CreateRotationDegrees(270));
-                        // The scale is applied first, mirroring vertically before the rotation.
-                        matrix = matrix.PreConcat(SKMatrix.CreateScale(1, -1));
                         break;
                     case SKEncodedOrigin.TopLeft:       // Normal
                         break;

@@ -84,6 +84,47 @@ public class BitmapExtensionTests
     }
 
     [Fact]
+    public void Open_TurnsAJpegByItsExifOrientationAsEveryTagValueDefines()
+    {
+        // Six 8x8 blocks in three columns and two rows; each orientation maps stored (x, y) to
+        // displayed (dx, dy) on a w x h or h x w picture.
+        const int w = 24, h = 16;
+        var mappings = new Dictionary<ushort, Func<int, int, (int, int)>>
+        {
+            [1] = (x, y) => (x, y),
+            [2] = (x, y) => (w - 1 - x, y),
+            [3] = (x, y) => (w - 1 - x, h - 1 - y),
+            [4] = (x, y) => (x, h - 1 - y),
+            [5] = (x, y) => (y, x),
+            [6] = (x, y) => (h - 1 - y, x),
+            [7] = (x, y) => (h - 1 - y, w - 1 - x),
+            [8] = (x, y) => (y, w - 1 - x),
+        };
+        SKColor[] colors = [SKColors.Red, SKColors.Lime, SKColors.Blue, SKColors.Yellow, SKColors.Magenta, SKColors.White];
+        using var blocks = new SKBitmap(w, h, SKColorType.Bgra8888, SKAlphaType.Premul);
+        for (int i = 0; i < colors.Length; i++)
+            blocks.Erase(colors[i], SKRectI.Create(i % 3 * 8, i / 3 * 8, 8, 8));
+        byte[] jpeg = blocks.Encode(SKEncodedImageFormat.Jpeg, 100).ToArray();
+        string file = Path.Combine(Directory.CreateTempSubdirectory("orientation-").FullName, "photo.jpg");
+
+        foreach ((ushort tag, Func<int, int, (int, int)> map) in mappings)
+        {
+            // An APP1 segment right after the start marker with one big-endian IFD entry: 0x0112 Orientation, SHORT.
+            byte[] exif = [0xFF, 0xE1, 0, 34, .. "Exif\0\0"u8, .. "MM\0*"u8, 0, 0, 0, 8, 0, 1, 0x01, 0x12, 0, 3, 0, 0, 0, 1, 0, (byte)tag, 0, 0, 0, 0, 0, 0];
+            File.WriteAllBytes(file, [.. jpeg[..2], .. exif, .. jpeg[2..]]);
+            using SKBitmap stored = BitmapExtension.Open(file, true);
+            using SKBitmap shown = BitmapExtension.Open(file, false);
+            Assert.Equal(tag >= 5 ? new SKSizeI(h, w) : new SKSizeI(w, h), shown.GetSize());
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                {
+                    (int dx, int dy) = map(x, y);
+                    Assert.True(stored.GetPixel(x, y) == shown.GetPixel(dx, dy), $"orientation {tag}: ({x}, {y}) is not at ({dx}, {dy})");
+                }
+        }
+    }
+
+    [Fact]
     public void GetFormatFromString_ReadsTheStoredFormatNameAndFallsBackToJpeg()
     {
         foreach (SKEncodedImageFormat format in Enum.GetValues<SKEncodedImageFormat>())
