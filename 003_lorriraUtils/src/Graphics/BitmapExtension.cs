@@ -705,7 +705,7 @@ namespace lorrira.Utils.Graphics
         public static unsafe SKBitmap IncrementAlphaChannel(this SKBitmap inputBitmap, short increment)
         {
             SKImageInfo info = new SKImageInfo(inputBitmap.Width, inputBitmap.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
-            SKBitmap temp = new SKBitmap(info);
+            using SKBitmap temp = new SKBitmap(info);
             using (SKImage img = SKImage.FromBitmap(inputBitmap))
             {
                 // Reading into an Unpremul target converts the input, so the loop below sees
@@ -759,8 +759,9 @@ namespace lorrira.Utils.Graphics
         public static unsafe bool HasAlphaPixel(this SKBitmap inputBitmap)
         {
             // When the input is already Bgra8888 Premul, the same instance is returned, not a
-            // copy.
+            // copy, and only a copy is disposed.
             SKBitmap b32 = ConvertToBgra8888Premul(inputBitmap);
+            using SKBitmap? converted = b32 != inputBitmap ? b32 : null;
 
             nint ptr = b32.GetPixels();
             int width = b32.Width;
@@ -816,6 +817,7 @@ namespace lorrira.Utils.Graphics
         public static unsafe SKColor GetAverageColor(this SKBitmap inputBitmap)
         {
             SKBitmap b32 = ConvertToBgra8888Premul(inputBitmap);
+            using SKBitmap? converted = b32 != inputBitmap ? b32 : null;
 
             nint ptr = b32.GetPixels();
             int width = b32.Width;
@@ -981,16 +983,16 @@ namespace lorrira.Utils.Graphics
         /// </summary>
         public static SKBitmap DrawDropShadow(this SKBitmap inputBitmap, int width, int incAlpha)
         {
-            SKBitmap f8bmpShadow = Mask(inputBitmap, incAlpha);
-            SKBitmap fbmpTemp = new SKBitmap(inputBitmap.Width, inputBitmap.Height, false);
+            using SKBitmap f8bmpShadow = Mask(inputBitmap, incAlpha);
+            using SKBitmap fbmpTemp = new SKBitmap(inputBitmap.Width, inputBitmap.Height, false);
             f8bmpShadow.ScalePixels(fbmpTemp, HighQualitySampling);
             SKBitmap fbmpResult = new SKBitmap(inputBitmap.Width + width, inputBitmap.Height + width, false);
             using (SKCanvas canvas = new SKCanvas(fbmpResult))
             {
                 canvas.Clear(SKColors.Transparent);
-                // The shadow sits at 2*width, while the canvas is only width larger, so part of
-                // the shadow falls outside the result.
-                canvas.DrawBitmap(fbmpTemp, new SKPoint(2 * width, 2 * width));
+                // The shadow sits at width, where the canvas is width larger, so all of it
+                // stays inside the result.
+                canvas.DrawBitmap(fbmpTemp, new SKPoint(width, width));
                 canvas.DrawBitmap(inputBitmap, new SKPoint(0, 0)); // overlay original image
                 return fbmpResult;
             }
@@ -1088,9 +1090,9 @@ namespace lorrira.Utils.Graphics
         {
             using SKCanvas canvas = new SKCanvas(bitmap);
 
-            SKFont font = new SKFont(SKTypeface.FromFamilyName("Arial", SKFontStyle.Bold), textSize);
+            using SKFont font = new SKFont(SKTypeface.FromFamilyName("Arial", SKFontStyle.Bold), textSize);
 
-            SKPaint paint = new SKPaint
+            using SKPaint paint = new SKPaint
             {
                 Color = color,
                 IsAntialias = true
