@@ -107,8 +107,9 @@ public static class DesktopApi
             "guid=" + Uri.EscapeDataString(config?.Guid ?? string.Empty),
             "lang=" + Uri.EscapeDataString(LocalizationService.Instance.ActiveLanguage ?? string.Empty),
         ];
-        // Only a two-letter code is passed as a country; other values such as a unit are left out.
-        if (!string.IsNullOrEmpty(config?.DesktopCountry) && config.DesktopCountry.Length == 2)
+        // Only a two-letter code is passed as a country; other values such as a unit, "cm" too,
+        // are left out.
+        if (!string.IsNullOrEmpty(config?.DesktopCountry) && config.DesktopCountry.Length == 2 && config.DesktopCountry != "cm")
             parts.Add("country=" + Uri.EscapeDataString(config.DesktopCountry));
         return $"{Host}/app/{target}?{string.Join("&", parts)}";
     }
@@ -132,9 +133,9 @@ public static class DesktopApi
     public static async Task<PrintFormatsResponse?> GetPrintFormatsAsync(ProgramConfig? config)
     {
         string? country = config?.DesktopCountry;
-        // A two-letter value is sent as a country, any other non-empty value as the unit; empty
-        // sends neither.
-        string query = country?.Length == 2 ? "country=" + country : country?.Length > 0 ? "unit=" + country : string.Empty;
+        // A two-letter value other than "cm" is sent as a country, any other non-empty value as
+        // the unit; empty sends neither.
+        string query = country?.Length == 2 && country != "cm" ? "country=" + country : country?.Length > 0 ? "unit=" + country : string.Empty;
         return await GetAsync<PrintFormatsResponse>("print-formats?" + query + "&lang=" + Lang, config);
     }
 
@@ -152,9 +153,10 @@ public static class DesktopApi
     }
 
     /// <summary>
-    /// Null for anything but a two-letter code, so the server then picks the country.
+    /// Null for anything but a two-letter country code (not the unit "cm"), so the server then
+    /// picks the country.
     /// </summary>
-    private static string? SelectedCountry(ProgramConfig? config) => config?.DesktopCountry is { Length: 2 } code ? code : null;
+    private static string? SelectedCountry(ProgramConfig? config) => config?.DesktopCountry is { Length: 2 } code and not "cm" ? code : null;
 
     /// <summary>Creates the hosted purchase transaction - the backend owns the product catalog and its prices. Null on any failure.</summary>
     public static async Task<PurchaseCreatedData?> CreatePurchaseAsync(string product, string resultId, ProgramConfig? config)

@@ -221,8 +221,8 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 			.Select(c => new CountryOption(c.Country, c.Name)));
 
 		// A remembered country missing from the list and a metric or imperial
-		// setting stay selectable.
-		if (current.Length == 2 && entries.All(c => c.Code != current))
+		// setting stay selectable; "cm" is the metric setting, not a country code.
+		if (current.Length == 2 && current != "cm" && entries.All(c => c.Code != current))
 		{
 			entries.Add(new CountryOption(current, current));
 		}

@@ -110,6 +110,19 @@ public class ConfigViewModelTests : IDisposable
 	}
 
 	[Fact]
+	public void SavedMetricSetting_IsListedOnce_AsTheMetricEntry_AndNotSentAsACountry()
+	{
+		var config = ProgramConfig.Load();
+		config.DesktopCountry = "cm";
+		var page = OpenPage(config);
+
+		var metric = Assert.Single(page.Countries, c => c.Code == "cm");
+		Assert.Equal(page.Loc["countryOtherMetric"], metric.Label);
+		Assert.Same(metric, page.SelectedCountry);
+		Assert.DoesNotContain("country=", DesktopApi.LinkUrl("shop", config));
+	}
+
+	[Fact]
 	public void TheLastTypeSwitchedOn_CannotBeSwitchedOff()
 	{
 		var page = OpenPage(ProgramConfig.Load());
