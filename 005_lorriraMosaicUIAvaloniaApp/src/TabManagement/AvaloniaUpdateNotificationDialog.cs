@@ -32,6 +32,14 @@ public sealed class AvaloniaUpdateNotificationDialog : IUpdateNotificationDialog
 
     public IndependentDialogResult NotificateAboutNewVersion(IInvokeable owner, string newVersion, string currentVersion)
     {
+        if (!Dispatcher.UIThread.CheckAccess())
+        {
+            // The window is built on the UI thread; the calling thread blocks for the answer.
+            return Dispatcher.UIThread.InvokeAsync(() => NotificateAboutNewVersion(owner, newVersion, currentVersion))
+                .GetAwaiter()
+                .GetResult();
+        }
+
         Window? mainWindow = OwnerProvider?.Invoke();
         if (mainWindow is null)
         {

@@ -1,11 +1,14 @@
 using System.Diagnostics;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using lorrira.Mosaic.Defines;
+using lorrira.Mosaic.UI.AvaloniaApp.TabManagement;
 using lorrira.Mosaic.UI.AvaloniaApp.ViewModels;
 using lorrira.Mosaic.UI.AvaloniaApp.Views;
 using lorrira.Utils.Localization;
+using lorrira.Utils.UI;
 
 namespace RapidMosaic.Tests.App;
 
@@ -68,5 +71,46 @@ public class MainWindowTests
             MosaicDefines.AppDataFolderOverride = null;
             Directory.Delete(dataFolder, true);
         }
+    }
+
+    [Fact]
+    public async Task UpdateNotification_AskedFromAWorkerThread_OpensOnTheUiThread_AndReturnsTheAnswer()
+    {
+        await HeadlessApp.Session.Dispatch(() =>
+        {
+            var owner = new Window();
+            var dialog = new AvaloniaUpdateNotificationDialog { OwnerProvider = () => owner };
+            // Answers Yes once the dialog shows; the UI thread runs the dialog meanwhile.
+            var answer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(20) };
+            answer.Tick += (_, _) =>
+            {
+                if (owner.OwnedWindows.Count == 0)
+                    return;
+                answer.Stop();
+                owner.OwnedWindows[0].GetVisualDescendants().OfType<Button>().Single(b => b.IsDefault)
+                    .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            };
+            try
+            {
+                owner.Show();
+                answer.Start();
+                Task<IndependentDialogResult> asked = Task.Run(() => dialog.NotificateAboutNewVersion(null!, "2.0.0.0", "1.0.0.0"));
+
+                var wait = Stopwatch.StartNew();
+                while (!asked.IsCompleted && wait.Elapsed < TimeSpan.FromSeconds(10))
+                {
+                    Dispatcher.UIThread.RunJobs();
+                    Thread.Sleep(20);
+                }
+
+                Assert.Equal(IndependentDialogResult.Yes, asked.Result);
+                Assert.Empty(owner.OwnedWindows);
+            }
+            finally
+            {
+                answer.Stop();
+                HeadlessApp.Close(owner);
+            }
+        }, CancellationToken.None);
     }
 }
