@@ -244,6 +244,7 @@ public class ProgressViewModel : TabPage, ITabPageProgress
     IsCanceling = false;
     IsLogExpanded = ProgramConfig?.ProgressLogExpanded ?? false;
     LogText = string.Empty;
+    fullLog.Clear();
     elapsed.Restart();
     Refresh();
     refreshTimer.Start();
