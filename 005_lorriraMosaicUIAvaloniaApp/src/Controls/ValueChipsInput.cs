@@ -144,9 +144,15 @@ public class ValueChipsInput : UserControl
 		input.AddHandler(KeyDownEvent, OnInputKeyDown, RoutingStrategies.Tunnel);
 		input.TextChanged += (_, _) => OnInputTextChanged();
 		input.LostFocus += (_, _) => Commit();
-		LocalizationService.Instance.ActiveLanguageChanged += (_, _) => Rebuild();
 		// Chips built before the control joined a window found no IconX resource; built again there.
-		AttachedToVisualTree += (_, _) => Rebuild();
+		// The language is followed only while in a window, so the app-wide service holds no
+		// discarded control.
+		AttachedToVisualTree += (_, _) =>
+		{
+			LocalizationService.Instance.ActiveLanguageChanged += OnActiveLanguageChanged;
+			Rebuild();
+		};
+		DetachedFromVisualTree += (_, _) => LocalizationService.Instance.ActiveLanguageChanged -= OnActiveLanguageChanged;
 
 		Rebuild();
 	}
@@ -179,6 +185,9 @@ public class ValueChipsInput : UserControl
 	}
 
 	private void OnCollectionChanged( object? sender, NotifyCollectionChangedEventArgs e )
+		=> Rebuild();
+
+	private void OnActiveLanguageChanged( object? sender, LocalizationService.ActiveLanguageChangedEventArgs e )
 		=> Rebuild();
 
 
