@@ -107,10 +107,9 @@ public static class DesktopApi
             "guid=" + Uri.EscapeDataString(config?.Guid ?? string.Empty),
             "lang=" + Uri.EscapeDataString(LocalizationService.Instance.ActiveLanguage ?? string.Empty),
         ];
-        // Only a two-letter code is passed as a country; other values such as a unit, "cm" too,
-        // are left out.
-        if (!string.IsNullOrEmpty(config?.DesktopCountry) && config.DesktopCountry.Length == 2 && config.DesktopCountry != "cm")
-            parts.Add("country=" + Uri.EscapeDataString(config.DesktopCountry));
+        // Only a country code is passed as a country; other values such as a unit are left out.
+        if (SelectedCountry(config) is string country)
+            parts.Add("country=" + Uri.EscapeDataString(country));
         return $"{Host}/app/{target}?{string.Join("&", parts)}";
     }
 
@@ -133,9 +132,9 @@ public static class DesktopApi
     public static async Task<PrintFormatsResponse?> GetPrintFormatsAsync(ProgramConfig? config)
     {
         string? country = config?.DesktopCountry;
-        // A two-letter value other than "cm" is sent as a country, any other non-empty value as
-        // the unit; empty sends neither.
-        string query = country?.Length == 2 && country != "cm" ? "country=" + country : country?.Length > 0 ? "unit=" + country : string.Empty;
+        // A country code is sent as a country, any other non-empty value as the unit; empty
+        // sends neither.
+        string query = SelectedCountry(config) != null ? "country=" + country : country?.Length > 0 ? "unit=" + country : string.Empty;
         return await GetAsync<PrintFormatsResponse>("print-formats?" + query + "&lang=" + Lang, config);
     }
 
