@@ -21,7 +21,7 @@ public static class LicenseVerify
    public static void BrandResultPicture( SKBitmap preview )
    {
       // The text size is one seventh of the width, for example 1400 pixels give 200.
-      int size2 = preview.Width / 7;
-      preview.DrawOverlayText( "D E M O", size2, SKColors.Red );
+      int textSize = preview.Width / 7;
+      preview.DrawOverlayText( "D E M O", textSize, SKColors.Red );
    }
 }
