@@ -19,7 +19,7 @@ namespace lorrira.Mosaic.UI.Rapid
         private ITabPage activePage;
         private ITabContainer container;
         private ITabPageCreate createPage;
-        private RapidMosaicCreator ocm;
+        private RapidMosaicCreator mosaicCreator;
         private ProgramConfig programConfig;
         private ITabPageProgress progressPage;
         private ITabPageSetup setupPage;
@@ -82,7 +82,7 @@ namespace lorrira.Mosaic.UI.Rapid
         }
 
         public void RegisterComponents(ITabContainer container, ITabButton btnWelcome, ITabButton btnCreate,
-            ITabButton btnView, ITabButton btnSetup, ITabButton btnDebug)
+            ITabButton btnView, ITabButton btnSetup, ITabButton btnProgress)
         {
             // Pages must be resolved before the dictionaries are filled, since they serve as keys.
             // Add throws if a resolved page is null or two pages are the same instance.
@@ -98,7 +98,7 @@ namespace lorrira.Mosaic.UI.Rapid
             tabButtons.Add(createPage, btnCreate);
             tabButtons.Add(viewPage, btnView);
             tabButtons.Add(setupPage, btnSetup);
-            tabButtons.Add(progressPage, btnDebug);
+            tabButtons.Add(progressPage, btnProgress);
 
             // The welcome page is optional; ResolvePage returns default when resolution fails.
             if (welcomePage != null && !tabButtons.ContainsKey(welcomePage))
@@ -120,12 +120,12 @@ namespace lorrira.Mosaic.UI.Rapid
 
             // Database path depends on the configured search paths
             programConfig.TmpDatabasePath = GetDatabasePath();
-            ocm = new RapidMosaicCreator(programConfig, progressPage.ProgressManager, progressPage.ProgressManagerMain);
+            mosaicCreator = new RapidMosaicCreator(programConfig, progressPage.ProgressManager, progressPage.ProgressManagerMain);
             // Buttons are disabled before the worker starts so no page switch can happen while the
             // calculation runs; OnCalculationCompleted re-enables them.
             EnDisableButtons(true);
             BackgroundWorker worker = new BackgroundWorker();
-            worker.DoWork += ocm.DoCalculation;
+            worker.DoWork += mosaicCreator.DoCalculation;
             worker.RunWorkerCompleted += OnCalculationCompleted;
             worker.RunWorkerAsync();
         }
@@ -402,7 +402,7 @@ namespace lorrira.Mosaic.UI.Rapid
             {
                 // When OpenFile throws, the failure is logged, the flag blocks the switch to the
                 // viewer and the progress page shows the error.
-                bool showViewer = false;
+                bool openFailed = false;
                 try
                 {
                     viewPage.OpenFile(programConfig.OutputPath);
@@ -411,10 +411,10 @@ namespace lorrira.Mosaic.UI.Rapid
                 {
                     Logger.Log(ex, LogType.Error, ObjectName, "Opening '{0}' failed.", programConfig.OutputPath);
                     progressPage.ShowError(ex);
-                    showViewer = true;
+                    openFailed = true;
                 }
 
-                if (!showViewer)
+                if (!openFailed)
                     SwitchPage(viewPage);
             }
         }
