@@ -530,19 +530,19 @@ namespace lorrira.Mosaic.UI.Rapid
                 programConfig.Save();
 
                 // Show page in container
-                container.ShowTab((ITabPage)page);
+                container.ShowTab(page);
 
                 // Highlight corresponding button
-                if (tabButtons.ContainsKey((ITabPage)page))
+                if (tabButtons.ContainsKey(page))
                 {
-                    SetActiveButton(tabButtons[(ITabPage)page]);
+                    SetActiveButton(tabButtons[page]);
                 }
 
                 // Initialize page
                 page.OnActivate(this, new EventArgs());
 
                 // Set active flag
-                activePage = (ITabPage)page;
+                activePage = page;
             }
         }
 
