@@ -159,16 +159,16 @@ namespace lorrira.Mosaic.UI.Rapid
                     programConfig.TmpInputPath = FileExtension.GetTempFile(".jpg");
                     // Collage has no source photo, so a blank canvas with the print's pixel size
                     // stands in as the input. It is portrait unless Landscape is set.
-                    int w = (int)Math.Max(programConfig.PrintSize.Height, programConfig.PrintSize.Width);
-                    int h = (int)Math.Min(programConfig.PrintSize.Height, programConfig.PrintSize.Width);
-                    int wW = h;
-                    int hW = w;
+                    int longSide = (int)Math.Max(programConfig.PrintSize.Height, programConfig.PrintSize.Width);
+                    int shortSide = (int)Math.Min(programConfig.PrintSize.Height, programConfig.PrintSize.Width);
+                    int canvasWidth = shortSide;
+                    int canvasHeight = longSide;
                     if (programConfig.CollageMosaic.Landscape)
                     {
-                        wW = w;
-                        hW = h;
+                        canvasWidth = longSide;
+                        canvasHeight = shortSide;
                     }
-                    using (SKBitmap canvas = new SKBitmap(wW, hW))
+                    using (SKBitmap canvas = new SKBitmap(canvasWidth, canvasHeight))
                     {
                         canvas.SaveJpg(programConfig.TmpInputPath, MosaicDefines.JpgQuality);
                     }
@@ -523,11 +523,11 @@ namespace lorrira.Mosaic.UI.Rapid
             // This divides by 2.54, so the value is pixels per centimetre, matching the cm tile
             // sizes. Example: 300 ppi gives about 118.1 px/cm, and a 3 cm maximum tile becomes a
             // MaxTileResolution of (int)(354.3²) = 125,536 px².
-            double printPPmm = printSize.Ppi / 2.54d;
+            double printPPcm = printSize.Ppi / 2.54d;
             config.MaxTileAngle = programConfig.ChaosMosaic.TileAngleVariation;
             config.MinTileAngle = -config.MaxTileAngle;
-            config.MaxTileResolution = (int)Math.Pow(tileSizeChaosMosaic.Max * printPPmm, 2);
-            config.MinTileResolution = (int)Math.Pow(tileSizeChaosMosaic.Min * printPPmm, 2);
+            config.MaxTileResolution = (int)Math.Pow(tileSizeChaosMosaic.Max * printPPcm, 2);
+            config.MinTileResolution = (int)Math.Pow(tileSizeChaosMosaic.Min * printPPcm, 2);
             int tileCount = new ChaosPreprocessor(config).GetRealTileCount(config, progressManager, null);
             // Each picture may be reused about three times per full pass of the database, plus
             // one. Example: 1000 tiles over 300 pictures gives Floor(3.33) * 3 + 1 = 10. This only
@@ -538,7 +538,7 @@ namespace lorrira.Mosaic.UI.Rapid
                 config.MaxTileUseCount = (int)minNeededRepeatings;
             }
             // Equal tiles must lie at least two maximum tile widths apart in pixels.
-            config.MinTileEqualDistance = (int)(2 * tileSizeChaosMosaic.Max * printPPmm);
+            config.MinTileEqualDistance = (int)(2 * tileSizeChaosMosaic.Max * printPPcm);
             
             Logger.Log(LogType.Message, ObjectName, $"Generated a new ChaosPreprocessorConfig: TileCount: {tileCount}, MaxTileUseCount: {config.MaxTileUseCount}, MosaicResolution: {config.MosaicResolution}, MinTileEqualDistance: {config.MinTileEqualDistance}, MaxRatioDiff: {config.MaxRatioDiff}");
 
@@ -568,24 +568,24 @@ namespace lorrira.Mosaic.UI.Rapid
             return config;
         }
 
-        private RandomPreprocessorConfig GetCollagePreprocessorConfig(string inputName, PrintSize printSize, MinMaxD tileSizeChaosMosaic, MosaicDatabase database)
+        private RandomPreprocessorConfig GetCollagePreprocessorConfig(string inputName, PrintSize printSize, MinMaxD tileSizeCollage, MosaicDatabase database)
         {
             // Collage builds a Chaos-type config and takes its angle variation from the Chaos
             // settings. It differs from the Chaos path only in counting tiles with
             // RandomPreprocessor.
             RandomPreprocessorConfig config = (RandomPreprocessorConfig)GetPreprocessorConfig(PreprocessorTypes.Chaos, inputName, printSize, database, 1d);
-            double printPPmm = printSize.Ppi / 2.54d;
+            double printPPcm = printSize.Ppi / 2.54d;
             config.MaxTileAngle = programConfig.ChaosMosaic.TileAngleVariation;
             config.MinTileAngle = -config.MaxTileAngle;
-            config.MaxTileResolution = (int)Math.Pow(tileSizeChaosMosaic.Max * printPPmm, 2);
-            config.MinTileResolution = (int)Math.Pow(tileSizeChaosMosaic.Min * printPPmm, 2);
+            config.MaxTileResolution = (int)Math.Pow(tileSizeCollage.Max * printPPcm, 2);
+            config.MinTileResolution = (int)Math.Pow(tileSizeCollage.Min * printPPcm, 2);
             int tileCount = new RandomPreprocessor(config).GetRealTileCount(config, progressManager, null);
             double minNeededRepeatings = (Math.Floor((double)tileCount / database.Count) * 3 + 1);
             if(minNeededRepeatings > config.MaxTileUseCount)
             {
                 config.MaxTileUseCount = (int)minNeededRepeatings;
             }
-            config.MinTileEqualDistance = (int)(2 * tileSizeChaosMosaic.Max * printPPmm);
+            config.MinTileEqualDistance = (int)(2 * tileSizeCollage.Max * printPPcm);
             
             Logger.Log(LogType.Message, ObjectName, $"Generated a new ChaosPreprocessorConfig: TileCount: {tileCount}, MaxTileUseCount: {config.MaxTileUseCount}, MosaicResolution: {config.MosaicResolution}, MinTileEqualDistance: {config.MinTileEqualDistance}, MaxRatioDiff: {config.MaxRatioDiff}");
 
@@ -616,9 +616,9 @@ namespace lorrira.Mosaic.UI.Rapid
             // start size converted to pixels.
             config.MinTileEqualDistance = (int)(2 * Math.Sqrt(config.MosaicResolution) / Math.Sqrt(config.TileCount));
 
-            double printPPmm = printSize.Ppi / 2.54d;            
+            double printPPcm = printSize.Ppi / 2.54d;            
             // Here StartSize (in cm) is multiplied by pixels per centimetre.
-            config.MinTileEqualDistance = (int)(programConfig.DetailMosaic.StartSize * printPPmm);
+            config.MinTileEqualDistance = (int)(programConfig.DetailMosaic.StartSize * printPPcm);
 
             Logger.Log(LogType.Message, ObjectName, $"Generated a new DetailPreprocessorConfig: TileCount: {realTileCount}, MaxTileUseCount: {config.MaxTileUseCount}, MosaicResolution: {config.MosaicResolution}, MinTileEqualDistance: {config.MinTileEqualDistance}, MaxRatioDiff: {config.MaxRatioDiff}");
 
@@ -812,16 +812,16 @@ namespace lorrira.Mosaic.UI.Rapid
 
                     // Each blend step works on its own clone, so every rendering starts from the
                     // unblended mosaic.
-                    using SKBitmap t = rendered.Copy();
+                    using SKBitmap mosaic = rendered.Copy();
 
-                    SKBitmap i = input.Resize(renderData.OutputSize);
+                    SKBitmap overlay = input.Resize(renderData.OutputSize);
                     // When cut-off tiles are not rendered, the input is made transparent wherever
-                    // t shows the background color, so the overlay only tints the tiles.
+                    // mosaic shows the background color, so the overlay only tints the tiles.
                     if (preprocessorType == PreprocessorTypes.Chaos && !programConfig.ChaosMosaic.RenderCutOffTiles)
                     {
-                        using (SKBitmap resized = i)
+                        using (SKBitmap resized = overlay)
                         {
-                            i = t.SetColorToTransparency(resized, programConfig.ChaosMosaic.BackgroundColor);
+                            overlay = mosaic.SetColorToTransparency(resized, programConfig.ChaosMosaic.BackgroundColor);
                         }
                     }
 
@@ -831,31 +831,31 @@ namespace lorrira.Mosaic.UI.Rapid
                     short incrementValue = (short)-(255 - 2.55 * blendValue);
 
                     // The alpha step is applied to the resized input only, so the rendered mosaic
-                    // in t stays opaque and the input is drawn over it at the chosen strength.
-                    using (SKBitmap unblended = i)
+                    // itself stays opaque and the input is drawn over it at the chosen strength.
+                    using (SKBitmap unblended = overlay)
                     {
-                        i = unblended.IncrementAlphaChannel(incrementValue);
+                        overlay = unblended.IncrementAlphaChannel(incrementValue);
                     }
                     // On Mono the bitmap is saved as PNG and decoded again from the start of the
                     // stream before it is drawn as an overlay.
                     if(MonoExtension.IsRunningOnMono)
                     {
-                        using (SKBitmap encoded = i)
+                        using (SKBitmap encoded = overlay)
                         using (MemoryStream stream = new MemoryStream())
                         {
                             encoded.Save(stream, SKEncodedImageFormat.Png, 100);
                             stream.Position = 0;
                             using (SKData pngData = SKData.Create(stream))
                             {
-                                i = SKBitmap.Decode(pngData);
+                                overlay = SKBitmap.Decode(pngData);
                             }
                         }
                     }
 
-                    t.DrawOverlayBitmap(i, new SKPointI(0, 0));
-                    i.Dispose();
+                    mosaic.DrawOverlayBitmap(overlay, new SKPointI(0, 0));
+                    overlay.Dispose();
 
-                    rendering.SetBitmapData(t);
+                    rendering.SetBitmapData(mosaic);
 
                     GC.Collect();
                 }
