@@ -1182,9 +1182,8 @@ public class ProgramConfig
         // a missing or malformed project file throws to the caller. Members marked XmlIgnore keep
         // their constructor values.
         using var reader = new StreamReader(fileName);
-        var x = new XmlSerializer(typeof(ProgramConfig));
-        var config = (ProgramConfig)x.Deserialize(reader);
-        return config;
+        var serializer = new XmlSerializer(typeof(ProgramConfig));
+        return (ProgramConfig)serializer.Deserialize(reader);
     }
 
     /// <summary>

@@ -38,7 +38,6 @@ namespace lorrira.Mosaic.UI.Rapid
         /// </summary>
         public static void Upload(MosaicSolution actualMosaicSolution, MosaicType actualMosaicType, RapidMosaicData rapidMosaicData, MosaicRendering rendering, ProgramConfig pConfig, MultibleFileUploadHelper uploader, string databasePath)
         {
-            string temppath = Path.GetTempPath();
             // The timestamp to ten-thousandths of a second keeps the temporary file names of
             // separate uploads distinct.
             string id = DateTime.Now.ToString("yyyyMMddHHmmssffff");
