@@ -134,7 +134,7 @@ public class ViewerViewModel : TabPage, ITabPageView
   }
 
   /// <summary>Empty-state button: pick a project and open it.</summary>
-  public ICommand OpenFolderCommand => new RelayCommand(async () =>
+  public ICommand OpenProjectCommand => new RelayCommand(async () =>
   {
     string? path = await PickProjectFileAsync();
     if (string.IsNullOrEmpty(path))

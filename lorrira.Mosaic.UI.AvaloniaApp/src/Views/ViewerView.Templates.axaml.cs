@@ -16,9 +16,9 @@ namespace lorrira.Mosaic.UI.AvaloniaApp.Views
         private static readonly ITemplate<Panel?> TwoColumnItemsPanel =
             new FuncTemplate<Panel?>(() => new UniformGrid { Columns = 2 });
 
-        // One source tile: preview image, name, warning icon and check mark.
-        private static readonly IDataTemplate SourceTileTemplate =
-            new FuncDataTemplate<object>((_, _) => BuildSourceTile());
+        // One variant tile: preview image, name, warning icon and check mark.
+        private static readonly IDataTemplate VariantTileTemplate =
+            new FuncDataTemplate<object>((_, _) => BuildVariantTile());
 
         // Items panel stacking the entries below each other.
         private static readonly ITemplate<Panel?> StackedItemsPanel =
@@ -28,7 +28,7 @@ namespace lorrira.Mosaic.UI.AvaloniaApp.Views
         /// Builds a new control tree per item; all bindings resolve against the item's data
         /// context.
         /// </summary>
-        private static Control BuildSourceTile()
+        private static Control BuildVariantTile()
         {
             var preview = new Image
             {

@@ -86,7 +86,7 @@ public partial class ViewerView : UserControl
 
 	private static Panel? CreateSkippedPanel() => StackedItemsPanel.Build();
 
-	private static Control BuildVariantItem(VariantItem item, INameScope scope) => BuildSourceTile();
+	private static Control BuildVariantItem(VariantItem item, INameScope scope) => BuildVariantTile();
 
 	/// <summary>
 	/// One skipped picture: its name, with the full path as tooltip, and the reason below.
@@ -270,22 +270,22 @@ public partial class ViewerView : UserControl
 		emptyHint.Bind(TextBlock.TextProperty, new Binding("Strings[NoImageHint]"));
 		emptyState.Children.Add(emptyHint);
 
-		var openFolderButton = new Button
+		var openProjectButton = new Button
 		{
 			Classes = { "secondary" },
 			HorizontalAlignment = HorizontalAlignment.Center,
 			Margin = new Thickness(0, 6, 0, 0)
 		};
-		openFolderButton.Bind(Button.CommandProperty, new Binding("OpenFolderCommand"));
-		openFolderButton.Bind(ToolTip.TipProperty, new Binding("Strings[ChooseFolder]"));
-		emptyState.Children.Add(openFolderButton);
+		openProjectButton.Bind(Button.CommandProperty, new Binding("OpenProjectCommand"));
+		openProjectButton.Bind(ToolTip.TipProperty, new Binding("Strings[ChooseFolder]"));
+		emptyState.Children.Add(openProjectButton);
 
-		var openFolderRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-		openFolderButton.Content = openFolderRow;
-		openFolderRow.Children.Add(CreateIcon("IconFolder"));
-		var openFolderText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-		openFolderText.Bind(TextBlock.TextProperty, new Binding("Strings[OpenProject]"));
-		openFolderRow.Children.Add(openFolderText);
+		var openProjectRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+		openProjectButton.Content = openProjectRow;
+		openProjectRow.Children.Add(CreateIcon("IconFolder"));
+		var openProjectText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+		openProjectText.Bind(TextBlock.TextProperty, new Binding("Strings[OpenProject]"));
+		openProjectRow.Children.Add(openProjectText);
 
 		// Loading overlay
 		var loadingOverlay = new Border { Classes = { "loading-overlay" } };
