@@ -1,4 +1,4 @@
-using avalon = Avalonia;
+using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using lorrira.Mosaic.UI.Rapid;
 
@@ -11,7 +11,7 @@ public sealed class VariantItem : ObservableObject
   public const int ThumbnailWidth = 360;
 
   private string name;
-  private avalon::Media.Imaging.Bitmap thumbnail;
+  private Bitmap thumbnail;
   private bool hasSkippedPictures;
   private string noticeText = string.Empty;
 
@@ -29,7 +29,7 @@ public sealed class VariantItem : ObservableObject
   public string Name { get => name; set => SetProperty(ref name, value); }
 
   /// <summary>The decoded thumbnail — the outgoing one is disposed when replaced.</summary>
-  public avalon::Media.Imaging.Bitmap Thumbnail
+  public Bitmap Thumbnail
   {
     get => thumbnail;
     set
