@@ -26,20 +26,20 @@ using lorrira.Utils.UI;
 namespace lorrira.Mosaic.UI.AvaloniaApp.ViewModels;
 
 /// <summary>
-/// View model of the configuration page (SPEC §7.16): the settings form with
+/// View model of the configuration page: the settings form with
 /// save and discard, plus the read-only information block. The form edits a
 /// working <see cref="Config"/> that is only written to the shared configuration
 /// when saved, so discarding abandons every change at once.
 /// </summary>
 public class ConfigViewModel : TabPage, ITabPageSetup
 {
-	/// <summary>Smallest accepted single tile size in centimetres (SPEC §7.16.2).</summary>
+	/// <summary>Smallest accepted single tile size in centimetres.</summary>
 	public const double TileSizeMin = 0.5;
 
-	/// <summary>Largest accepted single tile size in centimetres (SPEC §7.16.2).</summary>
+	/// <summary>Largest accepted single tile size in centimetres.</summary>
 	public const double TileSizeMax = 50.0;
 
-	/// <summary>Largest accepted noise width in standard deviations (SPEC §7.16.3).</summary>
+	/// <summary>Largest accepted noise width in standard deviations.</summary>
 	public const double NoiseMax = 1000.0;
 
 	private ProgramConfig? savedConfig;
@@ -69,31 +69,31 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 		.ToList();
 
 	/// <summary>
-	/// The entries of the desktop country combo box (SPEC §3.5).
+	/// The entries of the desktop country combo box.
 	/// </summary>
 	public ObservableCollection<CountryOption> Countries { get; } = new();
 
 	/// <summary>
 	/// The chip source of the blend values, reused from the Mosaic tabs without
-	/// referencing them (SPEC §7.17.2).
+	/// referencing them.
 	/// </summary>
 	public ObservableCollection<ChipValue> BlendValues { get; } = new();
 
 	/// <summary>
 	/// The chip source of the classic tile sizes, reused from the Mosaic tabs
-	/// without referencing them (SPEC §7.17.3).
+	/// without referencing them.
 	/// </summary>
 	public ObservableCollection<ChipValue> ClassicTileSizes { get; } = new();
 
 	/// <summary>
 	/// The chip source of the parquet tile sizes, reused from the Mosaic tabs
-	/// without referencing them (SPEC §7.17.4).
+	/// without referencing them.
 	/// </summary>
 	public ObservableCollection<ChipValue> ParquetTileSizes { get; } = new();
 
 	/// <summary>
 	/// The chip source of the noise widths, reused from the Mosaic tabs without
-	/// referencing them (SPEC §7.17.5).
+	/// referencing them.
 	/// </summary>
 	public ObservableCollection<ChipValue> DetailNoises { get; } = new();
 
@@ -170,7 +170,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	private LanguageItem? selectedLanguage;
 
 	/// <summary>
-	/// Gets or sets the selection of the language combo box (SPEC §7.16.1).
+	/// Gets or sets the selection of the language combo box.
 	/// </summary>
 	public LanguageItem? SelectedLanguage
 	{
@@ -181,7 +181,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	private CountryOption? selectedCountry;
 
 	/// <summary>
-	/// Gets or sets the selection of the desktop country combo box (SPEC §3.5):
+	/// Gets or sets the selection of the desktop country combo box:
 	/// the country whose formatting this desktop uses.
 	/// </summary>
 	public CountryOption? SelectedCountry
@@ -191,7 +191,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	}
 
 	/// <summary>
-	/// Loads the desktop country list (SPEC §3.5). The entry "automatic" names
+	/// Loads the desktop country list. The entry "automatic" names
 	/// the detected country.
 	/// </summary>
 	private async void LoadCountriesAsync()
@@ -266,8 +266,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	private bool collageIgnoreCroppedTiles;
 
 	/// <summary>
-	/// Gets or sets a value indicating whether the classic mosaic is created
-	/// (SPEC §7.16.3).
+	/// Gets or sets a value indicating whether the classic mosaic is created.
 	/// </summary>
 	public bool ClassicDoCreate
 	{
@@ -276,8 +275,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	}
 
 	/// <summary>
-	/// Gets or sets a value indicating whether the parquet mosaic is created
-	/// (SPEC §7.16.4).
+	/// Gets or sets a value indicating whether the parquet mosaic is created.
 	/// </summary>
 	public bool ParquetDoCreate
 	{
@@ -286,8 +284,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	}
 
 	/// <summary>
-	/// Gets or sets a value indicating whether the detail mosaic is created
-	/// (SPEC §7.16.5).
+	/// Gets or sets a value indicating whether the detail mosaic is created.
 	/// </summary>
 	public bool DetailDoCreate
 	{
@@ -296,8 +293,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	}
 
 	/// <summary>
-	/// Gets or sets the start tile size of the detail mosaic in centimetres
-	/// (SPEC §7.16.5).
+	/// Gets or sets the start tile size of the detail mosaic in centimetres.
 	/// </summary>
 	public decimal DetailStartSize
 	{
@@ -306,8 +302,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	}
 
 	/// <summary>
-	/// Gets or sets the maximum refining steps of the detail mosaic
-	/// (SPEC §7.16.5).
+	/// Gets or sets the maximum refining steps of the detail mosaic.
 	/// </summary>
 	public decimal DetailMaxRefiningSteps
 	{
@@ -316,8 +311,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	}
 
 	/// <summary>
-	/// Gets or sets a value indicating whether the chaos mosaic is created
-	/// (SPEC §7.16.6).
+	/// Gets or sets a value indicating whether the chaos mosaic is created.
 	/// </summary>
 	public bool ChaosDoCreate
 	{
@@ -327,7 +321,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 
 	/// <summary>
 	/// Gets or sets a value indicating whether the chaos mosaic is surrounded by
-	/// a frame (SPEC §7.16.6).
+	/// a frame.
 	/// </summary>
 	public bool ChaosAddFrame
 	{
@@ -337,7 +331,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 
 	/// <summary>
 	/// Gets or sets a value indicating whether a drop shadow is rendered below
-	/// the chaos mosaic (SPEC §7.16.6).
+	/// the chaos mosaic.
 	/// </summary>
 	public bool ChaosAddShadow
 	{
@@ -346,8 +340,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	}
 
 	/// <summary>
-	/// Gets or sets the frame line width of the chaos mosaic in millimetres
-	/// (SPEC §7.16.6).
+	/// Gets or sets the frame line width of the chaos mosaic in millimetres.
 	/// </summary>
 	public decimal ChaosFrameWidthMm
 	{
@@ -356,8 +349,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	}
 
 	/// <summary>
-	/// Gets or sets the drop shadow width of the chaos mosaic in millimetres
-	/// (SPEC §7.16.6).
+	/// Gets or sets the drop shadow width of the chaos mosaic in millimetres.
 	/// </summary>
 	public decimal ChaosShadowWidthMm
 	{
@@ -367,7 +359,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 
 	/// <summary>
 	/// Gets or sets a value indicating that cut-off tiles are left out of the
-	/// chaos mosaic; inverted property of RenderCutOffTiles (SPEC §7.16.6).
+	/// chaos mosaic; inverted property of RenderCutOffTiles.
 	/// </summary>
 	public bool ChaosIgnoreCroppedTiles
 	{
@@ -376,7 +368,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	}
 
 	/// <summary>
-	/// Gets or sets the frame colour of the chaos mosaic (SPEC §7.16.6).
+	/// Gets or sets the frame colour of the chaos mosaic.
 	/// </summary>
 	public Color ChaosFrameColor
 	{
@@ -396,7 +388,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	public IBrush ChaosFrameBrush => new SolidColorBrush(ChaosFrameColor);
 
 	/// <summary>
-	/// Gets or sets the background colour of the chaos mosaic (SPEC §7.16.6).
+	/// Gets or sets the background colour of the chaos mosaic.
 	/// </summary>
 	public Color ChaosBackgroundColor
 	{
@@ -418,7 +410,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 
 	/// <summary>
 	/// Gets or sets a value indicating whether the photo collage is surrounded by
-	/// a frame (SPEC §7.16.7).
+	/// a frame.
 	/// </summary>
 	public bool CollageAddFrame
 	{
@@ -428,7 +420,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 
 	/// <summary>
 	/// Gets or sets a value indicating whether a drop shadow is rendered below
-	/// the photo collage (SPEC §7.16.7).
+	/// the photo collage.
 	/// </summary>
 	public bool CollageAddShadow
 	{
@@ -437,8 +429,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	}
 
 	/// <summary>
-	/// Gets or sets the frame line width of the photo collage in millimetres
-	/// (SPEC §7.16.7).
+	/// Gets or sets the frame line width of the photo collage in millimetres.
 	/// </summary>
 	public decimal CollageFrameWidthMm
 	{
@@ -447,8 +438,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	}
 
 	/// <summary>
-	/// Gets or sets the drop shadow width of the photo collage in millimetres
-	/// (SPEC §7.16.7).
+	/// Gets or sets the drop shadow width of the photo collage in millimetres.
 	/// </summary>
 	public decimal CollageShadowWidthMm
 	{
@@ -458,7 +448,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 
 	/// <summary>
 	/// Gets or sets a value indicating that cut-off tiles are left out of the
-	/// photo collage; inverted property of RenderCutOffTiles (SPEC §7.16.7).
+	/// photo collage; inverted property of RenderCutOffTiles.
 	/// </summary>
 	public bool CollageIgnoreCroppedTiles
 	{
@@ -467,7 +457,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	}
 
 	/// <summary>
-	/// Gets or sets the frame colour of the photo collage (SPEC §7.16.7).
+	/// Gets or sets the frame colour of the photo collage.
 	/// </summary>
 	public Color CollageFrameColor
 	{
@@ -487,7 +477,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	public IBrush CollageFrameBrush => new SolidColorBrush(CollageFrameColor);
 
 	/// <summary>
-	/// Gets or sets the background colour of the photo collage (SPEC §7.16.7).
+	/// Gets or sets the background colour of the photo collage.
 	/// </summary>
 	public Color CollageBackgroundColor
 	{
@@ -518,57 +508,57 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	private bool collageExpanded;
 
 	/// <summary>
-	/// Opens the classic settings expander (SPEC §7.16.3).
+	/// Opens the classic settings expander.
 	/// </summary>
 	public bool ClassicExpanded { get => classicExpanded; set => SetProperty(ref classicExpanded, value); }
 
 	/// <summary>
-	/// Opens the parquet settings expander (SPEC §7.16.4).
+	/// Opens the parquet settings expander.
 	/// </summary>
 	public bool ParquetExpanded { get => parquetExpanded; set => SetProperty(ref parquetExpanded, value); }
 
 	/// <summary>
-	/// Opens the detail settings expander (SPEC §7.16.5).
+	/// Opens the detail settings expander.
 	/// </summary>
 	public bool DetailExpanded { get => detailExpanded; set => SetProperty(ref detailExpanded, value); }
 
 	/// <summary>
-	/// Opens the chaos settings expander (SPEC §7.16.6).
+	/// Opens the chaos settings expander.
 	/// </summary>
 	public bool ChaosExpanded { get => chaosExpanded; set => SetProperty(ref chaosExpanded, value); }
 
 	/// <summary>
-	/// Opens the photo collage settings expander (SPEC §7.16.7).
+	/// Opens the photo collage settings expander.
 	/// </summary>
 	public bool CollageExpanded { get => collageExpanded; set => SetProperty(ref collageExpanded, value); }
 
 	/// <summary>
 	/// Gets the headline of the classic expander; it states whether the type is
-	/// created at all and with which tile sizes (SPEC §7.16.3).
+	/// created at all and with which tile sizes.
 	/// </summary>
 	public string ClassicSummary => TypeSummary(ClassicDoCreate,
 		string.Format(Loc["summaryTileSizes"], ChipValue.Join(ClassicTileSizes, "cm")));
 
 	/// <summary>
-	/// Gets the headline of the parquet expander (SPEC §7.16.4).
+	/// Gets the headline of the parquet expander.
 	/// </summary>
 	public string ParquetSummary => TypeSummary(ParquetDoCreate,
 		string.Format(Loc["summaryTileSizes"], ChipValue.Join(ParquetTileSizes, "cm")));
 
 	/// <summary>
-	/// Gets the headline of the detail expander (SPEC §7.16.5).
+	/// Gets the headline of the detail expander.
 	/// </summary>
 	public string DetailSummary => TypeSummary(DetailDoCreate,
 		string.Format(Loc["summaryNoises"], ChipValue.Join(DetailNoises, string.Empty)));
 
 	/// <summary>
-	/// Gets the headline of the chaos expander (SPEC §7.16.6).
+	/// Gets the headline of the chaos expander.
 	/// </summary>
 	public string ChaosSummary => TypeSummary(ChaosDoCreate,
 		string.Format(Loc["summaryTileSizes"], ChipValue.Join(ChaosTileSizes, "cm")));
 
 	/// <summary>
-	/// Gets the headline of the photo collage expander (SPEC §7.16.7).
+	/// Gets the headline of the photo collage expander.
 	/// </summary>
 	public string CollageSummary => Loc["summaryCollage"] + " · "
 		+ string.Format(Loc["summaryTileSizes"], ChipValue.Join(CollageTileSizes, "cm"));
@@ -583,45 +573,42 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 
 	/// <summary>
 	/// Gets a value indicating whether the classic switch may be switched off;
-	/// the last type may not, at least one must remain (SPEC §7.16.3).
+	/// the last type may not, at least one must remain.
 	/// </summary>
 	public bool CanToggleClassic => !ClassicDoCreate || ActiveTypeCount > 1;
 
 	/// <summary>
-	/// Gets a value indicating whether the parquet switch may be switched off
-	/// (SPEC §7.16.4).
+	/// Gets a value indicating whether the parquet switch may be switched off.
 	/// </summary>
 	public bool CanToggleParquet => !ParquetDoCreate || ActiveTypeCount > 1;
 
 	/// <summary>
-	/// Gets a value indicating whether the detail switch may be switched off
-	/// (SPEC §7.16.5).
+	/// Gets a value indicating whether the detail switch may be switched off.
 	/// </summary>
 	public bool CanToggleDetail => !DetailDoCreate || ActiveTypeCount > 1;
 
 	/// <summary>
-	/// Gets a value indicating whether the chaos switch may be switched off
-	/// (SPEC §7.16.6).
+	/// Gets a value indicating whether the chaos switch may be switched off.
 	/// </summary>
 	public bool CanToggleChaos => !ChaosDoCreate || ActiveTypeCount > 1;
 
 	/// <summary>
-	/// Gets the tool-tip of the classic switch while it is locked (SPEC §7.16.3).
+	/// Gets the tool-tip of the classic switch while it is locked.
 	/// </summary>
 	public string? ClassicSwitchToolTip => CanToggleClassic ? null : Loc["msgMinOneType"];
 
 	/// <summary>
-	/// Gets the tool-tip of the parquet switch while it is locked (SPEC §7.16.4).
+	/// Gets the tool-tip of the parquet switch while it is locked.
 	/// </summary>
 	public string? ParquetSwitchToolTip => CanToggleParquet ? null : Loc["msgMinOneType"];
 
 	/// <summary>
-	/// Gets the tool-tip of the detail switch while it is locked (SPEC §7.16.5).
+	/// Gets the tool-tip of the detail switch while it is locked.
 	/// </summary>
 	public string? DetailSwitchToolTip => CanToggleDetail ? null : Loc["msgMinOneType"];
 
 	/// <summary>
-	/// Gets the tool-tip of the chaos switch while it is locked (SPEC §7.16.6).
+	/// Gets the tool-tip of the chaos switch while it is locked.
 	/// </summary>
 	public string? ChaosSwitchToolTip => CanToggleChaos ? null : Loc["msgMinOneType"];
 
@@ -633,7 +620,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 
 	/// <summary>
 	/// Gets or sets a value indicating whether the photo collage is cropped to
-	/// best fit the image (SPEC §7.16.7).
+	/// best fit the image.
 	/// </summary>
 	public bool SmartCrop
 	{
@@ -643,7 +630,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 
 	/// <summary>
 	/// Gets or sets a value indicating whether the existence of a new version is
-	/// queried at startup and on activation of the application (SPEC §7.16.1).
+	/// queried at startup and on activation of the application.
 	/// </summary>
 	public bool CheckUpdates
 	{
@@ -653,7 +640,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 
 	/// <summary>
 	/// Gets the text of the version field in the Software block, for example
-	/// “Installed version V3.00.0  –  last checked today 09:41” (SPEC §7.16.1):
+	/// “Installed version V3.00.0  –  last checked today 09:41”:
 	/// the running version next to the point in time of the last check; without
 	/// a completed check a "never checked" text is shown.
 	/// </summary>
@@ -673,7 +660,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	}
 
 	/// <summary>
-	/// Displays whether an expert-requested check is running (SPEC §7.16.1);
+	/// Displays whether an expert-requested check is running;
 	/// disables the check button.
 	/// </summary>
 	public bool IsCheckingUpdates
@@ -684,7 +671,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 
 	/// <summary>
 	/// The result of the last expert-requested update check: that the application
-	/// is up to date or that a newer version is available (SPEC §7.16.1). Empty
+	/// is up to date or that a newer version is available. Empty
 	/// after a language change and while no check has been requested.
 	/// </summary>
 	public string? UpdateResultText
@@ -703,27 +690,26 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	}
 
 	/// <summary>
-	/// The caption of the update button: "Download" without the Velopack client
-	/// (SPEC §7.16.1).
+	/// The caption of the update button: "Download" without the Velopack client.
 	/// </summary>
 	public string InstallUpdateText =>
 		AppUpdater.IsVelopackInstalled ? Loc["btnUpdateNow"] : Loc["btnOpenDownload"];
 
 	/// <summary>
-	/// Starts an immediate, user-requested check for an update (SPEC §7.16.1), a
-	/// button in the update block of the software section (SPEC §9.9).
+	/// Starts an immediate, user-requested check for an update, a
+	/// button in the update block of the software section.
 	/// </summary>
 	public ICommand CheckUpdatesNowCommand => new RelayCommand(CheckUpdatesNow);
 
 	/// <summary>
 	/// Gets a value indicating whether this build is a development build; controls
-	/// the visibility of the error simulation buttons (SPEC §7.16.1 #55).
+	/// the visibility of the error simulation buttons.
 	/// </summary>
 	public bool IsDevStage => DesktopApi.IsDevStage;
 
 	/// <summary>
 	/// Calls the global error handler as if an unhandled exception had occurred on
-	/// the UI thread (SPEC §7.16.1 #55): lets the user check visually that the
+	/// the UI thread: lets the user check visually that the
 	/// handler and the error dialog work on this computer.
 	/// </summary>
 	public ICommand TriggerUiErrorCommand => new RelayCommand(() =>
@@ -732,7 +718,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 
 	/// <summary>
 	/// Lets a non-UI thread throw an exception that the global handler does not
-	/// catch (SPEC §7.16.1 #55): the process terminates abruptly. The application
+	/// catch: the process terminates abruptly. The application
 	/// will close afterwards.
 	/// </summary>
 	public ICommand TriggerCrashCommand => new RelayCommand(() =>
@@ -741,7 +727,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 
 	/// <summary>
 	/// Updates to the version carried on this computer by the updater (Velopack
-	/// builds) or opens the download page (SPEC §7.16.1).
+	/// builds) or opens the download page.
 	/// </summary>
 	public ICommand InstallUpdateCommand => new RelayCommand(() =>
 	{
@@ -754,7 +740,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	});
 
 	/// <summary>
-	/// Performs the check and reports its result below the button (SPEC §7.16.1).
+	/// Performs the check and reports its result below the button.
 	/// </summary>
 	private async void CheckUpdatesNow()
 	{
@@ -802,7 +788,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	public LocalizationProvider LicenseLoc { get; } = new("Avalonia.License");
 
 	/// <summary>
-	/// Gets whether the Professional tier is unlocked (SPEC §3.10).
+	/// Gets whether the Professional tier is unlocked.
 	/// </summary>
 	public bool IsProfessional => LicenseManager.IsProfessional;
 
@@ -818,7 +804,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 
 	/// <summary>
 	/// Gets the owner line shown below the caption: "Standard edition" or
-	/// "Licensed to …" (SPEC §7.16, mockup §10.19).
+	/// "Licensed to …".
 	/// </summary>
 	public string LicenseDetail
 	{
@@ -834,7 +820,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	}
 
 	/// <summary>
-	/// Imports an activation file from disc (SPEC §7.16.1); verifying its
+	/// Imports an activation file from disc; verifying its
 	/// signature happens in <see cref="LicenseManager"/>.
 	/// </summary>
 	public ICommand ImportLicenseCommand => new RelayCommand(async () =>
@@ -847,7 +833,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 
 	/// <summary>
 	/// Shows the dialog describing the unlocking of the Professional tier before
-	/// the shop is opened (SPEC §7.16.1).
+	/// the shop is opened.
 	/// </summary>
 	public Func<Task<bool>>? ProPurchaseDialogProvider { get; set; }
 
@@ -875,8 +861,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 
 	/// <summary>
 	/// Gets a value indicating whether the form deviates from the saved
-	/// configuration; drives the visibility of the save and cancel buttons
-	/// (SPEC §9.9).
+	/// configuration; drives the visibility of the save and cancel buttons.
 	/// </summary>
 	public bool IsDirty
 	{
@@ -885,7 +870,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	}
 
 	/// <summary>
-	/// Gets the save command, bound to the Save button (SPEC §7.16).
+	/// Gets the save command, bound to the Save button.
 	/// </summary>
 	public ICommand SaveCommand => new RelayCommand(() =>
 	{
@@ -896,12 +881,12 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	});
 
 	/// <summary>
-	/// Gets the discard command, bound to the abort button (SPEC §7.16).
+	/// Gets the discard command, bound to the abort button.
 	/// </summary>
 	public ICommand DiscardCommand => new RelayCommand(LoadConfiguration);
 
 	/// <summary>
-	/// Gets the reset command, bound to the Reset-all button (SPEC §7.16.3):
+	/// Gets the reset command, bound to the Reset-all button:
 	/// after confirmation all settings are set back to their defaults.
 	/// </summary>
 	public ICommand ResetAllCommand => new RelayCommand(() =>
@@ -971,7 +956,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 
 	/// <summary>
 	/// After a language switch the translated information blocks and the
-	/// country labels are refreshed (SPEC §7.16.1).
+	/// country labels are refreshed.
 	/// </summary>
 	private void OnLanguageChanged()
 	{
@@ -979,7 +964,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 		OnPropertyChanged(nameof(UpdateStatusText));
 		OnPropertyChanged(nameof(InstallUpdateText));
 		// The result text is in the old language, so it is cleared instead of translated.
-		UpdateResultText = null; // SPEC §7.16.1: reset on a changed language
+		UpdateResultText = null; // reset on a changed language
 		IsUpdateAvailable = false;
 		// Without a shared configuration there is no request context, so the countries are not
 		// reloaded.
@@ -1100,7 +1085,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	}
 
 	/// <summary>
-	/// Validates the form content (SPEC §7.16). Every tile size is valid by
+	/// Validates the form content. Every tile size is valid by
 	/// construction of <see cref="ChipValue"/>.
 	/// </summary>
 	/// <returns>True if the content of the form is valid.</returns>
@@ -1118,7 +1103,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 	/// <summary>
 	/// Saves the configuration: the form's values are copied to the shared
 	/// configuration instance (others keep their reference), the language is
-	/// switched and the settings file is written (SPEC §7.16.1).
+	/// switched and the settings file is written.
 	/// </summary>
 	public void SaveConfig()
 	{
@@ -1147,7 +1132,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 		{
 			// Raised only when the country actually changed, so that saving other settings does
 			// not repeat the country request.
-			DesktopApi.RaiseCountryChanged(); // a running country request repeats (SPEC §3.5)
+			DesktopApi.RaiseCountryChanged(); // a running country request repeats
 		}
 	}
 
@@ -1186,7 +1171,7 @@ public class ConfigViewModel : TabPage, ITabPageSetup
 		// once per added chip. Duplicates are dropped and the rest sorted by Min, then Max. For
 		// example, stored sizes 2, 1, 2 give the chips 1 and 2.
 		target.Clear();
-		// configurations written before the automatic cleaning (SPEC §7.16.2)
+		// configurations written before the automatic cleaning
 		// must not produce doubled chips
 		foreach (var value in values.Distinct().OrderBy(v => v.Min).ThenBy(v => v.Max))
 		{
