@@ -45,7 +45,7 @@ public class ViewerViewModel : TabPage, ITabPageView
   private RapidMosaicData? data;
   private string? projectPath;
   private VariantItem? selectedVariant;
-  private int tileSize, reuse;
+  private int solutionIndex, renderingIndex;
   private Bitmap? previewImage;
   private PixelSize imageSize;
   private double zoom = 1;
@@ -215,19 +215,19 @@ public class ViewerViewModel : TabPage, ITabPageView
   }
 
   private List<MosaicSolution> Solutions => SelectedVariant?.Type.Solutions ?? new List<MosaicSolution>();
-  private MosaicSolution? CurrentSolution => Solutions.ElementAtOrDefault(tileSize);
-  private MosaicRendering? CurrentRendering => CurrentSolution?.Renderings.ElementAtOrDefault(reuse);
+  private MosaicSolution? CurrentSolution => Solutions.ElementAtOrDefault(solutionIndex);
+  private MosaicRendering? CurrentRendering => CurrentSolution?.Renderings.ElementAtOrDefault(renderingIndex);
 
   /// <summary>Index of the shown solution of the variant.</summary>
   public double TileSize
   {
-    get => tileSize;
+    get => solutionIndex;
     set
     {
       int index = (int)Math.Round(value);
-      if (index == tileSize)
+      if (index == solutionIndex)
         return;
-      tileSize = index;
+      solutionIndex = index;
       OnSelectionChanged();
     }
   }
@@ -245,13 +245,13 @@ public class ViewerViewModel : TabPage, ITabPageView
   /// <summary>Index of the shown rendering (blend of the motif) of the solution.</summary>
   public double Reuse
   {
-    get => reuse;
+    get => renderingIndex;
     set
     {
       int index = (int)Math.Round(value);
-      if (index == reuse)
+      if (index == renderingIndex)
         return;
-      reuse = index;
+      renderingIndex = index;
       OnSelectionChanged();
     }
   }
@@ -281,8 +281,8 @@ public class ViewerViewModel : TabPage, ITabPageView
   /// </summary>
   private void OnSelectionChanged()
   {
-    tileSize = Math.Clamp(tileSize, 0, Math.Max(0, Solutions.Count - 1));
-    reuse = Math.Clamp(reuse, 0, Math.Max(0, (CurrentSolution?.Renderings.Count ?? 0) - 1));
+    solutionIndex = Math.Clamp(solutionIndex, 0, Math.Max(0, Solutions.Count - 1));
+    renderingIndex = Math.Clamp(renderingIndex, 0, Math.Max(0, (CurrentSolution?.Renderings.Count ?? 0) - 1));
     foreach (var name in new[]
     {
       nameof(TileSizeMaximum), nameof(CanChangeTileSize), nameof(TileSize), nameof(TileSizeLabel),
@@ -496,7 +496,7 @@ public class ViewerViewModel : TabPage, ITabPageView
         ChangeCountryRequested?.Invoke(this, EventArgs.Empty);
       return;
     }
-    TabManager?.StartUploadFile(CurrentSolution, SelectedVariant!.Type, data, reuse);
+    TabManager?.StartUploadFile(CurrentSolution, SelectedVariant!.Type, data, renderingIndex);
   });
 
   /// <summary>True when this result is saved without the DEMO mark.</summary>
