@@ -10,8 +10,6 @@ using Avalonia.Threading;
 using lorrira.Utils.Localization;
 using lorrira.Utils.UI;
 
-using SysLayout = Avalonia.Layout;
-
 namespace lorrira.Mosaic.UI.AvaloniaApp.TabManagement;
 
 /// <summary>
@@ -94,7 +92,7 @@ public sealed class AvaloniaMessageBox : IMessageBox
 
         var buttonRow = new StackPanel
         {
-            Orientation = SysLayout.Orientation.Horizontal,
+            Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right,
             Spacing = 10,
         };
