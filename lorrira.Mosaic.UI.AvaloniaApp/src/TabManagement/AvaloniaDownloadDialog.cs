@@ -163,7 +163,7 @@ public sealed class AvaloniaDownloadDialog : IDownloadDialog
     private Window BuildDialog()
     {
         string title = SafeLoc("dlgTitle", "Download");
-        string main1 = SafeLoc("labelMain1", "Die Datei wird herunter geladen. Bitte warten Sie, bis der Download beendet wurde.");
+        string message = SafeLoc("labelMain1", "Die Datei wird herunter geladen. Bitte warten Sie, bis der Download beendet wurde.");
         // Strips the mnemonic ampersand, which a Button would otherwise show literally.
         string cancelText = SafeLoc("btnCancel", "Abbrechen").Replace("&", string.Empty);
 
@@ -203,7 +203,7 @@ public sealed class AvaloniaDownloadDialog : IDownloadDialog
             Spacing = 16,
             Children =
             {
-                new TextBlock { Text = main1, TextWrapping = TextWrapping.Wrap },
+                new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap },
                 progressBar,
                 cancelButton,
             },
