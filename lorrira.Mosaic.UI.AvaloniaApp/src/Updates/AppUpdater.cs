@@ -1,7 +1,6 @@
 using System.Reflection;
 using lorrira.Mosaic.Defines;
 using lorrira.Mosaic.Licensing;
-using lorrira.Mosaic.UI.AvaloniaApp.TabManagement;
 using lorrira.Mosaic.UI.Rapid;
 using lorrira.Utils.DependencyInjection;
 using lorrira.Utils.Localization;
@@ -9,7 +8,7 @@ using lorrira.Utils.Logging;
 using lorrira.Utils.UI;
 using Velopack;
 using Velopack.Locators;
-using IUiDialog = lorrira.Utils.Updates.IDownloadDialog;
+using lorrira.Utils.Updates;
 
 namespace lorrira.Mosaic.UI.AvaloniaApp.Updates;
 
@@ -208,9 +207,7 @@ internal static class AppUpdater
     private static bool Download(UpdateManager mgr, UpdateInfo info)
     {
         using CancellationTokenSource cancel = new();
-        // The cast ties this to the Avalonia dialog implementation; another registered
-        // IDownloadDialog would throw here.
-        AvaloniaDownloadDialog dialog = (AvaloniaDownloadDialog)DependencyResolver.Instance.Resolve<IUiDialog>();
+        IDownloadDialog dialog = DependencyResolver.Instance.Resolve<IDownloadDialog>();
         Exception? error = null;
         dialog.ProgressBarValue = 0;
 
