@@ -96,7 +96,7 @@ public static class FileManager
     }
   }
 
-  private static void Start(string fileName, System.Collections.Generic.IEnumerable<string> arguments)
+  private static void Start(string fileName, IEnumerable<string> arguments)
   {
     // With ArgumentList and no shell, each argument is passed verbatim, so paths with spaces need
     // no quoting.

@@ -51,7 +51,7 @@ public static class DesktopApi
     /// usually absent.
     /// </summary>
     private static string? BuildMetadata(string key) =>
-        System.Reflection.Assembly.GetEntryAssembly()?.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == key)?.Value;
+        Assembly.GetEntryAssembly()?.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == key)?.Value;
 
     /// <summary>
     /// Platform part of the User-Agent - the build channel.
