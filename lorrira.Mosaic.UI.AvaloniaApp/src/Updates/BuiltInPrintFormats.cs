@@ -19,7 +19,7 @@ public static class BuiltInPrintFormats
         PrintFormatsData data = new() { Unit = imperial ? "inch" : "cm" };
 
         // Metric sizes come from PrintSizes' default list, imperial ones from the table below.
-        IEnumerable<(double w, double h)> sizes = imperial ? Imperial.Select(s => (s.w, s.h)) : PrintSizes.GetDefaultList().Select(p => ((double)p.Width, (double)p.Height));
+        IEnumerable<(double w, double h)> sizes = imperial ? Imperial : PrintSizes.GetDefaultList().Select(p => ((double)p.Width, (double)p.Height));
         foreach ((double w, double h) in sizes)
             data.Formats.Add(new PrintFormatDto
             {
