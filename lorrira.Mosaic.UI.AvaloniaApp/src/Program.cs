@@ -6,6 +6,7 @@ using Velopack;
 using lorrira.Mosaic.UI.Rapid;
 using lorrira.Mosaic.Licensing;
 using lorrira.Mosaic.UI.AvaloniaApp.Diagnostics;
+using lorrira.Mosaic.UI.AvaloniaApp.Backend;
 using lorrira.Mosaic.UI.AvaloniaApp.Updates;
 
 namespace lorrira.Mosaic.UI.AvaloniaApp;

@@ -5,7 +5,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
 using lorrira.Mosaic.Defines;
 using lorrira.Mosaic.Licensing;
-using lorrira.Mosaic.UI.AvaloniaApp.Updates;
+using lorrira.Mosaic.UI.AvaloniaApp.Backend;
 using lorrira.Mosaic.UI.AvaloniaApp.ViewModels;
 using lorrira.Mosaic.UI.AvaloniaApp.Views;
 using lorrira.Mosaic.UI.Rapid;

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using lorrira.Mosaic.Licensing;
-using lorrira.Mosaic.UI.AvaloniaApp.Updates;
+using lorrira.Mosaic.UI.AvaloniaApp.Backend;
 using lorrira.Mosaic.UI.Rapid;
 
 namespace lorrira.Mosaic.UI.AvaloniaApp.TabManagement;

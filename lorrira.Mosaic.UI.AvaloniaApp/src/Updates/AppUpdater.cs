@@ -1,6 +1,7 @@
 using System.Reflection;
 using lorrira.Mosaic.Defines;
 using lorrira.Mosaic.Licensing;
+using lorrira.Mosaic.UI.AvaloniaApp.Backend;
 using lorrira.Mosaic.UI.Rapid;
 using lorrira.Utils.DependencyInjection;
 using lorrira.Utils.Localization;

@@ -16,6 +16,7 @@ using LicenseManager = lorrira.Mosaic.Licensing.LicenseManager;
 using lorrira.Mosaic.UI.AvaloniaApp;
 using lorrira.Mosaic.UI.AvaloniaApp.Controls;
 using lorrira.Mosaic.UI.AvaloniaApp.TabManagement;
+using lorrira.Mosaic.UI.AvaloniaApp.Backend;
 using lorrira.Mosaic.UI.AvaloniaApp.Updates;
 using lorrira.Mosaic.UI.Rapid;
 using lorrira.Utils;

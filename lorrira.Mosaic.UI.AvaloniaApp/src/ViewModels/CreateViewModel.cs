@@ -13,7 +13,7 @@ using SkiaSharp;
 using lorrira.Mosaic.Database;
 using lorrira.Mosaic.SmartCrop;
 using lorrira.Mosaic.UI.AvaloniaApp.Projects;
-using lorrira.Mosaic.UI.AvaloniaApp.Updates;
+using lorrira.Mosaic.UI.AvaloniaApp.Backend;
 using lorrira.Mosaic.UI.Rapid;
 using lorrira.Utils;
 using lorrira.Utils.Graphics;

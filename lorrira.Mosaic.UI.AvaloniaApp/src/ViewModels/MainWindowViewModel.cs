@@ -3,7 +3,7 @@ using lorrira.Mosaic.Defines;
 using lorrira.Mosaic.Licensing;
 using lorrira.Mosaic.UI.AvaloniaApp.Projects;
 using lorrira.Mosaic.UI.AvaloniaApp.TabManagement;
-using lorrira.Mosaic.UI.AvaloniaApp.Updates;
+using lorrira.Mosaic.UI.AvaloniaApp.Backend;
 using lorrira.Mosaic.UI.Rapid;
 using lorrira.Utils.DependencyInjection;
 using lorrira.Utils.Localization;

@@ -5,7 +5,7 @@ using System.Windows.Input;
 using Avalonia.Controls;
 using lorrira.Mosaic.Licensing;
 using lorrira.Mosaic.UI.AvaloniaApp.TabManagement;
-using lorrira.Mosaic.UI.AvaloniaApp.Updates;
+using lorrira.Mosaic.UI.AvaloniaApp.Backend;
 using lorrira.Mosaic.UI.Rapid;
 
 namespace lorrira.Mosaic.UI.AvaloniaApp.ViewModels;

@@ -17,7 +17,7 @@ using lorrira.Mosaic.Licensing;
 using lorrira.Mosaic.Preprocessor;
 using lorrira.Mosaic.UI.AvaloniaApp.Projects;
 using lorrira.Mosaic.UI.AvaloniaApp.TabManagement;
-using lorrira.Mosaic.UI.AvaloniaApp.Updates;
+using lorrira.Mosaic.UI.AvaloniaApp.Backend;
 using lorrira.Mosaic.UI.Rapid;
 using lorrira.Utils.DependencyInjection;
 using lorrira.Utils.Graphics;

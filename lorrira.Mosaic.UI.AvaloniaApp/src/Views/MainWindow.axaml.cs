@@ -4,6 +4,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using lorrira.Mosaic.UI.AvaloniaApp.ViewModels;
 using lorrira.Mosaic.UI.AvaloniaApp.TabManagement;
+using lorrira.Mosaic.UI.AvaloniaApp.Backend;
 using lorrira.Mosaic.UI.AvaloniaApp.Updates;
 using lorrira.Mosaic.UI.AvaloniaApp.Diagnostics;
 using lorrira.Mosaic.UI.Rapid;

@@ -3,7 +3,7 @@ using System.Net.Sockets;
 using System.Text;
 using lorrira.Mosaic.Defines;
 using lorrira.Mosaic.Licensing;
-using lorrira.Mosaic.UI.AvaloniaApp.Updates;
+using lorrira.Mosaic.UI.AvaloniaApp.Backend;
 using lorrira.Mosaic.UI.AvaloniaApp.ViewModels;
 using lorrira.Mosaic.UI.Rapid;
 using lorrira.Utils.Localization;

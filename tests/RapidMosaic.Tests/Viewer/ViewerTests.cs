@@ -1,7 +1,7 @@
 using lorrira.Mosaic;
 using lorrira.Mosaic.Defines;
 using lorrira.Mosaic.Preprocessor;
-using lorrira.Mosaic.UI.AvaloniaApp.Updates;
+using lorrira.Mosaic.UI.AvaloniaApp.Backend;
 using lorrira.Mosaic.UI.AvaloniaApp.ViewModels;
 using lorrira.Mosaic.UI.Rapid;
 using lorrira.Utils.DependencyInjection;

@@ -2,7 +2,7 @@ using System.Globalization;
 using lorrira.Mosaic.UI.AvaloniaApp.ViewModels;
 using lorrira.Utils.Localization;
 
-namespace lorrira.Mosaic.UI.AvaloniaApp.Updates;
+namespace lorrira.Mosaic.UI.AvaloniaApp.Backend;
 
 public static class BuiltInPrintFormats
 {

@@ -12,7 +12,7 @@ using lorrira.Mosaic.UI.Rapid;
 using lorrira.Utils.Localization;
 using lorrira.Utils.Logging;
 
-namespace lorrira.Mosaic.UI.AvaloniaApp.Updates;
+namespace lorrira.Mosaic.UI.AvaloniaApp.Backend;
 
 /// <summary>
 /// Talks to the desktop endpoints of the backend. Everything is
