@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Logging;
+using lorrira.Utils.Localization;
 using lorrira.Utils.Logging;
 using Velopack;
 using lorrira.Mosaic.UI.Rapid;

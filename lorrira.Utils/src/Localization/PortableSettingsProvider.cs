@@ -1,8 +1,6 @@
 using System.Text.Json;
-using lorrira.Utils.Localization;
 
-// The app's start-up code (Program, App) uses this class without a using.
-namespace lorrira;
+namespace lorrira.Utils.Localization;
 
 /// <summary>
 /// The settings file in the app data folder (beside the program's settings.json, which holds no

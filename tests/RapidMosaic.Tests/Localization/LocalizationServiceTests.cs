@@ -1,5 +1,4 @@
 using RapidMosaic.Tests.App;
-using lorrira;
 using lorrira.Mosaic.Defines;
 using lorrira.Utils.Localization;
 
