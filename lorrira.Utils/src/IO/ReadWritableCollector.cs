@@ -66,17 +66,15 @@ namespace lorrira.Utils.IO
                     foreach (KeyValuePair<ReadWritable, ReadWritable> pair in this.readWritables)
                     {
                         ReadWritable readWritable = pair.Value;
-                        // Casting to object forces a reference comparison even if == is
-                        // overloaded, so only the caller itself is skipped.
-                        if ((object)readWritable == (object)self)
+                        if (readWritable == self)
                             continue;
 
                         // && binds tighter than ||, so this matches when either the read or the
                         // write stream is the same object.
                         if (readWritable.ReadStream != null &&
-                            (object)readWritable.ReadStream == (object)stream ||
+                            readWritable.ReadStream == stream ||
                             readWritable.WriteStream != null &&
-                            (object)readWritable.WriteStream == (object)stream)
+                            readWritable.WriteStream == stream)
                         {
                             // Calling Hash here is legal because C# locks are reentrant on the
                             // same thread, so collectionLock is already held.
