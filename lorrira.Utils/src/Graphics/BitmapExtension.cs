@@ -617,7 +617,7 @@ namespace lorrira.Utils.Graphics
                 case ColorEffects.Sepia:
                     // Sepia scales green to 0.95 and blue to 0.82 of gray, keeping red. Example:
                     // gray 200 gives (200, 190, 164).
-                    return new((byte)grayColor, (byte)(grayColor * 0.95), (byte)(grayColor * 0.82), color.Alpha);
+                    return new(grayColor, (byte)(grayColor * 0.95), (byte)(grayColor * 0.82), color.Alpha);
 
                 default:
                     return color;
@@ -715,40 +715,33 @@ namespace lorrira.Utils.Graphics
 
             SKBitmap output = new SKBitmap(info);
 
-            nint srcPtr = temp.GetPixels();
-            nint dstPtr = output.GetPixels();
-
             int width = temp.Width;
             int height = temp.Height;
             int rowBytes = temp.RowBytes;
 
+            byte* srcBase = (byte*)temp.GetPixels().ToPointer();
+            byte* dstBase = (byte*)output.GetPixels().ToPointer();
+
+            for (int y = 0; y < height; y++)
             {
-                byte* srcBase = (byte*)srcPtr.ToPointer();
+                byte* srcRow = srcBase + (y * rowBytes);
+                // The same RowBytes is used for both bitmaps. That works because they
+                // share one SKImageInfo.
+                byte* dstRow = dstBase + (y * rowBytes);
+
+                for (int x = 0; x < width; x++)
                 {
-                    byte* dstBase = (byte*)dstPtr.ToPointer();
+                    dstRow[0] = srcRow[0]; // B
+                    dstRow[1] = srcRow[1]; // G
+                    dstRow[2] = srcRow[2]; // R
+                    int newAlpha = srcRow[3] + increment;
+                    dstRow[3] = (byte)Math.Min(255, Math.Max(0, newAlpha)); // Alpha
 
-                    for (int y = 0; y < height; y++)
-                    {
-                        byte* srcRow = srcBase + (y * rowBytes);
-                        // The same RowBytes is used for both bitmaps. That works because they
-                        // share one SKImageInfo.
-                        byte* dstRow = dstBase + (y * rowBytes);
-
-                        for (int x = 0; x < width; x++)
-                        {
-                            dstRow[0] = srcRow[0]; // B
-                            dstRow[1] = srcRow[1]; // G
-                            dstRow[2] = srcRow[2]; // R
-                            int newAlpha = srcRow[3] + increment;
-                            dstRow[3] = (byte)Math.Min(255, Math.Max(0, newAlpha)); // Alpha
-
-                            srcRow += 4;
-                            dstRow += 4;
-                        }
-                    }
-                    return output;
+                    srcRow += 4;
+                    dstRow += 4;
                 }
             }
+            return output;
         }
 
         /// <summary>
@@ -763,12 +756,11 @@ namespace lorrira.Utils.Graphics
             SKBitmap b32 = ConvertToBgra8888Premul(inputBitmap);
             using SKBitmap? converted = b32 != inputBitmap ? b32 : null;
 
-            nint ptr = b32.GetPixels();
             int width = b32.Width;
             int height = b32.Height;
             int rowBytes = b32.RowBytes;
 
-            byte* pixels = (byte*)ptr.ToPointer();
+            byte* pixels = (byte*)b32.GetPixels().ToPointer();
             for (int y = 0; y < height; y++)
             {
                 byte* row = pixels + (y * rowBytes);
@@ -819,12 +811,11 @@ namespace lorrira.Utils.Graphics
             SKBitmap b32 = ConvertToBgra8888Premul(inputBitmap);
             using SKBitmap? converted = b32 != inputBitmap ? b32 : null;
 
-            nint ptr = b32.GetPixels();
             int width = b32.Width;
             int height = b32.Height;
             int rowBytes = b32.RowBytes;
 
-            byte* p = (byte*)ptr.ToPointer();
+            byte* p = (byte*)b32.GetPixels().ToPointer();
 
             long tr = 0, tg = 0, tb = 0, ta = 0;
             long count = 0;
@@ -896,15 +887,12 @@ namespace lorrira.Utils.Graphics
             if (inputBitmap.ColorType != SKColorType.Bgra8888 || compareBitmap.ColorType != SKColorType.Bgra8888)
                 throw new ArgumentException("Requires Bgra8888 format.");
 
-            nint ptr1 = inputBitmap.GetPixels();
-            nint ptr2 = compareBitmap.GetPixels();
-
             int width = inputBitmap.Width;
             int height = inputBitmap.Height;
             int rowBytes = inputBitmap.RowBytes;
 
-            byte* p1 = (byte*)ptr1.ToPointer();
-            byte* p2 = (byte*)ptr2.ToPointer();
+            byte* p1 = (byte*)inputBitmap.GetPixels().ToPointer();
+            byte* p2 = (byte*)compareBitmap.GetPixels().ToPointer();
 
             double totalError = 0;
 
@@ -937,11 +925,8 @@ namespace lorrira.Utils.Graphics
         {
             SKBitmap maskBitmap = new SKBitmap(inputBitmap.Info);
 
-            nint srcPtr = inputBitmap.GetPixels();
-            nint dstPtr = maskBitmap.GetPixels();
-
-            byte* src = (byte*)srcPtr.ToPointer();
-            byte* dst = (byte*)dstPtr.ToPointer();
+            byte* src = (byte*)inputBitmap.GetPixels().ToPointer();
+            byte* dst = (byte*)maskBitmap.GetPixels().ToPointer();
 
             int width = inputBitmap.Width;
             int height = inputBitmap.Height;
@@ -1007,9 +992,8 @@ namespace lorrira.Utils.Graphics
             using (SKCanvas canvas = new SKCanvas(bitmap))
             {
                 canvas.Save();
-                SKMatrix matrix = SKMatrix.CreateIdentity();
                 // Resetting the matrix makes the inset path line up with pixel coordinates.
-                canvas.SetMatrix(matrix);
+                canvas.SetMatrix(SKMatrix.CreateIdentity());
                 using (SKPaint paint = new SKPaint {
                     Style = SKPaintStyle.Stroke,
                     StrokeWidth = width,
