@@ -898,21 +898,21 @@ namespace lorrira.Utils.Graphics
 
             for (int y = 0; y < height; y++)
             {
-                byte* r1 = p1 + (y * rowBytes);
-                byte* r2 = p2 + (y * rowBytes);
+                byte* row1 = p1 + (y * rowBytes);
+                byte* row2 = p2 + (y * rowBytes);
 
                 for (int x = 0; x < width; x++)
                 {
-                    byte b1 = r1[0], g1 = r1[1], r1c = r1[2], a1 = r1[3];
-                    byte b2 = r2[0], g2 = r2[1], r2c = r2[2], a2 = r2[3];
+                    byte b1 = row1[0], g1 = row1[1], r1 = row1[2], a1 = row1[3];
+                    byte b2 = row2[0], g2 = row2[1], r2 = row2[2], a2 = row2[3];
 
-                    totalError += GetColorDifference(r1c, g1, b1, a1, r2c, g2, b2, a2);
+                    totalError += GetColorDifference(r1, g1, b1, a1, r2, g2, b2, a2);
                     // Stops early once the running sum exceeds maxAllowedDiff and returns
                     // double.MaxValue, so callers can reject a candidate without scanning the
                     // rest.
                     if (totalError > maxAllowedDiff) return double.MaxValue;
 
-                    r1 += 4; r2 += 4;
+                    row1 += 4; row2 += 4;
                 }
             }
             return totalError;
@@ -968,18 +968,18 @@ namespace lorrira.Utils.Graphics
         /// </summary>
         public static SKBitmap DrawDropShadow(this SKBitmap inputBitmap, int width, int incAlpha)
         {
-            using SKBitmap f8bmpShadow = Mask(inputBitmap, incAlpha);
-            using SKBitmap fbmpTemp = new SKBitmap(inputBitmap.Width, inputBitmap.Height, false);
-            f8bmpShadow.ScalePixels(fbmpTemp, HighQualitySampling);
-            SKBitmap fbmpResult = new SKBitmap(inputBitmap.Width + width, inputBitmap.Height + width, false);
-            using (SKCanvas canvas = new SKCanvas(fbmpResult))
+            using SKBitmap mask = Mask(inputBitmap, incAlpha);
+            using SKBitmap shadow = new SKBitmap(inputBitmap.Width, inputBitmap.Height, false);
+            mask.ScalePixels(shadow, HighQualitySampling);
+            SKBitmap result = new SKBitmap(inputBitmap.Width + width, inputBitmap.Height + width, false);
+            using (SKCanvas canvas = new SKCanvas(result))
             {
                 canvas.Clear(SKColors.Transparent);
                 // The shadow sits at width, where the canvas is width larger, so all of it
                 // stays inside the result.
-                canvas.DrawBitmap(fbmpTemp, new SKPoint(width, width));
+                canvas.DrawBitmap(shadow, new SKPoint(width, width));
                 canvas.DrawBitmap(inputBitmap, new SKPoint(0, 0)); // overlay original image
-                return fbmpResult;
+                return result;
             }
         }
 
