@@ -16,24 +16,24 @@ internal interface ITaskbarList4
 	// ITaskbarList
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	void A_HrInit();
+	void HrInit();
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	void B_AddTab(IntPtr hwnd);
+	void AddTab(IntPtr hwnd);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	void C_DeleteTab(IntPtr hwnd);
+	void DeleteTab(IntPtr hwnd);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	void D_ActivateTab(IntPtr hwnd);
+	void ActivateTab(IntPtr hwnd);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	void E_SetActiveAlt(IntPtr hwnd);
+	void SetActiveAlt(IntPtr hwnd);
 
 	// ITaskbarList2
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	void F_MarkFullscreenWindow(
+	void MarkFullscreenWindow(
 		IntPtr hwnd,
 		[MarshalAs(UnmanagedType.Bool)] bool fFullscreen
 	);
@@ -41,57 +41,53 @@ internal interface ITaskbarList4
 	// ITaskbarList3
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	void G_SetProgressValue(IntPtr hwnd, UInt64 ullCompleted, UInt64 ullTotal);
-
-	/// <summary>
-	/// The name is kept as it stands; this slot sits where the progress state is set and takes the
-	/// status flags.
-	/// </summary>
-	[MethodImpl(MethodImplOptions.PreserveSig)]
-	void H_(IntPtr hwnd, TaskbarProgressBarStatus tbpFlags);
+	void SetProgressValue(IntPtr hwnd, UInt64 ullCompleted, UInt64 ullTotal);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	void I_RegisterTab(IntPtr hwndTab, IntPtr hwndMDI);
+	void SetProgressState(IntPtr hwnd, TaskbarProgressBarStatus tbpFlags);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	void J_UnregisterTab(IntPtr hwndTab);
+	void RegisterTab(IntPtr hwndTab, IntPtr hwndMDI);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	void K_SetTabOrder(IntPtr hwndTab, IntPtr hwndInsertBefore);
+	void UnregisterTab(IntPtr hwndTab);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	void L_SetTabActive(IntPtr hwndTab, IntPtr hwndInsertBefore, uint dwReserved);
+	void SetTabOrder(IntPtr hwndTab, IntPtr hwndInsertBefore);
+
+	[MethodImpl(MethodImplOptions.PreserveSig)]
+	void SetTabActive(IntPtr hwndTab, IntPtr hwndInsertBefore, uint dwReserved);
 
 	/// <summary>
 	/// cButtons must equal the length of pButtons, since the native side reads that many entries
 	/// from the marshalled array.
 	/// </summary>
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	HResult M_ThumbBarAddButtons(
+	HResult ThumbBarAddButtons(
 		IntPtr hwnd,
 		UInt32 cButtons,
 		[MarshalAs(UnmanagedType.LPArray)] ThumbButton[] pButtons
 	);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	HResult N_ThumbBarUpdateButtons(
+	HResult ThumbBarUpdateButtons(
 		IntPtr hwnd,
 		UInt32 cButtons,
 		[MarshalAs(UnmanagedType.LPArray)] ThumbButton[] pButtons
 	);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	void O_ThumbBarSetImageList(IntPtr hwnd, IntPtr himl);
+	void ThumbBarSetImageList(IntPtr hwnd, IntPtr himl);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	void P_SetOverlayIcon(
+	void SetOverlayIcon(
 		IntPtr hwnd,
 		IntPtr hIcon,
 		[MarshalAs(UnmanagedType.LPWStr)] string pszDescription
 	);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	void Q_SetThumbnailTooltip(
+	void SetThumbnailTooltip(
 		IntPtr hwnd,
 		[MarshalAs(UnmanagedType.LPWStr)] string pszTip
 	);
@@ -101,11 +97,11 @@ internal interface ITaskbarList4
 	/// it valid for the call.
 	/// </summary>
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	void R_SetThumbnailClip(IntPtr hwnd, IntPtr prcClip);
+	void SetThumbnailClip(IntPtr hwnd, IntPtr prcClip);
 
 	// ITaskbarList4
 
-	void S_SetTabProperties(IntPtr hwndTab, SetTabPropertiesOption stpFlags);
+	void SetTabProperties(IntPtr hwndTab, SetTabPropertiesOption stpFlags);
 }
 
 /// <summary>
