@@ -93,7 +93,7 @@ public sealed class LocalizationService : INamedObject
         return null;
     }
 
-    public string GetString(INamedObject obj, string key, params object[] args) => GetString(obj.ObjectName, key, args);
+    public string GetString(INamedObject namedObject, string key, params object[] args) => GetString(namedObject.ObjectName, key, args);
 
     /// <summary>
     /// The text of a key in the active language, else in English, else "". Without args the text
