@@ -705,21 +705,21 @@ namespace lorrira.Utils.Graphics
         public static unsafe SKBitmap IncrementAlphaChannel(this SKBitmap inputBitmap, short increment)
         {
             SKImageInfo info = new SKImageInfo(inputBitmap.Width, inputBitmap.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
-            using SKBitmap temp = new SKBitmap(info);
+            using SKBitmap unpremultiplied = new SKBitmap(info);
             using (SKImage img = SKImage.FromBitmap(inputBitmap))
             {
                 // Reading into an Unpremul target converts the input, so the loop below sees
                 // straight colour values in B, G, R, A order.
-                img.ReadPixels(info, temp.GetPixels(), temp.RowBytes, 0, 0);
+                img.ReadPixels(info, unpremultiplied.GetPixels(), unpremultiplied.RowBytes, 0, 0);
             }
 
             SKBitmap output = new SKBitmap(info);
 
-            int width = temp.Width;
-            int height = temp.Height;
-            int rowBytes = temp.RowBytes;
+            int width = unpremultiplied.Width;
+            int height = unpremultiplied.Height;
+            int rowBytes = unpremultiplied.RowBytes;
 
-            byte* srcBase = (byte*)temp.GetPixels().ToPointer();
+            byte* srcBase = (byte*)unpremultiplied.GetPixels().ToPointer();
             byte* dstBase = (byte*)output.GetPixels().ToPointer();
 
             for (int y = 0; y < height; y++)
