@@ -103,10 +103,10 @@ public abstract class ReadWritable : IDisposable
 			Stream? writeStream = WriteStream;
 			if (readStream != null && !collector.StreamIsUsed(this, readStream))
 				readStream.Close();
-			collector.Hash(readStream, true);
+			collector.CacheStreamIsUsed(readStream, true);
 			if (writeStream != null && !collector.StreamIsUsed(this, writeStream))
 				writeStream.Close();
-			collector.Hash(writeStream, true);
+			collector.CacheStreamIsUsed(writeStream, true);
 		}
 		ReadWritableCollector.Instance.UnregisterReadWritable(this);
 	}

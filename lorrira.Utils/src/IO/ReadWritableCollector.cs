@@ -30,7 +30,7 @@ namespace lorrira.Utils.IO
             }
         }
 
-        public void Hash(Stream? stream, bool disposed)
+        public void CacheStreamIsUsed(Stream? stream, bool isUsed)
         {
             lock (collectionLock)
             {
@@ -38,9 +38,9 @@ namespace lorrira.Utils.IO
                 {
                     int hash = stream.GetHashCode();
                     if (this.hashs.ContainsKey(hash))
-                        this.hashs[hash] = disposed;
+                        this.hashs[hash] = isUsed;
                     else
-                        this.hashs.Add(hash, disposed);
+                        this.hashs.Add(hash, isUsed);
                 }
             }
         }
@@ -76,15 +76,16 @@ namespace lorrira.Utils.IO
                             readWritable.WriteStream != null &&
                             readWritable.WriteStream == stream)
                         {
-                            // Calling Hash here is legal because C# locks are reentrant on the
-                            // same thread, so collectionLock is already held.
-                            this.Hash(stream, true);
+                            // Calling CacheStreamIsUsed here is legal because C# locks are reentrant
+                            // on the same thread, so collectionLock is already held.
+                            this.CacheStreamIsUsed(stream, true);
                             return true;
                         }
                     }
                 }
-                // A null stream reaches here and is not cached, because Hash ignores null.
-                this.Hash(stream, false);
+                // A null stream reaches here and is not cached, because CacheStreamIsUsed
+                // ignores null.
+                this.CacheStreamIsUsed(stream, false);
                 return false;
             }
         }
