@@ -617,7 +617,7 @@ namespace lorrira.Utils.Graphics
                 case ColorEffects.Sepia:
                     // Sepia scales green to 0.95 and blue to 0.82 of gray, keeping red. Example:
                     // gray 200 gives (200, 190, 164).
-                    return new((byte)grayColor, (byte)(grayColor * 0.95), (byte)(grayColor * 0.82), color.Alpha);
+                    return new(grayColor, (byte)(grayColor * 0.95), (byte)(grayColor * 0.82), color.Alpha);
 
                 default:
                     return color;
@@ -705,50 +705,43 @@ namespace lorrira.Utils.Graphics
         public static unsafe SKBitmap IncrementAlphaChannel(this SKBitmap inputBitmap, short increment)
         {
             SKImageInfo info = new SKImageInfo(inputBitmap.Width, inputBitmap.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
-            using SKBitmap temp = new SKBitmap(info);
+            using SKBitmap unpremultiplied = new SKBitmap(info);
             using (SKImage img = SKImage.FromBitmap(inputBitmap))
             {
                 // Reading into an Unpremul target converts the input, so the loop below sees
                 // straight colour values in B, G, R, A order.
-                img.ReadPixels(info, temp.GetPixels(), temp.RowBytes, 0, 0);
+                img.ReadPixels(info, unpremultiplied.GetPixels(), unpremultiplied.RowBytes, 0, 0);
             }
 
             SKBitmap output = new SKBitmap(info);
 
-            nint srcPtr = temp.GetPixels();
-            nint dstPtr = output.GetPixels();
+            int width = unpremultiplied.Width;
+            int height = unpremultiplied.Height;
+            int rowBytes = unpremultiplied.RowBytes;
 
-            int width = temp.Width;
-            int height = temp.Height;
-            int rowBytes = temp.RowBytes;
+            byte* srcBase = (byte*)unpremultiplied.GetPixels().ToPointer();
+            byte* dstBase = (byte*)output.GetPixels().ToPointer();
 
+            for (int y = 0; y < height; y++)
             {
-                byte* srcBase = (byte*)srcPtr.ToPointer();
+                byte* srcRow = srcBase + (y * rowBytes);
+                // The same RowBytes is used for both bitmaps. That works because they
+                // share one SKImageInfo.
+                byte* dstRow = dstBase + (y * rowBytes);
+
+                for (int x = 0; x < width; x++)
                 {
-                    byte* dstBase = (byte*)dstPtr.ToPointer();
+                    dstRow[0] = srcRow[0]; // B
+                    dstRow[1] = srcRow[1]; // G
+                    dstRow[2] = srcRow[2]; // R
+                    int newAlpha = srcRow[3] + increment;
+                    dstRow[3] = (byte)Math.Min(255, Math.Max(0, newAlpha)); // Alpha
 
-                    for (int y = 0; y < height; y++)
-                    {
-                        byte* srcRow = srcBase + (y * rowBytes);
-                        // The same RowBytes is used for both bitmaps. That works because they
-                        // share one SKImageInfo.
-                        byte* dstRow = dstBase + (y * rowBytes);
-
-                        for (int x = 0; x < width; x++)
-                        {
-                            dstRow[0] = srcRow[0]; // B
-                            dstRow[1] = srcRow[1]; // G
-                            dstRow[2] = srcRow[2]; // R
-                            int newAlpha = srcRow[3] + increment;
-                            dstRow[3] = (byte)Math.Min(255, Math.Max(0, newAlpha)); // Alpha
-
-                            srcRow += 4;
-                            dstRow += 4;
-                        }
-                    }
-                    return output;
+                    srcRow += 4;
+                    dstRow += 4;
                 }
             }
+            return output;
         }
 
         /// <summary>
@@ -763,12 +756,11 @@ namespace lorrira.Utils.Graphics
             SKBitmap b32 = ConvertToBgra8888Premul(inputBitmap);
             using SKBitmap? converted = b32 != inputBitmap ? b32 : null;
 
-            nint ptr = b32.GetPixels();
             int width = b32.Width;
             int height = b32.Height;
             int rowBytes = b32.RowBytes;
 
-            byte* pixels = (byte*)ptr.ToPointer();
+            byte* pixels = (byte*)b32.GetPixels().ToPointer();
             for (int y = 0; y < height; y++)
             {
                 byte* row = pixels + (y * rowBytes);
@@ -819,12 +811,11 @@ namespace lorrira.Utils.Graphics
             SKBitmap b32 = ConvertToBgra8888Premul(inputBitmap);
             using SKBitmap? converted = b32 != inputBitmap ? b32 : null;
 
-            nint ptr = b32.GetPixels();
             int width = b32.Width;
             int height = b32.Height;
             int rowBytes = b32.RowBytes;
 
-            byte* p = (byte*)ptr.ToPointer();
+            byte* p = (byte*)b32.GetPixels().ToPointer();
 
             long tr = 0, tg = 0, tb = 0, ta = 0;
             long count = 0;
@@ -896,35 +887,32 @@ namespace lorrira.Utils.Graphics
             if (inputBitmap.ColorType != SKColorType.Bgra8888 || compareBitmap.ColorType != SKColorType.Bgra8888)
                 throw new ArgumentException("Requires Bgra8888 format.");
 
-            nint ptr1 = inputBitmap.GetPixels();
-            nint ptr2 = compareBitmap.GetPixels();
-
             int width = inputBitmap.Width;
             int height = inputBitmap.Height;
             int rowBytes = inputBitmap.RowBytes;
 
-            byte* p1 = (byte*)ptr1.ToPointer();
-            byte* p2 = (byte*)ptr2.ToPointer();
+            byte* p1 = (byte*)inputBitmap.GetPixels().ToPointer();
+            byte* p2 = (byte*)compareBitmap.GetPixels().ToPointer();
 
             double totalError = 0;
 
             for (int y = 0; y < height; y++)
             {
-                byte* r1 = p1 + (y * rowBytes);
-                byte* r2 = p2 + (y * rowBytes);
+                byte* row1 = p1 + (y * rowBytes);
+                byte* row2 = p2 + (y * rowBytes);
 
                 for (int x = 0; x < width; x++)
                 {
-                    byte b1 = r1[0], g1 = r1[1], r1c = r1[2], a1 = r1[3];
-                    byte b2 = r2[0], g2 = r2[1], r2c = r2[2], a2 = r2[3];
+                    byte b1 = row1[0], g1 = row1[1], r1 = row1[2], a1 = row1[3];
+                    byte b2 = row2[0], g2 = row2[1], r2 = row2[2], a2 = row2[3];
 
-                    totalError += GetColorDifference(r1c, g1, b1, a1, r2c, g2, b2, a2);
+                    totalError += GetColorDifference(r1, g1, b1, a1, r2, g2, b2, a2);
                     // Stops early once the running sum exceeds maxAllowedDiff and returns
                     // double.MaxValue, so callers can reject a candidate without scanning the
                     // rest.
                     if (totalError > maxAllowedDiff) return double.MaxValue;
 
-                    r1 += 4; r2 += 4;
+                    row1 += 4; row2 += 4;
                 }
             }
             return totalError;
@@ -937,11 +925,8 @@ namespace lorrira.Utils.Graphics
         {
             SKBitmap maskBitmap = new SKBitmap(inputBitmap.Info);
 
-            nint srcPtr = inputBitmap.GetPixels();
-            nint dstPtr = maskBitmap.GetPixels();
-
-            byte* src = (byte*)srcPtr.ToPointer();
-            byte* dst = (byte*)dstPtr.ToPointer();
+            byte* src = (byte*)inputBitmap.GetPixels().ToPointer();
+            byte* dst = (byte*)maskBitmap.GetPixels().ToPointer();
 
             int width = inputBitmap.Width;
             int height = inputBitmap.Height;
@@ -983,18 +968,18 @@ namespace lorrira.Utils.Graphics
         /// </summary>
         public static SKBitmap DrawDropShadow(this SKBitmap inputBitmap, int width, int incAlpha)
         {
-            using SKBitmap f8bmpShadow = Mask(inputBitmap, incAlpha);
-            using SKBitmap fbmpTemp = new SKBitmap(inputBitmap.Width, inputBitmap.Height, false);
-            f8bmpShadow.ScalePixels(fbmpTemp, HighQualitySampling);
-            SKBitmap fbmpResult = new SKBitmap(inputBitmap.Width + width, inputBitmap.Height + width, false);
-            using (SKCanvas canvas = new SKCanvas(fbmpResult))
+            using SKBitmap mask = Mask(inputBitmap, incAlpha);
+            using SKBitmap shadow = new SKBitmap(inputBitmap.Width, inputBitmap.Height, false);
+            mask.ScalePixels(shadow, HighQualitySampling);
+            SKBitmap result = new SKBitmap(inputBitmap.Width + width, inputBitmap.Height + width, false);
+            using (SKCanvas canvas = new SKCanvas(result))
             {
                 canvas.Clear(SKColors.Transparent);
                 // The shadow sits at width, where the canvas is width larger, so all of it
                 // stays inside the result.
-                canvas.DrawBitmap(fbmpTemp, new SKPoint(width, width));
+                canvas.DrawBitmap(shadow, new SKPoint(width, width));
                 canvas.DrawBitmap(inputBitmap, new SKPoint(0, 0)); // overlay original image
-                return fbmpResult;
+                return result;
             }
         }
 
@@ -1007,9 +992,8 @@ namespace lorrira.Utils.Graphics
             using (SKCanvas canvas = new SKCanvas(bitmap))
             {
                 canvas.Save();
-                SKMatrix matrix = SKMatrix.CreateIdentity();
                 // Resetting the matrix makes the inset path line up with pixel coordinates.
-                canvas.SetMatrix(matrix);
+                canvas.SetMatrix(SKMatrix.CreateIdentity());
                 using (SKPaint paint = new SKPaint {
                     Style = SKPaintStyle.Stroke,
                     StrokeWidth = width,

@@ -30,7 +30,7 @@ namespace lorrira.Utils.IO
             }
         }
 
-        public void Hash(Stream? stream, bool disposed)
+        public void CacheStreamIsUsed(Stream? stream, bool isUsed)
         {
             lock (collectionLock)
             {
@@ -38,9 +38,9 @@ namespace lorrira.Utils.IO
                 {
                     int hash = stream.GetHashCode();
                     if (this.hashs.ContainsKey(hash))
-                        this.hashs[hash] = disposed;
+                        this.hashs[hash] = isUsed;
                     else
-                        this.hashs.Add(hash, disposed);
+                        this.hashs.Add(hash, isUsed);
                 }
             }
         }
@@ -66,27 +66,26 @@ namespace lorrira.Utils.IO
                     foreach (KeyValuePair<ReadWritable, ReadWritable> pair in this.readWritables)
                     {
                         ReadWritable readWritable = pair.Value;
-                        // Casting to object forces a reference comparison even if == is
-                        // overloaded, so only the caller itself is skipped.
-                        if ((object)readWritable == (object)self)
+                        if (readWritable == self)
                             continue;
 
                         // && binds tighter than ||, so this matches when either the read or the
                         // write stream is the same object.
                         if (readWritable.ReadStream != null &&
-                            (object)readWritable.ReadStream == (object)stream ||
+                            readWritable.ReadStream == stream ||
                             readWritable.WriteStream != null &&
-                            (object)readWritable.WriteStream == (object)stream)
+                            readWritable.WriteStream == stream)
                         {
-                            // Calling Hash here is legal because C# locks are reentrant on the
-                            // same thread, so collectionLock is already held.
-                            this.Hash(stream, true);
+                            // Calling CacheStreamIsUsed here is legal because C# locks are reentrant
+                            // on the same thread, so collectionLock is already held.
+                            this.CacheStreamIsUsed(stream, true);
                             return true;
                         }
                     }
                 }
-                // A null stream reaches here and is not cached, because Hash ignores null.
-                this.Hash(stream, false);
+                // A null stream reaches here and is not cached, because CacheStreamIsUsed
+                // ignores null.
+                this.CacheStreamIsUsed(stream, false);
                 return false;
             }
         }
