@@ -288,7 +288,7 @@ namespace lorrira.Mosaic.Postprocessor.Complete
                     // its own piece of it.
                     using (var inputBitmap = renderData.GetInputBitmap(config.IgnoreExifData))
                     using (var resizedInputBitmap = inputBitmap.Resize(outputSize))
-                    using (var drawableInputBitmap = resizedInputBitmap.IncrementAlphaChannel((short)incAlphaValue))
+                    using (var drawableInputBitmap = resizedInputBitmap.IncrementAlphaChannel(incAlphaValue))
                         bitmap.DrawOverlayBitmap(drawableInputBitmap, new SKPointI(-rect.Left, -rect.Top));
                 }
                 catch (Exception e)
@@ -309,7 +309,7 @@ namespace lorrira.Mosaic.Postprocessor.Complete
         /// </summary>
         private void TransformOverlayBitmap(Preprocessor.RenderInfo renderInfo, bool useBitmapCache)
         {
-            var cachedBitmap = (SKBitmap)null;
+            SKBitmap cachedBitmap = null;
             if (useBitmapCache)
             {
                 cachedBitmap = bitmapCache.Get(renderInfo);

@@ -111,7 +111,7 @@ public class DeepZoomRenderer : PartRenderer
         }
 
         if (level > 1)
-            Merge((int)Math.Ceiling(((double)countX) / 2.0), (int)Math.Ceiling(((double)countY) / 2.0), level - 1, partSize, progressManager);
+            Merge((int)Math.Ceiling(countX / 2.0), (int)Math.Ceiling(countY / 2.0), level - 1, partSize, progressManager);
     }
 
     public override SKBitmap Render(PostprocessorData renderData, bool isDemo, IProgressManager progressManager)
@@ -136,10 +136,10 @@ public class DeepZoomRenderer : PartRenderer
         while (testWidth >= 1 || testHeight >= 1)
         {
             level++;
-            width = (int)Math.Ceiling(((double)width) / 2.0);
-            height = (int)Math.Ceiling(((double)height) / 2.0);
-            testWidth = ((double)width) / 2.0;
-            testHeight = ((double)height) / 2.0;
+            width = (int)Math.Ceiling(width / 2.0);
+            height = (int)Math.Ceiling(height / 2.0);
+            testWidth = width / 2.0;
+            testHeight = height / 2.0;
             countX = (int)Math.Ceiling(((double)countX) / 2);
             countY = (int)Math.Ceiling(((double)countY) / 2);
             tempMerge += countX * countY;

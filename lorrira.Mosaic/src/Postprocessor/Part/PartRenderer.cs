@@ -37,7 +37,7 @@ public class PartRenderer : CompleteRenderer
         {
             // Progress counts one step per render item for every part, which assumes RenderRect
             // reports once per item.
-            int partCount = (int)(Math.Ceiling((double)outputSize.Width / (double)config.PartSize.Width) * Math.Ceiling((double)outputSize.Height / (double)config.PartSize.Height));
+            int partCount = (int)(Math.Ceiling((double)outputSize.Width / config.PartSize.Width) * Math.Ceiling((double)outputSize.Height / config.PartSize.Height));
             progressManager.InitStart(LocalizationService.Instance.GetString(ObjectName, "renderStart", new object[] { renderData.RenderInformation.Count }), renderData.RenderInformation.Count * partCount);
         }
 

@@ -105,7 +105,7 @@ public class ZoomifyRenderer : PartRenderer
         }
 
         if (level > 1)
-            Merge((int)Math.Ceiling(((double)countX) / 2.0), (int)Math.Ceiling(((double)countY) / 2.0), level - 1, partSize, progressManager);
+            Merge((int)Math.Ceiling(countX / 2.0), (int)Math.Ceiling(countY / 2.0), level - 1, partSize, progressManager);
     }
 
     public override SKBitmap Render(PostprocessorData renderData, bool isDemo, IProgressManager progressManager)

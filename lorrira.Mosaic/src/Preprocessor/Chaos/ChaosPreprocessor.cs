@@ -45,7 +45,7 @@ public class ChaosPreprocessor : MosaicPreprocessor
         // The input is shrunk so its width scales with the mosaic-to-minimum-tile ratio; for
         // example a ratio of 4 gives a working width of 2000 (500 * 4).
         SKBitmap bitmap = BitmapExtension.Open(renderData.InputName, config.IgnoreExifData);
-        double scaling = (double)config.MosaicResolution / (double)config.MinTileResolution;
+        double scaling = (double)config.MosaicResolution / config.MinTileResolution;
         int x = (int)(500.0 * scaling);
         using (SKBitmap openedBitmap = bitmap)
             bitmap = openedBitmap.Resize(x);
@@ -77,10 +77,10 @@ public class ChaosPreprocessor : MosaicPreprocessor
             // Maps the tile's output-space rectangle into the reduced input space by dividing by
             // the output scaling.
             SKRectI rect = MySkiaExtensions.ToSKRect(
-                (int)((double)optimizationData.RenderInfo.Position.X / outputScaling),
-                (int)((double)optimizationData.RenderInfo.Position.Y / outputScaling),
-                (int)((double)optimizationData.RenderInfo.Size.Width / outputScaling),
-                (int)((double)optimizationData.RenderInfo.Size.Height / outputScaling));
+                (int)(optimizationData.RenderInfo.Position.X / outputScaling),
+                (int)(optimizationData.RenderInfo.Position.Y / outputScaling),
+                (int)(optimizationData.RenderInfo.Size.Width / outputScaling),
+                (int)(optimizationData.RenderInfo.Size.Height / outputScaling));
             bool hasAlphaPixel;
             using (SKBitmap coveredRect = newBitmap.GetBitmapRect(rect))
                 hasAlphaPixel = coveredRect.HasAlphaPixel();
