@@ -329,11 +329,10 @@ namespace lorrira.Mosaic.Preprocessor
 
                                 for (int dbItemIndex = 0; dbItemIndex < database.Items.Count; dbItemIndex++)
                                 {
-                                    DatabaseItem dbItemLocked = database.Items[dbItemIndex];
+                                    DatabaseItem itemDbItem = database.Items[dbItemIndex];
 
-                                    lock (dbItemLocked)
+                                    lock (itemDbItem)
                                     {
-                                        DatabaseItem itemDbItem = database.Items[dbItemIndex];
                                         double shortestDistance = double.MaxValue;
 
                                         // Distance is only looked up when spacing is active;

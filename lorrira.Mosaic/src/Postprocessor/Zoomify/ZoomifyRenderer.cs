@@ -150,8 +150,7 @@ public class ZoomifyRenderer : PartRenderer
         using (System.IO.TextWriter writer = new System.IO.StreamWriter(System.IO.Path.Combine(config.Directory, "ImageProperties.xml")))
         {
             string text = "<IMAGE_PROPERTIES WIDTH=\"{0}\" HEIGHT=\"{1}\" NUMTILES=\"{2}\" NUMIMAGES=\"1\" VERSION=\"1.8\" TILESIZE=\"{3}\" />";
-            string textFormatted = string.Format(text, renderData.OutputSize.Width, renderData.OutputSize.Height, numberOfTiles, config.PartSize.Width);
-            writer.WriteLine(textFormatted);
+            writer.WriteLine(string.Format(text, renderData.OutputSize.Width, renderData.OutputSize.Height, numberOfTiles, config.PartSize.Width));
         }
 
         if (progressManager != null)
