@@ -118,9 +118,9 @@ namespace lorrira.Mosaic.Database
                 if (focusState == FocusFound)
                 {
                     focus = FocusRegion.Read(reader);
-                    // The 18 is a fixed count and must match the bytes FocusRegion.Read consumes,
-                    // or the returned length drifts.
-                    retVal += 18;
+                    // BinarySize must match the bytes FocusRegion.Read consumes, or the returned
+                    // length drifts.
+                    retVal += FocusRegion.BinarySize;
                 }
             }
 
@@ -155,7 +155,7 @@ namespace lorrira.Mosaic.Database
                 {
                     focus.Write(writer);
                     // This must match what focus.Write emits, as in ReadData.
-                    retVal += 18;
+                    retVal += FocusRegion.BinarySize;
                 }
             }
 
