@@ -23,18 +23,18 @@ namespace lorrira.Mosaic.Preprocessor.Classic {
       private string ObjectName { get { return StaticObjectName; } }
 
       protected override ThreadQueue<OptimizationData> GetOptimizationData(PostprocessorData renderData, IProgressManager progressManager, IPreviewImageManager previewManager) {
-         using (SkiaSharp.SKBitmap originalTile = BitmapExtension.Open(renderData.InputName, config.IgnoreExifData)) {
-            renderData.OutputSize = BitmapExtension.GetSize(originalTile.GetSize(), config.MosaicResolution);
+         using (SkiaSharp.SKBitmap inputBitmap = BitmapExtension.Open(renderData.InputName, config.IgnoreExifData)) {
+            renderData.OutputSize = BitmapExtension.GetSize(inputBitmap.GetSize(), config.MosaicResolution);
 
-            double resizeScaling = BitmapExtension.GetScaling(originalTile.GetSize(), config.MosaicResolution);
+            double resizeScaling = BitmapExtension.GetScaling(inputBitmap.GetSize(), config.MosaicResolution);
 
-            renderData.InputSize = originalTile.GetSize();
+            renderData.InputSize = inputBitmap.GetSize();
             // Each tile gets an equal share of the output area, in pixels. For example, a
             // 4000×3000 output with TileCount 1200 gives 12,000,000 / 1200 = 10000 pixels per
             // tile. Integer division drops any remainder.
             int tileResolution = renderData.OutputSize.Height * renderData.OutputSize.Width / config.TileCount;
 
-            List<OptimizationData> temp = new List<OptimizationData>();
+            List<OptimizationData> optimizationDataList = new List<OptimizationData>();
             System.Random rand = new System.Random();
 
             Pattern pattern = config.Pattern;
@@ -96,15 +96,15 @@ namespace lorrira.Mosaic.Preprocessor.Classic {
                      );
                      // Tiles that lie fully outside the source are dropped. Tiles that only partly
                      // overlap are kept, and their reference bitmap comes from the clipped area.
-                     if (SkiaSharp.SKRectI.Intersect(tileCheckArea, MySkiaExtensions.ToSKRect(new SkiaSharp.SKPointI(0, 0), originalTile.GetSize())) != SkiaSharp.SKRectI.Empty) {
-                        item.referenceBitmap = originalTile.GetBitmapRect(tileCheckArea);
+                     if (SkiaSharp.SKRectI.Intersect(tileCheckArea, MySkiaExtensions.ToSKRect(new SkiaSharp.SKPointI(0, 0), inputBitmap.GetSize())) != SkiaSharp.SKRectI.Empty) {
+                        item.referenceBitmap = inputBitmap.GetBitmapRect(tileCheckArea);
                         // Each new item goes in at a random index rather than being appended, so
                         // the processing order no longer follows the sweep. The first item is
                         // added directly because the list is still empty.
-                        if (temp.Count > 0)
-                           temp.Insert(rand.Next(0, temp.Count + 1), item);
+                        if (optimizationDataList.Count > 0)
+                           optimizationDataList.Insert(rand.Next(0, optimizationDataList.Count + 1), item);
                         else
-                           temp.Add(item);
+                           optimizationDataList.Add(item);
                      }
                   }
 
@@ -126,16 +126,16 @@ namespace lorrira.Mosaic.Preprocessor.Classic {
                }
             }
             // Masking runs after the shuffle, so it sees items in their random order.
-            temp = GetMaskedOptimizationData(renderData, temp);
+            optimizationDataList = GetMaskedOptimizationData(renderData, optimizationDataList);
             // The queue is given int.MaxValue as its capacity, and every item is enqueued before
             // the method returns.
-            ThreadQueue<OptimizationData> q = new ThreadQueue<OptimizationData>(int.MaxValue, progressManager);
-            for (int i = 0; i < temp.Count; i++) {
-               q.Enqueue(temp[i]);
+            ThreadQueue<OptimizationData> threadQueue = new ThreadQueue<OptimizationData>(int.MaxValue, progressManager);
+            for (int i = 0; i < optimizationDataList.Count; i++) {
+               threadQueue.Enqueue(optimizationDataList[i]);
             }
 
             progressManager?.End();
-            return q;
+            return threadQueue;
          }
       }
 
