@@ -46,13 +46,13 @@ public class ChaosPreprocessor : MosaicPreprocessor
         // example a ratio of 4 gives a working width of 2000 (500 * 4).
         SKBitmap bitmap = BitmapExtension.Open(renderData.InputName, config.IgnoreExifData);
         double scaling = (double)config.MosaicResolution / config.MinTileResolution;
-        int x = (int)(500.0 * scaling);
+        int resolution = (int)(500.0 * scaling);
         using (SKBitmap openedBitmap = bitmap)
-            bitmap = openedBitmap.Resize(x);
+            bitmap = openedBitmap.Resize(resolution);
         // Coverage mask, created without opaque pixels; a black rectangle is painted wherever a
         // tile lands, so any alpha pixel left means an uncovered spot.
-        SKBitmap newBitmap = new SKBitmap(bitmap.Width, bitmap.Height, false);
-        newBitmap.Erase(SKColors.Transparent);
+        SKBitmap coverageMask = new SKBitmap(bitmap.Width, bitmap.Height, false);
+        coverageMask.Erase(SKColors.Transparent);
         List<OptimizationData> optimizationDatas = new List<OptimizationData>();
 
         renderData.OutputSize = BitmapExtension.GetSize(bitmap.GetSize(), config.MosaicResolution);
@@ -67,7 +67,7 @@ public class ChaosPreprocessor : MosaicPreprocessor
         Stopwatch stopWatch = new Stopwatch();
         stopWatch.Start();
         int addOnCount = 0;
-        while (!fail || newBitmap.HasAlphaPixel() || addOnCount < config.AddOnTileCount)
+        while (!fail || coverageMask.HasAlphaPixel() || addOnCount < config.AddOnTileCount)
         {
             if (progressManager != null && progressManager.IsTerminated)
                 break;
@@ -82,7 +82,7 @@ public class ChaosPreprocessor : MosaicPreprocessor
                 (int)(optimizationData.RenderInfo.Size.Width / outputScaling),
                 (int)(optimizationData.RenderInfo.Size.Height / outputScaling));
             bool hasAlphaPixel;
-            using (SKBitmap coveredRect = newBitmap.GetBitmapRect(rect))
+            using (SKBitmap coveredRect = coverageMask.GetBitmapRect(rect))
                 hasAlphaPixel = coveredRect.HasAlphaPixel();
             if (hasAlphaPixel || addOnCount < config.AddOnTileCount)
             {
@@ -108,13 +108,13 @@ public class ChaosPreprocessor : MosaicPreprocessor
                 using (SKBitmap rectBitmap = tempBitmap)
                 using (SKBitmap rotatedBitmap = rectBitmap.Rotate(optimizationData.RenderInfo.Angle))
                     tempBitmap = rotatedBitmap.Resize(rect.Size, true);
-                newBitmap.DrawOverlayBitmap(tempBitmap, rect.Location);
+                coverageMask.DrawOverlayBitmap(tempBitmap, rect.Location);
                 tempBitmap.Dispose();
                 // The preview is refreshed at most about every 200 ms so that drawing it does not
                 // slow down the placement loop.
                 if (previewManager != null && stopWatch.ElapsedMilliseconds > 200)
                 {
-                    previewManager.ShowBitmap(newBitmap);
+                    previewManager.ShowBitmap(coverageMask);
                     stopWatch.Reset();
                     stopWatch.Start();
                 }
