@@ -122,7 +122,7 @@ public class DeepZoomRenderer : PartRenderer
         int numberTilesHeight = (int)Math.Ceiling((double)renderData.OutputSize.Height / config.PartSize.Height);
         int countX = numberTilesWidth;
         int countY = numberTilesHeight;
-        int tempMerge = 0;
+        int mergedTileCount = 0;
         int level = 0;
         int width = renderData.OutputSize.Width;
         int height = renderData.OutputSize.Height;
@@ -131,7 +131,7 @@ public class DeepZoomRenderer : PartRenderer
 
         // The level count follows the pixel size rather than the tile grid. It keeps halving,
         // rounding up, until both halves fall below 1. For example, a width of 1 gives width 1,
-        // then test 0.5, and stops at level 1. tempMerge here also counts the tile grids below
+        // then test 0.5, and stops at level 1. mergedTileCount here also counts the tile grids below
         // 1x1.
         while (testWidth >= 1 || testHeight >= 1)
         {
@@ -142,7 +142,7 @@ public class DeepZoomRenderer : PartRenderer
             testHeight = height / 2.0;
             countX = (int)Math.Ceiling(((double)countX) / 2);
             countY = (int)Math.Ceiling(((double)countY) / 2);
-            tempMerge += countX * countY;
+            mergedTileCount += countX * countY;
         }
 
         InitDirectory();
@@ -203,7 +203,7 @@ public class DeepZoomRenderer : PartRenderer
         }
 
         if (progressManager != null)
-            progressManager.InitStart(LocalizationService.Instance.GetString(ObjectName, "merging"), tempMerge);
+            progressManager.InitStart(LocalizationService.Instance.GetString(ObjectName, "merging"), mergedTileCount);
         string levelDirPath = System.IO.Path.Combine(System.IO.Path.Combine(config.Directory, DZIDIR), level.ToString());
         System.IO.Directory.CreateDirectory(levelDirPath);
         // Every full-resolution tile has to sit in dzi_files/<level> before Merge, because Merge

@@ -119,25 +119,25 @@ public class ZoomifyRenderer : PartRenderer
         int countX = numberTilesWidth;
         int countY = numberTilesHeight;
 
-        int tempMerge = 0;
+        int mergedTileCount = 0;
         int numberOfTiles = countX * countY;
 
         int level = 0;
-        Dictionary<int, SKSizeI> hashTable = new Dictionary<int, SKSizeI>();
-        hashTable.Add(level, new SKSizeI(countX, countY));
+        Dictionary<int, SKSizeI> levelSizes = new Dictionary<int, SKSizeI>();
+        levelSizes.Add(level, new SKSizeI(countX, countY));
 
         // Each coarser level halves the tile grid, rounding up, until a single tile remains; for
-        // example, 5x3 gives 3x2, then 2x1, then 1x1, which is level 3. tempMerge counts the
+        // example, 5x3 gives 3x2, then 2x1, then 1x1, which is level 3. mergedTileCount counts the
         // merged tiles for progress reporting and NUMTILES.
         while (countX > 1 || countY > 1)
         {
             countX = (int)Math.Ceiling(((double)countX) / 2);
             countY = (int)Math.Ceiling(((double)countY) / 2);
             level++;
-            hashTable.Add(level, new SKSizeI(countX, countY));
-            tempMerge += countX * countY;
+            levelSizes.Add(level, new SKSizeI(countX, countY));
+            mergedTileCount += countX * countY;
         }
-        numberOfTiles += tempMerge;
+        numberOfTiles += mergedTileCount;
 
         InitDirectory();
         // Base rendering writes the full-resolution tiles straight into the deepest level, with
@@ -154,7 +154,7 @@ public class ZoomifyRenderer : PartRenderer
         }
 
         if (progressManager != null)
-            progressManager.InitStart(LocalizationService.Instance.GetString(ObjectName, "merging"), tempMerge);
+            progressManager.InitStart(LocalizationService.Instance.GetString(ObjectName, "merging"), mergedTileCount);
         Merge(numberTilesWidth, numberTilesHeight, level, config.PartSize, progressManager);
         if (progressManager != null)
         {
@@ -172,11 +172,11 @@ public class ZoomifyRenderer : PartRenderer
         // follows the order in which every file is counted across levels.
         for (int i = 0; i <= level; i++)
         {
-            SKSizeI itemSKSizeI = hashTable[level - i];
+            SKSizeI levelSize = levelSizes[level - i];
 
-            for (int y = 0; y < itemSKSizeI.Height; y++)
+            for (int y = 0; y < levelSize.Height; y++)
             {
-                for (int x = 0; x < itemSKSizeI.Width; x++)
+                for (int x = 0; x < levelSize.Width; x++)
                 {
                     if (folderNumber < 0 || fileNumber >= 256)
                     {
