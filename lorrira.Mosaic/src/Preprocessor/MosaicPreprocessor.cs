@@ -357,11 +357,11 @@ namespace lorrira.Mosaic.Preprocessor
                                                     // A crop ratio of 0 marks the uncropped variant in
                                                     // the cache key, so cropped and uncropped bitmaps of
                                                     // the same picture are cached separately.
-                                                    double CropRatio = optimizationData.RenderInfo.CropTile
+                                                    double cropRatio = optimizationData.RenderInfo.CropTile
                                                         ? optimizationData.RenderInfo.PictureFormat.AspectRatio
                                                         : 0;
 
-                                                    SKBitmap avgBitmap = avgCache.LockGet(itemDbItem, angle, CropRatio);
+                                                    SKBitmap avgBitmap = avgCache.LockGet(itemDbItem, angle, cropRatio);
                                                     bool refLocked = false;
                                                     double tileNoise;
 
@@ -381,7 +381,7 @@ namespace lorrira.Mosaic.Preprocessor
                                                                 var (xAnchor, yAnchor) = GetCropCenter(preprocessorConfig, itemDbItem, optimizationData.RenderInfo);
                                                                 avgBitmap = avgBitmap.Crop(optimizationData.RenderInfo.PictureFormat, xAnchor, yAnchor);
                                                             }
-                                                            avgCache.Cache(avgBitmap, itemDbItem, angle, CropRatio);
+                                                            avgCache.Cache(avgBitmap, itemDbItem, angle, cropRatio);
                                                         }
 
                                                         // The reference bitmap is cached per position and
@@ -392,7 +392,7 @@ namespace lorrira.Mosaic.Preprocessor
 
                                                         if (refBitmap == null)
                                                         {
-                                                            refBitmap = optimizationData.referenceBitmap.Resize(avgBitmap.GetSize(), !optimizationData.RenderInfo.CropTile);
+                                                            refBitmap = optimizationData.ReferenceBitmap.Resize(avgBitmap.GetSize(), !optimizationData.RenderInfo.CropTile);
                                                             refCache.Cache(refBitmap, optimizationData, avgBitmap.Width, avgBitmap.Height);
                                                         }
 
@@ -406,7 +406,7 @@ namespace lorrira.Mosaic.Preprocessor
                                                         // building or comparing the bitmaps throws; the
                                                         // reference entry is unlocked only if LockGet for it
                                                         // was reached.
-                                                        avgCache.Unlock(itemDbItem, angle, CropRatio);
+                                                        avgCache.Unlock(itemDbItem, angle, cropRatio);
                                                         if (refLocked)
                                                             refCache.Unlock(optimizationData, avgBitmap.Width, avgBitmap.Height);
                                                     }
@@ -768,9 +768,9 @@ namespace lorrira.Mosaic.Preprocessor
                 {
                     // The average is computed once and then cached; it stays black until a
                     // reference bitmap exists.
-                    if (!this.averageColorIsCalculated && this.referenceBitmap != null)
+                    if (!this.averageColorIsCalculated && this.ReferenceBitmap != null)
                     {
-                        this.averageColor = this.referenceBitmap.GetAverageColor();
+                        this.averageColor = this.ReferenceBitmap.GetAverageColor();
                         this.averageColorIsCalculated = true;
                     }
 
@@ -778,7 +778,7 @@ namespace lorrira.Mosaic.Preprocessor
                 }
             }
             public double Noise { get { return this.noise; } set { this.noise = value; } }
-            public SKBitmap referenceBitmap { get; set; }
+            public SKBitmap ReferenceBitmap { get; set; }
             public RenderInfo RenderInfo { get; set; }
         }
 

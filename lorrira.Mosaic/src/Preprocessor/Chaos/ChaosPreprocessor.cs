@@ -121,7 +121,7 @@ public class ChaosPreprocessor : MosaicPreprocessor
 
                 // Each tile keeps the matching patch of the reduced input as its reference for
                 // tile matching.
-                optimizationData.referenceBitmap = bitmap.GetBitmapRect(rect);
+                optimizationData.ReferenceBitmap = bitmap.GetBitmapRect(rect);
                 optimizationDatas.Add(optimizationData);
                 if (progressManager != null)
                     progressManager.Progress(LocalizationService.Instance.GetString(ObjectName, "iteratingTilesCount", new object[] { optimizationDatas.Count }));

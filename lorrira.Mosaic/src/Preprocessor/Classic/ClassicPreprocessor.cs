@@ -113,7 +113,7 @@ public class ClassicPreprocessor : MosaicPreprocessor
                     (int)(optimizationData.RenderInfo.Position.Y / scaling),
                     (int)(optimizationData.RenderInfo.Size.Width / scaling),
                     (int)(optimizationData.RenderInfo.Size.Height / scaling));
-                optimizationData.referenceBitmap = inputBitmap.GetBitmapRect(bitmapRectForReference);
+                optimizationData.ReferenceBitmap = inputBitmap.GetBitmapRect(bitmapRectForReference);
                 // An index from 0 up to Count is drawn, so a new tile may land anywhere, the end
                 // included.
                 if (optimizationDataList.Count > 0)

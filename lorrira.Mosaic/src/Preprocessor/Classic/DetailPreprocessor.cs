@@ -132,7 +132,7 @@ public class DetailPreprocessor : MosaicPreprocessor
             (int)(optimizationData.RenderInfo.Position.Y / scaling),
             (int)(optimizationData.RenderInfo.Size.Width / scaling),
             (int)(optimizationData.RenderInfo.Size.Height / scaling));
-        optimizationData.referenceBitmap = inputBitmap.GetBitmapRect(bitmapRectForReference);
+        optimizationData.ReferenceBitmap = inputBitmap.GetBitmapRect(bitmapRectForReference);
     }
 
     /// <summary>

@@ -97,7 +97,7 @@ namespace lorrira.Mosaic.Preprocessor.Classic {
                      // Tiles that lie fully outside the source are dropped. Tiles that only partly
                      // overlap are kept, and their reference bitmap comes from the clipped area.
                      if (SkiaSharp.SKRectI.Intersect(tileCheckArea, MySkiaExtensions.ToSKRect(new SkiaSharp.SKPointI(0, 0), inputBitmap.GetSize())) != SkiaSharp.SKRectI.Empty) {
-                        item.referenceBitmap = inputBitmap.GetBitmapRect(tileCheckArea);
+                        item.ReferenceBitmap = inputBitmap.GetBitmapRect(tileCheckArea);
                         // Each new item goes in at a random index rather than being appended, so
                         // the processing order no longer follows the sweep. The first item is
                         // added directly because the list is still empty.
