@@ -738,7 +738,7 @@ namespace lorrira.Mosaic.UI.Rapid
         private void RenderMosaic(PrintSize printSize, PostprocessorData renderData, MosaicSolution solution, PreprocessorTypes preprocessorType)
         {
             CompleteRenderConfig config = new CompleteRenderConfig();
-            config.BlendPercentOrigial = 0;
+            config.BlendPercentOriginal = 0;
 
             if (preprocessorType == PreprocessorTypes.Chaos || preprocessorType == PreprocessorTypes.Collage)
             {

@@ -53,7 +53,7 @@ public class RendererTests : IDisposable
         PostprocessorData data = Layout(database, 100, 100);
 
         using SKBitmap plain = new CompleteRenderer(new CompleteRenderConfig()).Render(data, false, null);
-        using SKBitmap blended = new CompleteRenderer(new CompleteRenderConfig { BlendPercentOrigial = 50 }).Render(data, false, null);
+        using SKBitmap blended = new CompleteRenderer(new CompleteRenderConfig { BlendPercentOriginal = 50 }).Render(data, false, null);
 
         Assert.Equal(new SKSizeI(100, 100), new SKSizeI(plain.Width, plain.Height));
         for (int i = 0; i < 4; i++)
@@ -95,7 +95,7 @@ public class RendererTests : IDisposable
             using var white = new SKPaint { Color = SKColors.White };
             canvas.DrawRect(40, 0, 40, 40, white);
         });
-        var config = new PartRenderConfig { OutputName = Path.Combine(folder, "out.jpg"), PartSize = new SKSizeI(40, 40), BlendPercentOrigial = 100 };
+        var config = new PartRenderConfig { OutputName = Path.Combine(folder, "out.jpg"), PartSize = new SKSizeI(40, 40), BlendPercentOriginal = 100 };
 
         new PartRenderer(config).Render(data, false, null);
 

@@ -60,7 +60,7 @@ namespace lorrira.Mosaic.Postprocessor.Complete
         /// <summary>
         /// Percentage from 0 to 100; only values above zero blend the original over the result.
         /// </summary>
-        public double BlendPercentOrigial { get; set; }
+        public double BlendPercentOriginal { get; set; }
 
         public SKColor FrameColor
         {

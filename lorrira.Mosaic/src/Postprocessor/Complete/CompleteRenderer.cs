@@ -277,13 +277,13 @@ namespace lorrira.Mosaic.Postprocessor.Complete
             // Rethrows a worker exception only after every thread has stopped.
             failure.ThrowIfFailed();
 
-            if (config.BlendPercentOrigial > 0)
+            if (config.BlendPercentOriginal > 0)
             {
                 try
                 {
                     // Maps the percentage to an alpha decrement, e.g. 30% gives -(255 - 76.5) =
                     // -178, so the original stays about 30% opaque.
-                    var incAlphaValue = (short)(-(255 - 2.55 * config.BlendPercentOrigial));
+                    var incAlphaValue = (short)(-(255 - 2.55 * config.BlendPercentOriginal));
                     // The input is scaled to the whole output and shifted by rect, so a part gets
                     // its own piece of it.
                     using (var inputBitmap = renderData.GetInputBitmap(config.IgnoreExifData))

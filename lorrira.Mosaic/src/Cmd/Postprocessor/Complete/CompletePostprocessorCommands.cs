@@ -189,7 +189,7 @@ namespace lorrira.Mosaic.Cmd.Postprocessor.Complete
 			config.ShadowIncAlpha = (short)ParseCmdInt(ShadowIncAlphaStr);
 			config.ShadowWidth = ShadowWidth;
 			config.AddShadow = ShadowWidth > 0;
-			config.BlendPercentOrigial = BlendPercent;
+			config.BlendPercentOriginal = BlendPercent;
 		}
 
 		/// <summary>
