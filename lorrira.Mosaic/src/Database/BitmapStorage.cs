@@ -13,7 +13,7 @@ namespace lorrira.Mosaic.Database
 	{
 		private SkiaSharp.SKBitmap bitmap;
 
-		private int bitmapSize;
+		private int encodedLength;
 
 		private long bitmapPosition;
 
@@ -53,7 +53,7 @@ namespace lorrira.Mosaic.Database
 			lock (Reader.BaseStream)
 			{
 				Reader.BaseStream.Seek(bitmapPosition, SeekOrigin.Begin);
-				return Reader.ReadBytes(bitmapSize);
+				return Reader.ReadBytes(encodedLength);
 			}
 		}
 
@@ -66,12 +66,12 @@ namespace lorrira.Mosaic.Database
 		public override long ReadData(BinaryReader reader)
 		{
 			size = new SkiaSharp.SKSizeI(reader.ReadInt32(), reader.ReadInt32());
-			bitmapSize = reader.ReadInt32();
+			encodedLength = reader.ReadInt32();
 			bitmapPosition = reader.BaseStream.Position;
 			// The image bytes are skipped rather than loaded, leaving the reader at the next
 			// record.
-			reader.BaseStream.Seek(bitmapSize, SeekOrigin.Current);
-			return 12 + bitmapSize;
+			reader.BaseStream.Seek(encodedLength, SeekOrigin.Current);
+			return 12 + encodedLength;
 		}
 
 		public void SetBitmap(SkiaSharp.SKBitmap newBitmap, SkiaSharp.SKEncodedImageFormat newBitmapFormat)
@@ -100,23 +100,23 @@ namespace lorrira.Mosaic.Database
 					{
 						bitmap.Save(mem, bitmapFormat, 100);
 					}
-					bitmapSize = (int)mem.Length;
-					writer.Write(bitmapSize);
+					encodedLength = (int)mem.Length;
+					writer.Write(encodedLength);
 					mem.WriteTo(writer.BaseStream);
-					return 12 + bitmapSize;
+					return 12 + encodedLength;
 				}
 			}
 			if (encodedBitmap != null)
 			{
 				writer.Write(size.Width);
 				writer.Write(size.Height);
-				bitmapSize = encodedBitmap.Length;
-				writer.Write(bitmapSize);
+				encodedLength = encodedBitmap.Length;
+				writer.Write(encodedLength);
 				writer.Write(encodedBitmap);
 				// Encoded bytes are released after one write, so a second write without a bitmap
 				// throws.
 				encodedBitmap = null;
-				return 12 + bitmapSize;
+				return 12 + encodedLength;
 			}
 			throw new ArgumentException("SKBitmap of BitmapStorage not set.");
 		}

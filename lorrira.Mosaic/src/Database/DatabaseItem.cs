@@ -47,12 +47,12 @@ namespace lorrira.Mosaic.Database
 			// Focus is detected before the colour effect, so it reflects the unaltered resized
 			// image.
 			metadata.Focus = SmartCrop.FocusDetector.Detect(resized);
-			var cEffect = BitmapExtension.ApplyColorEffect(resized, colorEffect);
-			if (cEffect != resized)
+			var effectBitmap = BitmapExtension.ApplyColorEffect(resized, colorEffect);
+			if (effectBitmap != resized)
 				resized.Dispose();
-			averageColors = new AverageColors(cEffect);
+			averageColors = new AverageColors(effectBitmap);
 			SkiaSharp.SKEncodedImageFormat imageFormat = BitmapExtension.GetImageFormat(originalFileName);
-			SkiaSharp.SKEncodedImageFormat myImageFormat = SkiaSharp.SKEncodedImageFormat.Jpeg;
+			SkiaSharp.SKEncodedImageFormat storedFormat = SkiaSharp.SKEncodedImageFormat.Jpeg;
 			// Formats that may carry transparency or are lossless are stored as PNG; everything
 			// else as JPEG.
 			switch (imageFormat)
@@ -61,10 +61,10 @@ namespace lorrira.Mosaic.Database
 			case SkiaSharp.SKEncodedImageFormat.Png:
 			case SkiaSharp.SKEncodedImageFormat.Webp:
 			case SkiaSharp.SKEncodedImageFormat.Avif:
-				myImageFormat = SkiaSharp.SKEncodedImageFormat.Png;
+				storedFormat = SkiaSharp.SKEncodedImageFormat.Png;
 				break;
 			}
-			bitmapStorage.SetBitmap(cEffect, myImageFormat);
+			bitmapStorage.SetBitmap(effectBitmap, storedFormat);
 			metadata.OriginalFileName = originalFileName;
 			// Original size is taken after EXIF rotation, so width and height follow the displayed
 			// orientation.
