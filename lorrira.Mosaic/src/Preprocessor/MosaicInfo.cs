@@ -157,10 +157,10 @@ public class MosaicInfo
             string originalFileName = renderInfo.DatabaseItem.Metadata.OriginalFileName;
             if (!usedFileNamesCount.ContainsKey(originalFileName))
                 continue;
-            ShortDatabaseMeta count = usedFileNamesCount[originalFileName];
-            count.Count++;
+            ShortDatabaseMeta shortMeta = usedFileNamesCount[originalFileName];
+            shortMeta.Count++;
             usedFileNames.Add(originalFileName);
-            usedFileNamesCount[originalFileName] = count;
+            usedFileNamesCount[originalFileName] = shortMeta;
         }
         foreach (KeyValuePair<string, ShortDatabaseMeta> item in usedFileNamesCount)
         {

@@ -43,9 +43,9 @@ public class ClassicPreprocessor : MosaicPreprocessor
     {
         var inputBitmap = BitmapExtension.Open(renderData.InputName, config.IgnoreExifData);
         // try to create a bitmap that fits best
-        var scale = 200 * config.TileCount;
+        var resolution = 200 * config.TileCount;
         using (var openedBitmap = inputBitmap)
-            inputBitmap = openedBitmap.Resize(scale);
+            inputBitmap = openedBitmap.Resize(resolution);
         renderData.OutputSize = BitmapExtension.GetSize(inputBitmap.GetSize(), config.MosaicResolution);
         var scaling = BitmapExtension.GetScaling(inputBitmap.GetSize(), config.MosaicResolution);
 

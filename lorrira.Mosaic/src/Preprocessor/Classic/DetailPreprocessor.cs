@@ -44,9 +44,9 @@ public class DetailPreprocessor : MosaicPreprocessor
         int refinementFactor = 2; // Every tile is split into factor^2 other tiles
         var inputBitmap = BitmapExtension.Open(renderData.InputName, config.IgnoreExifData);
         // try to create a bitmap that fits best
-        var scale = 200 * (config.TileCount + config.TileCount * (int)System.Math.Pow(refinementFactor, refinementFactor * config.MaxRefiningSteps));
+        var resolution = 200 * (config.TileCount + config.TileCount * (int)System.Math.Pow(refinementFactor, refinementFactor * config.MaxRefiningSteps));
         using (var openedBitmap = inputBitmap)
-            inputBitmap = openedBitmap.Resize(scale);
+            inputBitmap = openedBitmap.Resize(resolution);
         renderData.OutputSize = BitmapExtension.GetSize(inputBitmap.GetSize(), config.MosaicResolution);
         var scaling = BitmapExtension.GetScaling(inputBitmap.GetSize(), config.MosaicResolution);
         
