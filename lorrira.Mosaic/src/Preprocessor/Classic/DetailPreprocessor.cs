@@ -120,8 +120,7 @@ public class DetailPreprocessor : MosaicPreprocessor
         var result = 0.0;
         for (int i = 1; i < optimizationDataList.Count; i++)
         {
-            var d = BitmapExtension.GetColorDifference(optimizationDataList[i - 1].AverageColor, optimizationDataList[i].AverageColor);
-            result += d;
+            result += BitmapExtension.GetColorDifference(optimizationDataList[i - 1].AverageColor, optimizationDataList[i].AverageColor);
         }
         return result;
     }
