@@ -348,7 +348,7 @@ namespace lorrira.Mosaic.Preprocessor
                                             // spacing cannot reject it.
                                             if (double.IsNaN(shortestDistance) || shortestDistance > preprocessorConfig.MinTileEqualDistance)
                                             {
-                                                if ((preprocessorConfig.AcceptsRatio(optimizationData.RenderInfo.Size, itemDbItem.BitmapStorage.Size)))
+                                                if (preprocessorConfig.AcceptsRatio(optimizationData.RenderInfo.Size, itemDbItem.BitmapStorage.Size))
                                                 {
                                                     // The angle is truncated down to a multiple of 3
                                                     // degrees so that nearby angles share one cached
@@ -541,7 +541,7 @@ namespace lorrira.Mosaic.Preprocessor
             if (progressManager != null)
                 progressManager.End();
 
-            if ((progressManager == null || !progressManager.IsTerminated))
+            if (progressManager == null || !progressManager.IsTerminated)
             {
                 // Caches are cleared only when the run was not cancelled.
                 refCache.Clear(progressManager, strong: true);
