@@ -93,7 +93,7 @@ namespace lorrira.Mosaic {
 			// Builds a new list and new PrintSize objects on each call, so callers may change
 			// them. At 150 PPI the 30 x 40 cm entry is about 1772 x 2362 pixels. Descriptions
 			// repeat across sizes, so entries are told apart by size.
-			var defaultPrintSizes = new PrintSizes() {
+			return new PrintSizes() {
 				new PrintSize(new SKSize(30, 40), Unit.Centimeter, "Mosaic [3:4]", 150),
 				new PrintSize(new SKSize(30, 45), Unit.Centimeter, "Mosaic [2:3]", 150),
 				new PrintSize(new SKSize(40, 40), Unit.Centimeter, "Mosaic [1:1]", 150),
@@ -118,8 +118,6 @@ namespace lorrira.Mosaic {
 				new PrintSize(new SKSize(100, 150), Unit.Centimeter, "Mosaic [2:3]", 150),
 				new PrintSize(new SKSize(150, 200), Unit.Centimeter, "Mosaic [3:4]", 150),
 			};
-
-			return defaultPrintSizes;
 		}
 
 		/// <summary>
