@@ -208,14 +208,11 @@ namespace lorrira.Mosaic.Postprocessor.Complete
                         var renderInfo = loadedBitmapQueue.Dequeue();
                         if (renderInfo != null)
                         {
-                            if (renderInfo != null)
+                            lock (renderInfo)
                             {
-                                lock (renderInfo)
-                                {
-                                    TransformOverlayBitmap(renderInfo, useBitmapCache);
-                                }
-                                transformedBitmapQueue.Enqueue(renderInfo);
+                                TransformOverlayBitmap(renderInfo, useBitmapCache);
                             }
+                            transformedBitmapQueue.Enqueue(renderInfo);
                         }
                     }
                 })));
@@ -228,27 +225,24 @@ namespace lorrira.Mosaic.Postprocessor.Complete
                     var renderInfo = transformedBitmapQueue.Dequeue();
                     if (renderInfo != null)
                     {
-                        if (renderInfo != null)
+                        lock (renderInfo)
                         {
-                            lock (renderInfo)
+                            bitmap.DrawOverlayBitmap(renderInfo.SKBitmap, new SKPointI(renderInfo.Position.X - rect.Location.X, renderInfo.Position.Y - rect.Location.Y));
+                            if (useBitmapCache && bitmapCache.IsCached(renderInfo))
                             {
-                                bitmap.DrawOverlayBitmap(renderInfo.SKBitmap, new SKPointI(renderInfo.Position.X - rect.Location.X, renderInfo.Position.Y - rect.Location.Y));
-                                if (useBitmapCache && bitmapCache.IsCached(renderInfo))
-                                {
-                                    // A cached bitmap is shared, so only the reference is dropped
-                                    // instead of unloading it.
-                                    renderInfo.SKBitmap = null;
-                                }
-                                else
-                                {
-                                    // Frees the tile bitmap right after drawing so memory stays
-                                    // bounded by the queues.
-                                    renderInfo.UnloadDatabaseBitmap();
-                                }
+                                // A cached bitmap is shared, so only the reference is dropped
+                                // instead of unloading it.
+                                renderInfo.SKBitmap = null;
                             }
-                            if (progressManager != null)
-                                progressManager.Progress();
+                            else
+                            {
+                                // Frees the tile bitmap right after drawing so memory stays
+                                // bounded by the queues.
+                                renderInfo.UnloadDatabaseBitmap();
+                            }
                         }
+                        if (progressManager != null)
+                            progressManager.Progress();
                     }
                 }
             }));

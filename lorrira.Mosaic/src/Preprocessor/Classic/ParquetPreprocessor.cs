@@ -113,10 +113,8 @@ namespace lorrira.Mosaic.Preprocessor.Classic {
                   // pattern steps diagonally by one short side in both x and y.
                   if (pattern.Dx == 0) {
                      cX += pattern.Width;
-                     cY += 0;
                   }
                   else if (pattern.Dy == 0) {
-                     cX += 0;
                      cY += pattern.Height;
                   }
                   else {
