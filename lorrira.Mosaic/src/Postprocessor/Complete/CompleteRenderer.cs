@@ -208,14 +208,11 @@ namespace lorrira.Mosaic.Postprocessor.Complete
                         var renderInfo = loadedBitmapQueue.Dequeue();
                         if (renderInfo != null)
                         {
-                            if (renderInfo != null)
+                            lock (renderInfo)
                             {
-                                lock (renderInfo)
-                                {
-                                    TransformOverlayBitmap(renderInfo, useBitmapCache);
-                                }
-                                transformedBitmapQueue.Enqueue(renderInfo);
+                                TransformOverlayBitmap(renderInfo, useBitmapCache);
                             }
+                            transformedBitmapQueue.Enqueue(renderInfo);
                         }
                     }
                 })));
@@ -228,27 +225,24 @@ namespace lorrira.Mosaic.Postprocessor.Complete
                     var renderInfo = transformedBitmapQueue.Dequeue();
                     if (renderInfo != null)
                     {
-                        if (renderInfo != null)
+                        lock (renderInfo)
                         {
-                            lock (renderInfo)
+                            bitmap.DrawOverlayBitmap(renderInfo.SKBitmap, new SKPointI(renderInfo.Position.X - rect.Location.X, renderInfo.Position.Y - rect.Location.Y));
+                            if (useBitmapCache && bitmapCache.IsCached(renderInfo))
                             {
-                                bitmap.DrawOverlayBitmap(renderInfo.SKBitmap, new SKPointI(renderInfo.Position.X - rect.Location.X, renderInfo.Position.Y - rect.Location.Y));
-                                if (useBitmapCache && bitmapCache.IsCached(renderInfo))
-                                {
-                                    // A cached bitmap is shared, so only the reference is dropped
-                                    // instead of unloading it.
-                                    renderInfo.SKBitmap = null;
-                                }
-                                else
-                                {
-                                    // Frees the tile bitmap right after drawing so memory stays
-                                    // bounded by the queues.
-                                    renderInfo.UnloadDatabaseBitmap();
-                                }
+                                // A cached bitmap is shared, so only the reference is dropped
+                                // instead of unloading it.
+                                renderInfo.SKBitmap = null;
                             }
-                            if (progressManager != null)
-                                progressManager.Progress();
+                            else
+                            {
+                                // Frees the tile bitmap right after drawing so memory stays
+                                // bounded by the queues.
+                                renderInfo.UnloadDatabaseBitmap();
+                            }
                         }
+                        if (progressManager != null)
+                            progressManager.Progress();
                     }
                 }
             }));
@@ -277,18 +271,18 @@ namespace lorrira.Mosaic.Postprocessor.Complete
             // Rethrows a worker exception only after every thread has stopped.
             failure.ThrowIfFailed();
 
-            if (config.BlendPercentOrigial > 0)
+            if (config.BlendPercentOriginal > 0)
             {
                 try
                 {
                     // Maps the percentage to an alpha decrement, e.g. 30% gives -(255 - 76.5) =
                     // -178, so the original stays about 30% opaque.
-                    var incAlphaValue = (short)(-(255 - 2.55 * config.BlendPercentOrigial));
+                    var incAlphaValue = (short)(-(255 - 2.55 * config.BlendPercentOriginal));
                     // The input is scaled to the whole output and shifted by rect, so a part gets
                     // its own piece of it.
                     using (var inputBitmap = renderData.GetInputBitmap(config.IgnoreExifData))
                     using (var resizedInputBitmap = inputBitmap.Resize(outputSize))
-                    using (var drawableInputBitmap = resizedInputBitmap.IncrementAlphaChannel((short)incAlphaValue))
+                    using (var drawableInputBitmap = resizedInputBitmap.IncrementAlphaChannel(incAlphaValue))
                         bitmap.DrawOverlayBitmap(drawableInputBitmap, new SKPointI(-rect.Left, -rect.Top));
                 }
                 catch (Exception e)
@@ -309,7 +303,7 @@ namespace lorrira.Mosaic.Postprocessor.Complete
         /// </summary>
         private void TransformOverlayBitmap(Preprocessor.RenderInfo renderInfo, bool useBitmapCache)
         {
-            var cachedBitmap = (SKBitmap)null;
+            SKBitmap cachedBitmap = null;
             if (useBitmapCache)
             {
                 cachedBitmap = bitmapCache.Get(renderInfo);

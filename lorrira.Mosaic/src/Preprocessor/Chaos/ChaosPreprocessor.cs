@@ -45,14 +45,14 @@ public class ChaosPreprocessor : MosaicPreprocessor
         // The input is shrunk so its width scales with the mosaic-to-minimum-tile ratio; for
         // example a ratio of 4 gives a working width of 2000 (500 * 4).
         SKBitmap bitmap = BitmapExtension.Open(renderData.InputName, config.IgnoreExifData);
-        double scaling = (double)config.MosaicResolution / (double)config.MinTileResolution;
-        int x = (int)(500.0 * scaling);
+        double scaling = (double)config.MosaicResolution / config.MinTileResolution;
+        int resolution = (int)(500.0 * scaling);
         using (SKBitmap openedBitmap = bitmap)
-            bitmap = openedBitmap.Resize(x);
+            bitmap = openedBitmap.Resize(resolution);
         // Coverage mask, created without opaque pixels; a black rectangle is painted wherever a
         // tile lands, so any alpha pixel left means an uncovered spot.
-        SKBitmap newBitmap = new SKBitmap(bitmap.Width, bitmap.Height, false);
-        newBitmap.Erase(SKColors.Transparent);
+        SKBitmap coverageMask = new SKBitmap(bitmap.Width, bitmap.Height, false);
+        coverageMask.Erase(SKColors.Transparent);
         List<OptimizationData> optimizationDatas = new List<OptimizationData>();
 
         renderData.OutputSize = BitmapExtension.GetSize(bitmap.GetSize(), config.MosaicResolution);
@@ -67,7 +67,7 @@ public class ChaosPreprocessor : MosaicPreprocessor
         Stopwatch stopWatch = new Stopwatch();
         stopWatch.Start();
         int addOnCount = 0;
-        while (!fail || newBitmap.HasAlphaPixel() || addOnCount < config.AddOnTileCount)
+        while (!fail || coverageMask.HasAlphaPixel() || addOnCount < config.AddOnTileCount)
         {
             if (progressManager != null && progressManager.IsTerminated)
                 break;
@@ -77,12 +77,12 @@ public class ChaosPreprocessor : MosaicPreprocessor
             // Maps the tile's output-space rectangle into the reduced input space by dividing by
             // the output scaling.
             SKRectI rect = MySkiaExtensions.ToSKRect(
-                (int)((double)optimizationData.RenderInfo.Position.X / outputScaling),
-                (int)((double)optimizationData.RenderInfo.Position.Y / outputScaling),
-                (int)((double)optimizationData.RenderInfo.Size.Width / outputScaling),
-                (int)((double)optimizationData.RenderInfo.Size.Height / outputScaling));
+                (int)(optimizationData.RenderInfo.Position.X / outputScaling),
+                (int)(optimizationData.RenderInfo.Position.Y / outputScaling),
+                (int)(optimizationData.RenderInfo.Size.Width / outputScaling),
+                (int)(optimizationData.RenderInfo.Size.Height / outputScaling));
             bool hasAlphaPixel;
-            using (SKBitmap coveredRect = newBitmap.GetBitmapRect(rect))
+            using (SKBitmap coveredRect = coverageMask.GetBitmapRect(rect))
                 hasAlphaPixel = coveredRect.HasAlphaPixel();
             if (hasAlphaPixel || addOnCount < config.AddOnTileCount)
             {
@@ -108,20 +108,20 @@ public class ChaosPreprocessor : MosaicPreprocessor
                 using (SKBitmap rectBitmap = tempBitmap)
                 using (SKBitmap rotatedBitmap = rectBitmap.Rotate(optimizationData.RenderInfo.Angle))
                     tempBitmap = rotatedBitmap.Resize(rect.Size, true);
-                newBitmap.DrawOverlayBitmap(tempBitmap, rect.Location);
+                coverageMask.DrawOverlayBitmap(tempBitmap, rect.Location);
                 tempBitmap.Dispose();
                 // The preview is refreshed at most about every 200 ms so that drawing it does not
                 // slow down the placement loop.
                 if (previewManager != null && stopWatch.ElapsedMilliseconds > 200)
                 {
-                    previewManager.ShowBitmap(newBitmap);
+                    previewManager.ShowBitmap(coverageMask);
                     stopWatch.Reset();
                     stopWatch.Start();
                 }
 
                 // Each tile keeps the matching patch of the reduced input as its reference for
                 // tile matching.
-                optimizationData.referenceBitmap = bitmap.GetBitmapRect(rect);
+                optimizationData.ReferenceBitmap = bitmap.GetBitmapRect(rect);
                 optimizationDatas.Add(optimizationData);
                 if (progressManager != null)
                     progressManager.Progress(LocalizationService.Instance.GetString(ObjectName, "iteratingTilesCount", new object[] { optimizationDatas.Count }));

@@ -43,9 +43,9 @@ public class ClassicPreprocessor : MosaicPreprocessor
     {
         var inputBitmap = BitmapExtension.Open(renderData.InputName, config.IgnoreExifData);
         // try to create a bitmap that fits best
-        var scale = 200 * config.TileCount;
+        var resolution = 200 * config.TileCount;
         using (var openedBitmap = inputBitmap)
-            inputBitmap = openedBitmap.Resize(scale);
+            inputBitmap = openedBitmap.Resize(resolution);
         renderData.OutputSize = BitmapExtension.GetSize(inputBitmap.GetSize(), config.MosaicResolution);
         var scaling = BitmapExtension.GetScaling(inputBitmap.GetSize(), config.MosaicResolution);
 
@@ -113,7 +113,7 @@ public class ClassicPreprocessor : MosaicPreprocessor
                     (int)(optimizationData.RenderInfo.Position.Y / scaling),
                     (int)(optimizationData.RenderInfo.Size.Width / scaling),
                     (int)(optimizationData.RenderInfo.Size.Height / scaling));
-                optimizationData.referenceBitmap = inputBitmap.GetBitmapRect(bitmapRectForReference);
+                optimizationData.ReferenceBitmap = inputBitmap.GetBitmapRect(bitmapRectForReference);
                 // An index from 0 up to Count is drawn, so a new tile may land anywhere, the end
                 // included.
                 if (optimizationDataList.Count > 0)

@@ -44,9 +44,9 @@ public class DetailPreprocessor : MosaicPreprocessor
         int refinementFactor = 2; // Every tile is split into factor^2 other tiles
         var inputBitmap = BitmapExtension.Open(renderData.InputName, config.IgnoreExifData);
         // try to create a bitmap that fits best
-        var scale = 200 * (config.TileCount + config.TileCount * (int)System.Math.Pow(refinementFactor, refinementFactor * config.MaxRefiningSteps));
+        var resolution = 200 * (config.TileCount + config.TileCount * (int)System.Math.Pow(refinementFactor, refinementFactor * config.MaxRefiningSteps));
         using (var openedBitmap = inputBitmap)
-            inputBitmap = openedBitmap.Resize(scale);
+            inputBitmap = openedBitmap.Resize(resolution);
         renderData.OutputSize = BitmapExtension.GetSize(inputBitmap.GetSize(), config.MosaicResolution);
         var scaling = BitmapExtension.GetScaling(inputBitmap.GetSize(), config.MosaicResolution);
         
@@ -120,8 +120,7 @@ public class DetailPreprocessor : MosaicPreprocessor
         var result = 0.0;
         for (int i = 1; i < optimizationDataList.Count; i++)
         {
-            var d = BitmapExtension.GetColorDifference(optimizationDataList[i - 1].AverageColor, optimizationDataList[i].AverageColor);
-            result += d;
+            result += BitmapExtension.GetColorDifference(optimizationDataList[i - 1].AverageColor, optimizationDataList[i].AverageColor);
         }
         return result;
     }
@@ -132,7 +131,7 @@ public class DetailPreprocessor : MosaicPreprocessor
             (int)(optimizationData.RenderInfo.Position.Y / scaling),
             (int)(optimizationData.RenderInfo.Size.Width / scaling),
             (int)(optimizationData.RenderInfo.Size.Height / scaling));
-        optimizationData.referenceBitmap = inputBitmap.GetBitmapRect(bitmapRectForReference);
+        optimizationData.ReferenceBitmap = inputBitmap.GetBitmapRect(bitmapRectForReference);
     }
 
     /// <summary>
