@@ -59,15 +59,15 @@ public class ChaosPreprocessor : MosaicPreprocessor
         double outputScaling = BitmapExtension.GetScaling(bitmap.GetSize(), config.MosaicResolution);
         renderData.InputSize = bitmap.GetSize();
 
-        // The loop runs while the last attempt hit uncovered pixels, while the mask still has
-        // alpha pixels, or while add-on tiles remain to be placed. A miss only sets fail back to
-        // false, so placement continues until a miss happens with the mask fully covered and the
+        // The loop runs while the last attempt placed no tile, while the mask still has alpha
+        // pixels, or while add-on tiles remain to be placed. A miss sets placed back to false,
+        // so placement ends right after a tile that leaves the mask fully covered and the
         // add-on quota met.
-        bool fail = false;
+        bool placed = false;
         Stopwatch stopWatch = new Stopwatch();
         stopWatch.Start();
         int addOnCount = 0;
-        while (!fail || coverageMask.HasAlphaPixel() || addOnCount < config.AddOnTileCount)
+        while (!placed || coverageMask.HasAlphaPixel() || addOnCount < config.AddOnTileCount)
         {
             if (progressManager != null && progressManager.IsTerminated)
                 break;
@@ -92,7 +92,7 @@ public class ChaosPreprocessor : MosaicPreprocessor
                 {
                     addOnCount++;
                 }
-                fail = true;
+                placed = true;
                 SKBitmap tempBitmap = new SKBitmap(rect.Width, rect.Height, false);
                 using (SKCanvas canvas = new SKCanvas(tempBitmap))
                 {
@@ -128,7 +128,7 @@ public class ChaosPreprocessor : MosaicPreprocessor
             }
             else
             {
-                fail = false;
+                placed = false;
             }
         }
         optimizationDatas = GetMaskedOptimizationData(renderData, optimizationDatas);
